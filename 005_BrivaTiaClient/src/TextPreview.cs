@@ -1,0 +1,23 @@
+using System.Collections.Generic;
+using BrivaTia;
+using BrivaTia.Contracts.Contracts;
+
+namespace BrivaTia.Client;
+
+public sealed record TextPreview
+{
+    public int Bytes { get; init; }
+    public int Characters { get; init; }
+    public int Lines { get; init; }
+    public TextKind Content { get; init; }
+    public IReadOnlyList<string> Urls { get; init; } = [];
+    /// <summary>
+    /// Default size limit of 262,144 bytes, which is 256 KiB.
+    /// </summary>
+    public int LimitBytes { get; init; } = 262_144;
+    /// <summary>
+    /// Stored as given; it is never computed here from Bytes and LimitBytes.
+    /// </summary>
+    public bool TooLarge { get; init; }
+    public int RemovedControlCharacters { get; init; }
+}
