@@ -691,7 +691,7 @@ public sealed class BeamService : BeamServiceBase
         {
             device_ids = deviceIds,
             text,
-            hint = hint is { } h && h != TextKind.Auto ? BeamJson.EnumText(h) : null,
+            hint = hint is { } h && h != TextKind.Unknown ? BeamJson.EnumText(h) : null,
             source = fromClipboard ? "clipboard" : null,
         }, ct);
         var result = BeamJson.Read<SendResult>(r);
@@ -812,7 +812,7 @@ public sealed class BeamService : BeamServiceBase
         {
             session_id = sessionId,
             text,
-            hint = hint is { } h && h != TextKind.Auto ? BeamJson.EnumText(h) : null,
+            hint = hint is { } h && h != TextKind.Unknown ? BeamJson.EnumText(h) : null,
             source = fromClipboard ? "clipboard" : null,
             end_when_done = endWhenDone,
         }, ct);

@@ -395,7 +395,7 @@ public abstract class BeamServiceBase : IBeamService, IAsyncDisposable
             Update(r.PairingId, s => s with
             {
                 Result = r,
-                State = r.Ok ? PairingState.Paired : PairingState.Failed,
+                State = r.Ok ? PairingState.Completed : PairingState.Failed,
             });
             if (_activeCode?.PairingId == r.PairingId) _activeCode = null;
             // A pairing that came back with a device clears that device's missing-secret mark.
@@ -498,12 +498,12 @@ public abstract class BeamServiceBase : IBeamService, IAsyncDisposable
         lock (Gate)
         {
             _connects[u.DeviceId] = u;
-            // A connected update with no path is stored as None, which Reach ignores, so the
+            // A connected update with no path is stored as Unknown, which Reach ignores, so the
             // device falls back to the core's verdict. States other than Connected, Failed and
-            // Cancelled leave _live untouched.
+            // Disconnected leave _live untouched.
             if (u.State == ConnectState.Connected)
-                _live[u.DeviceId] = u.Path ?? PathKind.None;
-            else if (u.State is ConnectState.Failed or ConnectState.Cancelled)
+                _live[u.DeviceId] = u.Path ?? PathKind.Unknown;
+            else if (u.State is ConnectState.Failed or ConnectState.Disconnected)
                 _live.Remove(u.DeviceId);
         }
         Raise(ConnectUpdated, u);
@@ -529,7 +529,7 @@ public abstract class BeamServiceBase : IBeamService, IAsyncDisposable
         {
             // The list replaces all live entries, so a device left out of it stops reading Live.
             _live.Clear();
-            foreach (var c in list) _live[c.DeviceId] = c.Path ?? PathKind.None;
+            foreach (var c in list) _live[c.DeviceId] = c.Path ?? PathKind.Unknown;
         }
         UpdateReachability();
     }
@@ -557,7 +557,7 @@ public abstract class BeamServiceBase : IBeamService, IAsyncDisposable
     {
         // A live connection with a real path outranks everything. A live entry whose path is None
         // falls through to the core's verdict.
-        if (_live.TryGetValue(d.DeviceId, out var path) && path != PathKind.None)
+        if (_live.TryGetValue(d.DeviceId, out var path) && path != PathKind.Unknown)
             return new()
             {
                 DeviceId = d.DeviceId, State = DeviceReachability.Of(path), Path = path, Live = true,
@@ -572,11 +572,11 @@ public abstract class BeamServiceBase : IBeamService, IAsyncDisposable
         // Older core: build it from what it reported.
         var state = d.LastStatus switch
         {
-            LastStatus.Connected => d.Path is { } p and not PathKind.None ? DeviceReachability.Of(p)
-                            : d.Addresses.Count > 0 && DeviceReachability.KindOf(d.Addresses[0]) is { } l and not PathKind.None
+            LastStatus.Connected => d.Path is { } p and not PathKind.Unknown ? DeviceReachability.Of(p)
+                            : d.Addresses.Count > 0 && DeviceReachability.KindOf(d.Addresses[0]) is { } l and not PathKind.Unknown
                                 ? DeviceReachability.Of(l)
                                 : Reachability.Unknown,
-            LastStatus.Failed or LastStatus.Expired or LastStatus.Cancelled => Reachability.NotReachable,
+            LastStatus.Unreachable or LastStatus.IdentityMismatch or LastStatus.NotTrusted => Reachability.NotReachable,
             _ => Reachability.Unknown,
         };
         return new() { DeviceId = d.DeviceId, State = state };
@@ -603,7 +603,7 @@ public abstract class BeamServiceBase : IBeamService, IAsyncDisposable
     [Obsolete("Use SendTextAsync(deviceIds, text, hint, fromClipboard)")]
     public Task<SendResult> SendTextAsync(
         IReadOnlyList<string> deviceIds, string text, TextKind kind, bool queue, CancellationToken ct = default) =>
-        SendTextAsync(deviceIds, text, kind == TextKind.Auto ? null : kind, false, ct);
+        SendTextAsync(deviceIds, text, kind == TextKind.Unknown ? null : kind, false, ct);
 
     // The pre-v2 history shape, for the listeners that only want the entries: the first page
     // of history, ignoring cursors and filters the old clients could not express.

@@ -343,12 +343,11 @@ public sealed partial class FakeBeamService : BeamServiceBase
             },
             Devices = [.. DevicesSnapshot().Select(d => new DiagDevice
             {
-                DeviceId = d.DeviceId, Name = d.DisplayName, PeerName = d.PeerName,
-                Paired = d.PairedAt, Reachable = d.Path != null, Path = d.Path,
-                Endpoint = d.Mismatch == null && d.Path != null && d.Addresses.Count > 0
-                    ? NewServiceAddress(d.Addresses[0]) : null,
-                CanConnectNow = d.CanConnectNow,
-                LastConnected = d.LastConnectedAt, LastStatus = d.LastStatus,
+                DeviceId = d.DeviceId, Name = d.DisplayName,
+                Reachability = d.Reachability ?? Reachability.Unknown, ConnectedNow = d.ConnectedNow, Path = d.Path,
+                Addresses = [.. d.Addresses.Select(a => new DiagDeviceAddress
+                    { Address = a, Kind = DeviceReachability.KindOf(a) == PathKind.Lan ? "lan" : "internet" })],
+                Mismatch = d.Mismatch, LastConnectedAt = d.LastConnectedAt, LastStatus = d.LastStatus,
             })],
             PortMapping = PortMapping,
             Reasons = [.. reasons.Concat(PortMappingReasons(PortMapping))],
@@ -462,7 +461,7 @@ public sealed partial class FakeBeamService : BeamServiceBase
         // This peer name stands for a device that never answers: the attempt waits the full 120
         // seconds and then fails.
         bool notThere = device.PeerName == "Linux Workstation";
-        PathKind path = peer?.Path == PathKind.Lan ? PathKind.Lan : PathKind.Internet;
+        PathKind path = peer?.Path == PathKind.Lan ? PathKind.Lan : PathKind.HolePunched;
         OnConnectUpdate(new()
         {
             DeviceId = deviceId, State = ConnectState.Looking, ExpiresAt = BeamTime.Now() + 120,

@@ -54,68 +54,7 @@ public sealed partial class FakeBeamService : BeamServiceBase
         // The source is registered under this transfer id before the work starts, so a pause or
         // cancel that arrives at once still finds it.
         var cts = Track(t.TransferId);
-        Run(async () =>
-        {
-            int waited;
-            // Both catch filters skip service shutdown: when _life fires, the exception leaves the
-            // task and no transfer state is written.
-            try { waited = await WakeAsync(deviceId!, names, cts.Token); }
-            catch (OperationCanceledException) when (!_life.IsCancellationRequested)
-            {
-                // Paused while sending or waking: stay where we are, awake or not.
-                bool was;
-                // A pause adds its source to _pausedAttempts before cancelling it, so being found
-                // here means "paused" and the paused state is kept. Not being found means a
-                // cancel, which ends the transfer.
-                lock (Gate) { was = _pausedAttempts.Remove(cts); }
-                if (!was) EndTransfer(t.TransferId, TransferState.Cancelled, new BeamError("cancelled", "cancelled"));
-                return;
-            }
-            // A negative result means the device was never reached. Wake.NotAnnounced gets its own
-            // handling, and every other negative value means the peer stayed asleep.
-            if (waited < 0)
-            {
-                if (waited == Wake.NotAnnounced) NotAnnounced(t);
-                else EndTransfer(t.TransferId, TransferState.Failed, new("peer_asleep", "the device did not wake"));
-                return;
-            }
-            // No current answer means the offer window has already closed, so the transfer expires
-            // instead of being announced.
-            if (CurrentAnswer(t.TransferId) is null) { EndTransfer(t.TransferId, TransferState.Expired, new("expired", "the offer window closed")); return; }
-            var (askReason, limit) = DecideReceive(names);
-            // A receive limit declines the transfer outright, before any offer is shown.
-            if (limit is not null) { Decline(t.TransferId, limit); return; }
-            // The offer window moves with the attempt: re-seen comes around again
-            // before ninety seconds pass, and a countdown from the first announcement
-            // would declare the user too slow about an offer they have seen twice.
-            TransferOffer current;
-            lock (Gate)
-            {
-                // The waiting offer may have been answered, withdrawn or ended by another call in
-                // the meantime. Then this attempt stops quietly and leaves the transfer's state to
-                // whoever removed it.
-                if (!_offersWaiting.TryGetValue(t.TransferId, out var waiting)) return;
-                current = _offersWaiting[t.TransferId] = waiting with
-                {
-                    Transfer = waiting.Transfer with { State = TransferState.AwaitingAcceptance, AskReason = askReason, AnswerBy = BeamTime.Now() + OfferTtlSeconds },
-                };
-            }
-            Report(current.Transfer);
-            OnOffer(current);
-            // The from argument is passed through so a resumed attempt does not start Move from
-            // the beginning.
-            try { await Move(t, names, SendBytesPerSecond, cts.Token, from); }
-            catch (OperationCanceledException) when (!_life.IsCancellationRequested)
-            {
-                // Two stops look the same from here: one of our tokens fired. Paused
-                // keeps its own state when it fired.
-                bool was;
-                // The pause-versus-cancel check repeats here because either stop can land while
-                // bytes are moving, not only while the device is waking.
-                lock (Gate) { was = _pausedAttempts.Remove(cts); }
-                if (!was) EndTransfer(t.TransferId, TransferState.Cancelled, new BeamError("cancelled", "cancelled"), Actor.Local);
-            }
-        });
+        Run(() => RunAttempt(t, deviceId, names, from, cts));
     }
 
     private TransferInfo Transfer(string transferId) =>
@@ -225,80 +164,6 @@ public sealed partial class FakeBeamService : BeamServiceBase
         // no longer reachable by pause or cancel.
         lock (Gate) _running[transferId] = cts;
         return cts;
-    }
-
-    /// <summary>Move the items owned since <paramref name="from"/>, telling the truth as you go.</summary>
-    /// <remarks>
-    /// One item is moved over its whole size before the next, the way the protocol
-    /// does, and the transfer is told about it: the progress line lands on
-    /// item_card_updated, the move itself passes through active_transfers, and an
-    /// offer overtaken on the way out leaves transfer_withdrawn. Cancellation is
-    /// observed between chunks — a stop is heard within one chunk's delay, never
-    /// after the whole transfer. Pausing keeps its own state in the same caller's
-    /// lock, so this is simply left where it was.
-    /// </remarks>
-    private async Task Move(TransferInfo t, string[] names, long bytesPerSecond, CancellationToken ct, long from = 0)
-    {
-        // Each step moves 20 << 10 = 20480 bytes, so a 50000-byte item takes three steps: 20480,
-        // 20480 and 9040.
-        const int chunk = 20;
-        // The bytes count runs across all items; moved counts only within the current item.
-        long bytes = 0;
-        for (var i = 0; i < names.Length; i++)
-        {
-            // SilentStartMove skips the first item entirely: it gets no report and its bytes are
-            // never counted.
-            if (_o.SilentStartMove && i == 0) continue;
-            if (i < from) continue;
-            // The withdraw lever ends the transfer before item i is announced. Items before i have
-            // already moved.
-            if (_o.WithdrawMoveAfter == i)
-            {
-                // The running source is cancelled first, then the waiting offer is removed, and
-                // only then is the transfer ended as cancelled.
-                CancelRunning(t.TransferId);
-                lock (Gate) _offersWaiting.Remove(t.TransferId);
-                OnWithdrawn(t.TransferId, "superseded");
-                EndTransfer(t.TransferId, TransferState.Cancelled, new BeamError("cancelled", "the offer was replaced"));
-                return;
-            }
-            var moving = t with { State = TransferState.Transferring, Destination = DestinationOf(t.TransferId) };
-            Report(moving);
-            OnActiveTransfer(new ActiveTransfer(moving.TransferId, moving.Direction, moving.Kind, moving.State, moving.DeviceName,
-                names[i], bytes, t.TotalBytes, (long)bytesPerSecond, FileEta(t.TotalBytes - bytes, bytesPerSecond)));
-            // Returning here leaves the transfer in Transferring with its source still registered,
-            // so a later pause, retry or cancel can find it.
-            if (_o.StallMoveAfter == i) return; // hang here; only a pause/retry/cancel ends it
-            var size = SizeOf(names[i], i, names.Length, t.TotalBytes);
-            long moved = 0;
-            while (moved < size)
-            {
-                // The first step of each item happens without waiting. Only later steps wait, and
-                // that wait is where a stop is noticed.
-                if (moved > 0) await Task.Delay(_o.MoveStepMs, ct);
-                var step = Math.Min(chunk << 10, size - moved);
-                moved += step;
-                bytes += step;
-                var done = t with { BytesDone = bytes, CurrentItem = names[i], State = TransferState.Transferring, SpeedBps = (long)bytesPerSecond, EtaSecs = FileEta(t.TotalBytes - bytes, bytesPerSecond), Destination = DestinationOf(t.TransferId) };
-                Report(done);
-                OnActiveTransfer(new ActiveTransfer(done.TransferId, done.Direction, done.Kind, done.State, done.DeviceName,
-                    names[i], moved, size, (long)bytesPerSecond, FileEta(size - moved, bytesPerSecond)));
-            }
-        }
-        // Verification is a real state the user sees (verifying_integrity), not a
-        // guess at its end; the path is what this moment means to say, so the path
-        // is read after it.
-        await Task.Delay(180, ct);
-        // BytesDone is forced to TotalBytes here even if the steps summed to less.
-        var verifying = t with { State = TransferState.VerifyingIntegrity, BytesDone = t.TotalBytes, CurrentItem = names.Length > 0 ? names[^1] : null, Destination = DestinationOf(t.TransferId) };
-        Report(verifying);
-        OnActiveTransfer(new ActiveTransfer(verifying.TransferId, verifying.Direction, verifying.Kind, verifying.State, verifying.DeviceName,
-            null, t.TotalBytes, t.TotalBytes, 0, null));
-        await Task.Delay(_o.VerifyMs, ct);
-        var finished = t with { State = TransferState.Completed, BytesDone = t.TotalBytes, CurrentItem = null, SpeedBps = 0, EtaSecs = null, CurrentPath = null, FinishedAt = BeamTime.Now(), Destination = DestinationOf(t.TransferId) };
-        Report(finished);
-        OnDone(BeamTime.Done(t.TransferId, t.TransferId, t.DeviceName, t.DeviceId, t.Direction, t.Kind, finished.Items, finished.EntryCount, t.TotalBytes, t.Origin, finished.Destination, finished.Rule, finished.RuleApplied, BeamTime.Lapsed(t.StartedAt)));
-        Recompute();
     }
 
     /// <summary>End a transfer in a final state and stop its attempt.</summary>
@@ -421,7 +286,7 @@ public sealed partial class FakeBeamService : BeamServiceBase
         var cts = Track(t.TransferId);
         Run(async () =>
         {
-            try { await Move(t, names, 35_000_000L, cts.Token); }
+            try { await Move(t, names, 35_000_000L, cts.Token, 0); }
             catch (OperationCanceledException) when (!_life.IsCancellationRequested)
             {
                 bool was;
@@ -530,7 +395,7 @@ public sealed partial class FakeBeamService : BeamServiceBase
                 {
                     Id = NewHexId(),
                     Role = PairingRole.Inviter,
-                    Entry = via == GuestVia.Text ? EntryPath.Invitation : EntryPath.Nearby,
+                    Entry = via == GuestVia.Text ? EntryPath.Invitation : EntryPath.Lan,
                     Peer = new TrustedDevice(),
                     Guest = true,
                 };
@@ -569,7 +434,7 @@ public sealed partial class FakeBeamService : BeamServiceBase
         if (way.Code is { } code)
             pairingId = await PairWithCodeAsync(code, ct);
         else
-            pairingId = StartJoin(way.ShortId != null ? EntryPath.Nearby : way.Invitation != null ? EntryPath.Invitation : EntryPath.Nearby, "Anna's Laptop", "windows", "");
+            pairingId = StartJoin(way.ShortId != null ? EntryPath.Lan : way.Invitation != null ? EntryPath.Invitation : EntryPath.Lan, "Anna's Laptop", "windows", "");
         lock (Gate)
         {
             // The pairing is marked as guest only if it still exists by the time this lock is

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
-using BrivaTia.Protocol;
 
 namespace BrivaTia.Client;
 
@@ -94,7 +93,7 @@ public sealed partial class FakeBeamService : BeamServiceBase
     /// Pairs again with a known device in exactly one of the given ways; a pairing made
     /// directly is marked as the repair of that device.
     /// </summary>
-    public override async Task<RepairResult> RepairAsync(string deviceId, RepairWay way, CancellationToken ct)
+    public override async Task<RepairResult> RepairDeviceAsync(string deviceId, RepairWay way, CancellationToken ct)
     {
         EnsureReady();
         Device(deviceId);
@@ -326,7 +325,7 @@ public sealed partial class FakeBeamService : BeamServiceBase
             // Going invisible clears the nearby list at once, and becoming visible runs one fresh
             // scan.
             if (!updated.LanVisible) OnNearby(Array.Empty<NearbyDevice>());
-            else Run(ObserveOnceAsync);
+            else Run(ObserveSwap);
         }
         return updated;
     }

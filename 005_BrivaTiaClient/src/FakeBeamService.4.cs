@@ -38,7 +38,7 @@ public sealed partial class FakeBeamService : BeamServiceBase {
         var offer = new TransferOffer { Transfer = t, TopLevel = [.. names.Take(5)], AutoAccepted = false };
         // The offer is stored before OnOffer runs, so a handler that looks it up by id finds it.
         lock (Gate) _offersWaiting[t.TransferId] = offer;
-        UpdateGuest(sessionId, s => s with { State = GuestState.Offered });
+        UpdateGuest(sessionId, s => s with { State = GuestState.Transferring });
         OnOffer(offer);
         Recompute();
         return t.TransferId;
@@ -65,7 +65,7 @@ public sealed partial class FakeBeamService : BeamServiceBase {
         // Only these states count as running work. A waiting or paused send is reported as queued
         // and does not by itself make quitting interrupt anything, since QueuePersisted is true.
         var active = all.Where(t => t.State is TransferState.Transferring
-            or TransferState.Verifying or TransferState.PreparingClipboard).ToArray();
+            or TransferState.VerifyingIntegrity or TransferState.PreparingClipboard).ToArray();
         int offersWaiting, guestSessions;
         lock (Gate) { offersWaiting = _offersWaiting.Count; guestSessions = _guestSessions.Count; }
         int queued = all.Count(t => t.State is TransferState.WaitingForDevice or TransferState.Paused

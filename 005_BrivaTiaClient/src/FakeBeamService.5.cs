@@ -95,7 +95,7 @@ public sealed partial class FakeBeamService : BeamServiceBase
         var hints = Read(text);
         // A text's size always counts as acceptable, so only the device and byte count decide
         // whether to ask.
-        var (auto, reason, _) = DecideOffer(device, sizeOk: true, totalBytes: hints.Bytes);
+        var (auto, reason, _) = DecideOffer(device, text: true, bytes: hints.Bytes);
         var t = new TransferInfo
         {
             TransferId = NewHexId(), Direction = TransferDirection.Receive,

@@ -285,8 +285,8 @@ public sealed partial class FakeBeamService : BeamServiceBase
             {
                 null => Reachability.Unknown,
                 LastStatus.Connected => d.Path.GetValueOrDefault() == PathKind.Lan
-                    ? Reachability.Lan
-                    : Reachability.Internet,
+                    ? Reachability.LocalDirect
+                    : Reachability.InternetDirect,
                 _ => Reachability.NotReachable,
             },
             ConnectedNow = (Connections.TryGetValue(d.DeviceId, out var c) && c.State == ConnectState.Connected)

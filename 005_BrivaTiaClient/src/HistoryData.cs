@@ -14,7 +14,7 @@ public sealed record HistoryFile
     public bool IsFolder { get; init; }
     public long Size { get; init; }
     public string MediaType { get; init; } = "";
-    public HistoryCategory Category { get; init; } = HistoryCategory.Other;
+    public HistoryCategory Category { get; init; } = HistoryCategory.OtherFiles;
     // Is opening it by itself safe? A wrong "safe" is the dangerous mistake, so the default is always "no".
     public bool OpensSafely { get; init; }
     public bool Exists { get; init; }
@@ -41,14 +41,14 @@ public sealed record HistoryEntry
     [JsonPropertyName("kind")]
     public TransferKind ContentKind { get; init; } = TransferKind.Files;
     // What is in it, so the library can sort and find without reopening anything.
-    public HistoryCategory Category { get; init; } = HistoryCategory.Other;
+    public HistoryCategory Category { get; init; } = HistoryCategory.OtherFiles;
     public TransferOrigin? Origin { get; init; }
 
     /// <summary>
     /// The key here is "status" and not "state", which old entries rely on.
     /// </summary>
     [JsonPropertyName("status")]
-    public TransferState State { get; init; } = TransferState.Done;
+    public TransferState State { get; init; } = TransferState.Completed;
     // Why it ended, and by whom.
     public BeamError Error { get; init; }
     public Actor? By { get; init; }

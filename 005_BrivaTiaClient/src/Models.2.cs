@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using BrivaTia.Core;
 
 namespace BrivaTia.Client;
 
@@ -45,6 +44,7 @@ public sealed record GuestSession
     /// </summary>
     public long? ResumeUntil { get; init; }
     public IReadOnlyList<string> Transfers { get; init; } = [];
+    public string? CurrentTransferId { get; init; }
 
     /// <summary>
     /// True when this value was rebuilt from the daemon's runtime record

@@ -1,7 +1,6 @@
 namespace BrivaTia.Client;
 
 using BrivaTia;
-using BrivaTia.Contracts.Contracts;
 
 public sealed record PortMapping
 {

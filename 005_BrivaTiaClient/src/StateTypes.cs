@@ -15,7 +15,7 @@ public enum TransferState
 {
     Unknown, WaitingForDevice, CheckingAvailability, Connecting, AwaitingAcceptance,
     Transferring, Paused, Resuming, VerifyingIntegrity, Completed, DirectUnavailable,
-    NeedsAttention, Cancelled, Failed,
+    NeedsAttention, Cancelled, Failed, PreparingClipboard,
 }
 
 public enum TransferDirection { Unknown, Send, Receive }

@@ -5,7 +5,6 @@ using System.Text.Json.Serialization;
 namespace BrivaTia.Client;
 
 using BrivaTia;
-using BrivaTia.Contracts.Contracts;
 
 public sealed record TextMessage
 {

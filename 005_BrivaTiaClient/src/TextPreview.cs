@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using BrivaTia;
-using BrivaTia.Contracts.Contracts;
 
 namespace BrivaTia.Client;
 

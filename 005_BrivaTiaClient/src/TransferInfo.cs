@@ -120,7 +120,7 @@ public sealed record TransferInfo
 
   /// <summary>是否已到终态。</summary>
   [JsonIgnore]
-  public bool IsFinal => State is TransferState.Done or TransferState.Rejected or TransferState.Cancelled
+  public bool IsFinal => State is TransferState.Completed or TransferState.DirectUnavailable or TransferState.Cancelled
                               or TransferState.Failed;
 
   /// <summary>

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Text;
+using BrivaTia.Client.Local;
 
 namespace BrivaTia.Client.Daemon;
 
