@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Runtime.Versioning;
 using BrivaTia.Client;
 using BrivaTia.Client.Daemon;
+using BrivaTia.Client.Local;
 
 namespace BrivaTia.LinuxHost;
 

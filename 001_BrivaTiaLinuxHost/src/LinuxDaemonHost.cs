@@ -5,6 +5,7 @@ using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using BrivaTia.Client;
 using BrivaTia.Client.Daemon;
+using BrivaTia.Client.Local;
 
 namespace BrivaTia.LinuxHost;
 

@@ -75,7 +75,7 @@ public sealed class NetworkWatcher : IDisposable
             reason = _reason;
         }
         // Only a running core is told.
-        if (_service.State != CoreState.Running) return;
+        if (_service.State != CoreState.Ready) return;
         // Not awaited. SendAsync catches BeamException, so a send that fails for that reason ends
         // quietly.
         _ = SendAsync(reason);
@@ -113,7 +113,8 @@ public sealed class NetworkWatcher : IDisposable
                 {
                     // PrepareForSleep(true) is the sleep itself; (false) follows a resume.
                     if (signal.HasValue && !signal.Value) Notify("woke from sleep");
-                });
+                },
+                ObserverFlags.None, false);
             lock (_lock)
             {
                 // If Dispose ran while this was connecting, it found nothing to dispose. The watch
