@@ -15,6 +15,7 @@ public sealed partial class Core(Store store, Wire wire, string keyStore, string
 {
     private const string NoNetwork = "this stand-in core has no network";
     private const string CodeAlphabet = "ACDEFHJKLMNPQRTUVWXY3479";
+    private const string CodeLink = "brivatia:pair#";
     private const int CodeSeconds = 60;
     private const int TextMaxBytes = 262_144;
 
@@ -27,7 +28,6 @@ public sealed partial class Core(Store store, Wire wire, string keyStore, string
     private DateTime? _pairingUntil;
     private int _windowVersion;
     private (string PairingId, string Code, DateTime Until)? _code;
-    private string _reflector = "not_asked";
 
     [GeneratedRegex(@"https?://\S+", RegexOptions.IgnoreCase)]
     private static partial Regex Url();
@@ -46,37 +46,34 @@ public sealed partial class Core(Store store, Wire wire, string keyStore, string
         JsonObject? req = null;
         try { req = JsonNode.Parse(line) as JsonObject; }
         catch (JsonException) { }
-        if (req?["t"]?.GetValueKind() != JsonValueKind.String || req["t"]!.GetValue<string>() != "req"
-            || req["id"] is not JsonValue idValue || !idValue.TryGetValue<long>(out var id))
+        if (req == null || Str(req, "t") != "req" || req["id"] is not JsonValue idValue || !idValue.TryGetValue<long>(out var id))
         {
             Console.Error.WriteLine("ignored a line that is not a request: " + line);
             return;
         }
         var method = Str(req, "method") ?? "";
-        var p = req["params"] as JsonObject ?? new JsonObject();
         lock (_gate)
         {
-            JsonObject reply;
+            var reply = new JsonObject { ["t"] = "res", ["id"] = id };
             try
             {
-                reply = new JsonObject { ["t"] = "res", ["id"] = id, ["ok"] = true, ["result"] = Answer(method, p) };
+                var result = Answer(method, req["params"] as JsonObject ?? new JsonObject());
+                wire.Send(reply.With("ok", true).With("result", result));
             }
             catch (Exception e)
             {
+                // A failed request changes nothing, so it has nothing to announce.
                 _after.Clear();
                 _exitAfter = false;
                 if (e is not Fail) Console.Error.WriteLine(method + " failed: " + e);
-                var (code, message) = e switch
+                wire.Send(reply.With("ok", false).With("error", e switch
                 {
-                    Fail f => (f.Code, f.Message),
-                    IOException or UnauthorizedAccessException => ("io", e.Message),
-                    _ => ("internal", e.Message),
-                };
-                reply = new JsonObject { ["t"] = "res", ["id"] = id, ["ok"] = false, ["error"] = Error(code, message) };
+                    Fail f => Error(f.Code, f.Message),
+                    IOException or UnauthorizedAccessException => Error("io", e.Message),
+                    _ => Error("internal", e.Message),
+                }));
             }
-            wire.Send(reply);
-            foreach (var message in _after) wire.Send(message);
-            _after.Clear();
+            Flush();
             if (_exitAfter) Environment.Exit(0);
         }
     }
@@ -84,7 +81,8 @@ public sealed partial class Core(Store store, Wire wire, string keyStore, string
     private JsonObject Answer(string method, JsonObject p) => method switch
     {
         "get_status" => Status(),
-        "get_activity" => Activity(),
+        "get_activity" => Zeros("sending", "receiving", "offers_waiting", "pairings_waiting", "queued", "needs_attention",
+            "active_sending", "active_receiving", "guest_sessions").With("state", "idle").With("keep_awake", false),
         "get_crypto_info" => new JsonObject
         {
             ["tls"] = "none (" + NoNetwork + ")", ["identity_keys"] = "none (the identity is random, without keys)",
@@ -93,45 +91,36 @@ public sealed partial class Core(Store store, Wire wire, string keyStore, string
         "get_diagnostics" => Diagnostics(Bool(p, "ask_reflector") == true),
         "get_port_mapping" => PortMapping(),
         "network_changed" => new JsonObject(),
-        "prepare_quit" => new JsonObject
-        {
-            ["would_interrupt"] = false, ["active_transfers"] = new JsonArray(), ["queued"] = 0,
-            ["offers_waiting"] = 0, ["guest_sessions"] = 0, ["queue_persisted"] = false,
-        },
-        "shutdown" => Leave(),
+        "prepare_quit" => Zeros("queued", "offers_waiting", "guest_sessions").With("would_interrupt", false)
+            .With("active_transfers", new JsonArray()).With("queue_persisted", false),
+        "shutdown" => Quit(new JsonObject()),
         "reset_identity" => ResetIdentity(p),
         "get_settings" => store.Settings(),
         "update_settings" => UpdateSettings(p),
-        "list_devices" or "list_nearby" => Empty("devices"),
-        "list_transfers" => Empty("transfers"),
-        "list_queue" => Empty("jobs"),
-        "list_connections" => Empty("connections"),
-        "list_guests" => Empty("sessions"),
-        "clear_finished_transfers" => new JsonObject { ["removed"] = 0 },
+        "list_devices" or "list_nearby" => new JsonObject { ["devices"] = new JsonArray() },
+        "list_transfers" => new JsonObject { ["transfers"] = new JsonArray() },
+        "list_queue" => new JsonObject { ["jobs"] = new JsonArray() },
+        "list_connections" => new JsonObject { ["connections"] = new JsonArray() },
+        "list_guests" => new JsonObject { ["sessions"] = new JsonArray() },
+        "clear_finished_transfers" => Zeros("removed"),
         "rename_device" or "revoke_device" or "set_device_require_approval" or "set_device_addresses"
             or "add_device_addresses" or "remove_device_address" or "set_device_receive_policy"
             or "set_device_receive_dir" or "check_device" or "repair_device" or "connect_now" or "cancel_connect"
             => throw UnknownDevice(Need(p, "device_id")),
-        "send" => Send(p),
-        "send_text" => SendText(p),
+        "send" or "send_text" => throw UnknownDevice(Recipients(p, method == "send_text")),
         "preview_text" => PreviewText(Need(p, "text")),
         "respond_offer" or "cancel_transfer" or "pause_transfer" or "resume_transfer" or "retry_transfer"
             or "remove_transfer" or "get_text" or "save_text"
             => throw new Fail("not_found", $"no transfer has the id {Need(p, "transfer_id")}"),
-        "create_connection_details" => new JsonObject
-        {
-            ["details"] = "beamc1." + Base64Url(new JsonObject
-            {
-                ["k"] = store.DeviceId, ["n"] = DeviceName(), ["a"] = Array(Addresses(p, "addresses") ?? []),
-            }),
-        },
-        "apply_connection_details" => ApplyConnectionDetails(Need(p, "details")),
-        "open_pairing" => new JsonObject { ["seconds"] = OpenWindow(Math.Clamp(Int(p, "seconds") ?? 60, 10, 600)) },
+        "create_connection_details" => new JsonObject { ["details"] = "beamc1." + Base64Url(Card(Addresses(p))) },
+        "apply_connection_details" => throw new Fail("not_trusted", "pair with this device first: connection details only add "
+            + $"addresses to a trusted device, and {Str(Card(Need(p, "details"), "beamc1.", "connection details"), "k")} is none"),
+        "open_pairing" => new JsonObject { ["seconds"] = OpenWindow(Int(p, "seconds") ?? 60) },
         "close_pairing" => ClosePairing(),
         "create_invitation" => CreateInvitation(p),
-        "pair_with_invitation" => throw Unreachable(CheckInvitation(Need(p, "invitation"))),
+        "pair_with_invitation" => throw Unreachable(Strs(Card(Need(p, "invitation"), "beam1.", "invitation"), "a") ?? []),
         "pair_with_nearby" => throw new Fail("not_found", $"no device nearby has the short id {Need(p, "short_id")}"),
-        "pair_with_address" => throw Unreachable(Addresses(p, "addresses") is { Count: > 0 } a ? a : throw Invalid("addresses are required")),
+        "pair_with_address" => throw Unreachable(Addresses(p) is { Count: > 0 } a ? a : throw Invalid("addresses are required")),
         "pair_with_code" => throw NoPeer(CheckCode(Need(p, "code"))),
         "create_pairing_code" => CreatePairingCode(),
         "get_pairing_code" => GetPairingCode(),
@@ -142,15 +131,13 @@ public sealed partial class Core(Store store, Wire wire, string keyStore, string
         "list_history" => ListHistory(p),
         "remove_history_entry" => RemoveHistoryEntry(Need(p, "entry_id")),
         "clear_history" => ClearHistory(),
-        "retry_history_entry" => RetryHistoryEntry(Need(p, "entry_id")),
+        "retry_history_entry" => throw UnknownDevice(Str(HistoryEntry(Need(p, "entry_id")), "device_id") ?? ""),
         "create_guest_invitation" => CreateGuestInvitation(p),
         "join_guest" => JoinGuest(p),
         "guest_send" or "end_guest_session" or "resume_guest_session"
             => throw new Fail("not_found", $"no guest session has the id {Need(p, "session_id")}"),
         _ => throw Invalid($"unknown method \"{method}\""),
     };
-
-    // ----- Status, activity, diagnostics ----------------------------------
 
     public JsonObject Status()
     {
@@ -159,32 +146,17 @@ public sealed partial class Core(Store store, Wire wire, string keyStore, string
         return new JsonObject
         {
             ["core_version"] = (typeof(Core).Assembly.GetName().Version?.ToString(3) ?? "0.0.0") + "-stand-in",
-            ["protocol_version"] = 1,
-            ["device_id"] = store.DeviceId,
-            ["fingerprint"] = store.Fingerprint,
-            ["short_id"] = store.ShortId,
-            ["device_name"] = DeviceName(),
+            ["protocol_version"] = 1, ["device_id"] = store.DeviceId, ["fingerprint"] = store.Fingerprint,
+            ["short_id"] = store.ShortId, ["device_name"] = DeviceName(),
             ["os"] = OperatingSystem.IsWindows() ? "windows" : OperatingSystem.IsMacOS() ? "macos" : "linux",
-            ["key_store"] = keyStore,
-            ["listen_port"] = store.Number("listen_port"),
-            ["listen_addresses"] = new JsonArray(),
-            ["lan_visible"] = visible,
-            ["discovery_active"] = false,
-            ["lan_browse"] = browse,
-            ["discovery_announcing"] = false,
-            ["discovery_browsing"] = false,
+            ["key_store"] = keyStore, ["listen_port"] = store.Number("listen_port"), ["listen_addresses"] = new JsonArray(),
+            ["lan_visible"] = visible, ["discovery_active"] = false, ["lan_browse"] = browse,
+            ["discovery_announcing"] = false, ["discovery_browsing"] = false,
             ["discovery_error"] = visible || browse ? NoNetwork : null,
-            ["pairing_open_secs"] = _pairingUntil is { } until ? (int)Math.Ceiling((until - DateTime.UtcNow).TotalSeconds) : null,
+            ["pairing_open_secs"] = _pairingUntil is { } until ? SecondsTo(until) : null,
             ["internet_reachable"] = store.Flag("internet_reachable"),
         };
     }
-
-    private static JsonObject Activity() => new()
-    {
-        ["state"] = "idle", ["sending"] = 0, ["receiving"] = 0, ["offers_waiting"] = 0, ["pairings_waiting"] = 0,
-        ["queued"] = 0, ["needs_attention"] = 0, ["active_sending"] = 0, ["active_receiving"] = 0,
-        ["keep_awake"] = false, ["guest_sessions"] = 0,
-    };
 
     private JsonObject PortMapping()
     {
@@ -196,10 +168,10 @@ public sealed partial class Core(Store store, Wire wire, string keyStore, string
 
     private JsonObject Diagnostics(bool askReflector)
     {
-        var s = store.Settings();
         var status = Status();
-        var reflectorSet = s["reflector_address"] != null;
-        if (askReflector && reflectorSet) _reflector = "no_answer";
+        var service = store.Flag("pairing_service_enabled");
+        var serviceUrl = store.Text("pairing_service_url") != null;
+        var reflector = store.Text("reflector_address") != null;
         return new JsonObject
         {
             ["generated_at"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
@@ -210,32 +182,23 @@ public sealed partial class Core(Store store, Wire wire, string keyStore, string
             },
             ["interfaces"] = new JsonArray(),
             ["routes"] = new JsonObject(),
-            ["mdns"] = new JsonObject
-            {
-                ["visible"] = status["lan_visible"]!.DeepClone(), ["browse"] = status["lan_browse"]!.DeepClone(),
-                ["announcing"] = false, ["browsing"] = false, ["error"] = status["discovery_error"]?.DeepClone(), ["nearby"] = 0,
-            },
-            ["pairing_service"] = new JsonObject
-            {
-                ["state"] = !store.Flag("pairing_service_enabled") ? "off" : s["pairing_service_url"] == null ? "no_address" : "unavailable",
-                ["enabled"] = store.Flag("pairing_service_enabled"), ["address_set"] = s["pairing_service_url"] != null,
-                ["internet_reachable"] = store.Flag("internet_reachable"), ["reflector_set"] = reflectorSet,
-                ["code_active"] = _code != null, ["kept_connections"] = 0,
-            },
-            ["reflector"] = new JsonObject { ["state"] = reflectorSet ? _reflector : "not_configured" },
-            ["incoming"] = new JsonObject { ["attempts"] = 0, ["authenticated"] = 0, ["trusted"] = 0 },
+            ["mdns"] = Zeros("nearby").With("visible", status["lan_visible"]!.DeepClone()).With("browse", status["lan_browse"]!.DeepClone())
+                .With("announcing", false).With("browsing", false).With("error", status["discovery_error"]?.DeepClone()),
+            ["pairing_service"] = Zeros("kept_connections").With("state", !service ? "off" : serviceUrl ? "unavailable" : "no_address")
+                .With("enabled", service).With("address_set", serviceUrl).With("internet_reachable", store.Flag("internet_reachable"))
+                .With("reflector_set", reflector).With("code_active", _code != null),
+            ["reflector"] = new JsonObject { ["state"] = !reflector ? "not_configured" : askReflector ? "no_answer" : "not_asked" },
+            ["incoming"] = Zeros("attempts", "authenticated", "trusted"),
             ["devices"] = new JsonArray(),
             ["port_mapping"] = PortMapping(),
             ["reasons"] = new JsonArray(),
         };
     }
 
-    // ----- Lifecycle and settings -----------------------------------------
-
-    private JsonObject Leave()
+    private JsonObject Quit(JsonObject result)
     {
         _exitAfter = true;
-        return new JsonObject();
+        return result;
     }
 
     private JsonObject ResetIdentity(JsonObject p)
@@ -244,12 +207,11 @@ public sealed partial class Core(Store store, Wire wire, string keyStore, string
         var old = store.DeviceId;
         // There are no trusted devices, so keep_devices has nothing to keep or drop.
         store.NewIdentity();
-        _exitAfter = true;
-        return new JsonObject
+        return Quit(new JsonObject
         {
             ["old_device_id"] = old, ["device_id"] = store.DeviceId, ["fingerprint"] = store.Fingerprint,
             ["key_store"] = keyStore, ["kept_devices"] = Bool(p, "keep_devices") == true, ["restart_required"] = true,
-        };
+        });
     }
 
     private JsonObject UpdateSettings(JsonObject p)
@@ -258,63 +220,47 @@ public sealed partial class Core(Store store, Wire wire, string keyStore, string
         var change = (JsonObject)p.DeepClone();
         var confirmed = Bool(change, "history_clear_confirmed") == true;
         change.Remove("history_clear_confirmed");
-        var historyOff = Str(change, "history_retention") == "off" && store.Text("history_retention") != "off";
-        if (historyOff && store.History.Count > 0 && !confirmed)
-            throw Invalid("switching the history off deletes it: send history_clear_confirmed");
+        var historyOff = Str(change, "history_retention") == "off" && store.Text("history_retention") != "off" && store.History.Count > 0;
+        if (historyOff && !confirmed) throw Invalid("switching the history off deletes it: send history_clear_confirmed");
         store.Merge(change);
-        if (historyOff && store.History.Count > 0) ClearHistory();
+        if (historyOff) ClearHistory();
         if (Status() is var after && after.ToJsonString() != before) Event("status_changed", after);
         return store.Settings();
     }
 
     private string DeviceName() => store.Text("device_name") is { Length: > 0 } name ? name : Environment.MachineName;
 
-    // ----- Sending ---------------------------------------------------------
-
-    private static IReadOnlyList<string> Recipients(JsonObject p) =>
-        Strs(p, "device_ids") is { Count: > 0 } ids ? ids
-        : Str(p, "device_id") is { Length: > 0 } one ? [one]
-        : throw Invalid("device_id or device_ids is required");
-
-    private static JsonObject Send(JsonObject p)
+    /// <summary>Checks a send or send_text and returns its first recipient.</summary>
+    private static string Recipients(JsonObject p, bool text)
     {
-        var to = Recipients(p);
-        if (Strs(p, "paths") is not { Count: > 0 }) throw Invalid("paths are required");
-        throw UnknownDevice(to[0]);
-    }
-
-    private static JsonObject SendText(JsonObject p)
-    {
-        var to = Recipients(p);
-        var text = Need(p, "text");
-        if (text.Length == 0) throw Invalid("the text is empty");
-        if (Encoding.UTF8.GetByteCount(text) > TextMaxBytes) throw new Fail("too_large", $"the text is larger than {TextMaxBytes} bytes");
-        throw UnknownDevice(to[0]);
+        var to = Strs(p, "device_ids") is { Count: > 0 } ids ? ids[0]
+            : Str(p, "device_id") is { Length: > 0 } one ? one : throw Invalid("device_id or device_ids is required");
+        if (!text && Strs(p, "paths") is not { Count: > 0 }) throw Invalid("paths are required");
+        if (text && Need(p, "text").Length == 0) throw Invalid("the text is empty");
+        if (text && Encoding.UTF8.GetByteCount(Need(p, "text")) > TextMaxBytes)
+            throw new Fail("too_large", $"the text is larger than {TextMaxBytes} bytes");
+        return to;
     }
 
     private static JsonObject PreviewText(string text)
     {
-        var clean = new string(text.Where(ch => !char.IsControl(ch) || ch is '\n' or '\r' or '\t').ToArray());
+        var clean = new string([.. text.Where(ch => !char.IsControl(ch) || ch is '\n' or '\r' or '\t')]);
         var bytes = Encoding.UTF8.GetByteCount(clean);
         var urls = Url().Matches(clean).Select(m => m.Value).ToArray();
-        var trimmed = clean.Trim();
         return new JsonObject
         {
-            ["bytes"] = bytes,
-            ["characters"] = new StringInfo(clean).LengthInTextElements,
+            ["bytes"] = bytes, ["characters"] = new StringInfo(clean).LengthInTextElements,
             ["lines"] = clean.Length == 0 ? 0 : clean.TrimEnd('\n').Split('\n').Length,
-            ["content"] = urls.Length == 1 && urls[0] == trimmed ? "link" : "text",
-            ["urls"] = Array(urls),
-            ["limit_bytes"] = TextMaxBytes,
-            ["too_large"] = bytes > TextMaxBytes,
+            ["content"] = urls.Length == 1 && urls[0] == clean.Trim() ? "link" : "text", ["urls"] = Array(urls),
+            ["limit_bytes"] = TextMaxBytes, ["too_large"] = bytes > TextMaxBytes,
             ["removed_control_characters"] = text.Length - clean.Length,
         };
     }
 
-    // ----- Pairing ---------------------------------------------------------
-
+    /// <summary>Opens the pairing window for 10 to 600 seconds; it closes by itself when they are up.</summary>
     private int OpenWindow(int seconds)
     {
+        seconds = Math.Clamp(seconds, 10, 600);
         _pairingUntil = DateTime.UtcNow.AddSeconds(seconds);
         var version = ++_windowVersion;
         Event("status_changed", Status());
@@ -336,39 +282,36 @@ public sealed partial class Core(Store store, Wire wire, string keyStore, string
         return new JsonObject();
     }
 
-    private JsonObject CreateInvitation(JsonObject p)
+    /// <summary>What an invitation or connection details say about this computer.</summary>
+    private JsonObject Card(List<string>? addresses) =>
+        new() { ["k"] = store.DeviceId, ["n"] = DeviceName(), ["a"] = Array(addresses ?? []) };
+
+    /// <summary>The card in another computer's invitation, guest invitation or connection details.</summary>
+    private JsonObject Card(string text, string prefix, string what)
     {
-        var addresses = Addresses(p, "addresses") ?? [];
-        var seconds = OpenWindow(Math.Clamp(Int(p, "seconds") ?? 600, 10, 600));
-        var body = new JsonObject
-        {
-            ["k"] = store.DeviceId, ["n"] = DeviceName(), ["a"] = Array(addresses),
-            ["e"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + seconds, ["s"] = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(16)),
-        };
-        var check = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(body.ToJsonString()))[..4]);
-        return new JsonObject { ["invitation"] = "beam1." + Base64Url(body) + "." + check, ["seconds"] = seconds };
+        var compact = new string([.. text.Where(ch => !char.IsWhiteSpace(ch))]);
+        if (!compact.StartsWith(prefix, StringComparison.Ordinal)) throw Invalid($"this is not {what} text (that starts with {prefix})");
+        var card = FromBase64Url(compact[prefix.Length..].Split('.')[0]) ?? throw Invalid($"the {what} text is damaged");
+        if (Str(card, "k") == store.DeviceId) throw Invalid($"this is this computer's own {what} text");
+        if (Long(card, "e") < DateTimeOffset.UtcNow.ToUnixTimeSeconds()) throw new Fail("expired", $"the {what} has expired");
+        return card;
     }
 
-    /// <summary>Reads an invitation as far as this side can: its addresses, or why it is no good.</summary>
-    private IReadOnlyList<string> CheckInvitation(string invitation)
+    private JsonObject CreateInvitation(JsonObject p)
     {
-        var text = new string([.. invitation.Where(ch => !char.IsWhiteSpace(ch))]);
-        var parts = text.Split('.');
-        if (parts.Length != 3 || parts[0] != "beam1") throw Invalid("this is not an invitation");
-        JsonObject body;
-        try { body = FromBase64Url(parts[1]); }
-        catch (Exception e) when (e is FormatException or JsonException) { throw Invalid("the invitation is damaged"); }
-        if (Str(body, "k") == store.DeviceId) throw Invalid("this is this computer's own invitation");
-        if (body["e"] is JsonValue e2 && e2.TryGetValue<long>(out var expires) && expires < DateTimeOffset.UtcNow.ToUnixTimeSeconds())
-            throw new Fail("expired", "the invitation has expired");
-        return Strs(body, "a") ?? [];
+        var card = Card(Addresses(p));
+        var seconds = OpenWindow(Int(p, "seconds") ?? 600);
+        card["e"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + seconds;
+        card["s"] = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(16));
+        var check = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(card.ToJsonString()))[..4]);
+        return new JsonObject { ["invitation"] = "beam1." + Base64Url(card) + "." + check, ["seconds"] = seconds };
     }
 
     /// <summary>The 8 characters of a code as typed, with its link prefix, dashes, spaces and case dropped.</summary>
     private static string CheckCode(string code)
     {
         var text = code.Trim();
-        if (text.StartsWith("brivatia:pair#", StringComparison.OrdinalIgnoreCase)) text = text["brivatia:pair#".Length..];
+        if (text.StartsWith(CodeLink, StringComparison.OrdinalIgnoreCase)) text = text[CodeLink.Length..];
         var compact = new string([.. text.Where(char.IsAsciiLetterOrDigit)]).ToUpperInvariant();
         return compact.Length == 8 ? compact : throw new Fail("invalid_code", "a pairing code has 8 letters and digits");
     }
@@ -378,16 +321,15 @@ public sealed partial class Core(Store store, Wire wire, string keyStore, string
         CancelCode("a new code replaced this one");
         var id = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(8));
         var code = new string([.. Enumerable.Range(0, 8).Select(_ => CodeAlphabet[RandomNumberGenerator.GetInt32(CodeAlphabet.Length)])]);
-        var until = DateTime.UtcNow.AddSeconds(CodeSeconds);
-        _code = (id, code, until);
+        _code = (id, code, DateTime.UtcNow.AddSeconds(CodeSeconds));
         // The code follows the reply on the event stream, as the client expects.
         Later(200, () =>
         {
-            if (_code?.PairingId != id) return;
+            if (_code is not { } c || c.PairingId != id) return;
             Event("pairing_code", new JsonObject
             {
                 ["pairing_id"] = id, ["code"] = code, ["code_display"] = code[..4] + "-" + code[4..],
-                ["link"] = "brivatia:pair#" + code, ["seconds"] = (int)Math.Ceiling((until - DateTime.UtcNow).TotalSeconds),
+                ["link"] = CodeLink + code, ["seconds"] = SecondsTo(c.Until),
             });
         });
         Later(CodeSeconds * 1000, () =>
@@ -399,119 +341,78 @@ public sealed partial class Core(Store store, Wire wire, string keyStore, string
         return new JsonObject { ["pairing_id"] = id };
     }
 
-    private JsonObject GetPairingCode()
-    {
-        if (_code is not { } c || c.Until <= DateTime.UtcNow) return new JsonObject { ["active"] = false };
-        return new JsonObject
+    private JsonObject GetPairingCode() => _code is { } c && c.Until > DateTime.UtcNow
+        ? new JsonObject
         {
-            ["active"] = true, ["pairing_id"] = c.PairingId, ["code"] = c.Code, ["link"] = "brivatia:pair#" + c.Code,
-            ["seconds_left"] = (int)Math.Ceiling((c.Until - DateTime.UtcNow).TotalSeconds),
-        };
-    }
+            ["active"] = true, ["pairing_id"] = c.PairingId, ["code"] = c.Code, ["link"] = CodeLink + c.Code,
+            ["seconds_left"] = SecondsTo(c.Until),
+        }
+        : new JsonObject { ["active"] = false };
 
     /// <summary>Withdraws the active code, if any; withdrawing none is not an error.</summary>
     private JsonObject CancelCode(string why)
     {
-        if (_code is { } c)
-        {
-            _code = null;
-            Event("pairing_finished", Finished(c.PairingId, "cancelled", why));
-        }
+        if (_code is { } c) Event("pairing_finished", Finished(c.PairingId, "cancelled", why));
+        _code = null;
         return new JsonObject();
     }
 
     private static JsonObject Finished(string pairingId, string code, string message) =>
         new() { ["pairing_id"] = pairingId, ["ok"] = false, ["error"] = Error(code, message) };
 
-    private JsonObject ApplyConnectionDetails(string details)
-    {
-        var text = new string([.. details.Where(ch => !char.IsWhiteSpace(ch))]);
-        if (text.StartsWith("beam1.", StringComparison.Ordinal)) throw Invalid("this is an invitation, not connection details");
-        if (!text.StartsWith("beamc1.", StringComparison.Ordinal)) throw Invalid("these are not connection details");
-        JsonObject body;
-        try { body = FromBase64Url(text["beamc1.".Length..]); }
-        catch (Exception e) when (e is FormatException or JsonException) { throw Invalid("the connection details are damaged"); }
-        if (Str(body, "k") == store.DeviceId) throw Invalid("these are this computer's own connection details");
-        throw new Fail("not_trusted", "pair with this device first: connection details only add addresses to a trusted device");
-    }
-
     private JsonObject CreateGuestInvitation(JsonObject p)
     {
-        switch (Str(p, "via"))
-        {
-            case "code":
-                return CreatePairingCode();
-            case "text" or "nearby":
-                var addresses = Addresses(p, "addresses");
-                var seconds = OpenWindow(Math.Clamp(Int(p, "seconds") ?? 60, 10, 600));
-                var o = new JsonObject { ["seconds"] = seconds };
-                if (Str(p, "via") == "text")
-                    o["invitation"] = "beamguest1." + Base64Url(new JsonObject
-                    {
-                        ["k"] = store.DeviceId, ["n"] = DeviceName(), ["a"] = Array(addresses ?? []),
-                        ["s"] = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(16)),
-                    });
-                return o;
-            default:
-                throw Invalid("\"via\" must be code, text or nearby");
-        }
+        var via = Str(p, "via");
+        if (via == "code") return CreatePairingCode();
+        if (via is not ("text" or "nearby")) throw Invalid("\"via\" must be code, text or nearby");
+        var card = Card(Addresses(p));
+        var o = new JsonObject { ["seconds"] = OpenWindow(Int(p, "seconds") ?? 60) };
+        card["s"] = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(16));
+        if (via == "text") o["invitation"] = "beamguest1." + Base64Url(card);
+        return o;
     }
 
     private JsonObject JoinGuest(JsonObject p)
     {
-        var code = Str(p, "code");
-        var invitation = Str(p, "invitation");
-        var shortId = Str(p, "short_id");
-        var addresses = Addresses(p, "addresses");
+        var (code, invitation, shortId, addresses) = (Str(p, "code"), Str(p, "invitation"), Str(p, "short_id"), Addresses(p));
         if (new object?[] { code, invitation, shortId, addresses }.Count(x => x != null) != 1)
             throw Invalid("give exactly one of code, invitation, short_id or addresses");
         if (code != null) throw NoPeer(CheckCode(code));
         if (shortId != null) throw new Fail("not_found", $"no device nearby has the short id {shortId}");
-        if (invitation != null && !invitation.Trim().StartsWith("beamguest1.", StringComparison.Ordinal))
-            throw Invalid("this is not a guest invitation");
-        throw Unreachable(addresses ?? []);
+        throw Unreachable(invitation == null ? addresses! : Strs(Card(invitation, "beamguest1.", "guest invitation"), "a") ?? []);
     }
-
-    // ----- History ---------------------------------------------------------
 
     private JsonObject ListHistory(JsonObject p)
     {
-        var query = Str(p, "query");
-        var direction = Str(p, "direction");
-        var deviceId = Str(p, "device_id");
-        var status = Str(p, "status");
-        var category = Str(p, "category");
-        var guest = Bool(p, "guest");
-        var since = Long(p, "since");
-        var until = Long(p, "until");
+        var (query, direction, deviceId) = (Str(p, "query"), Str(p, "direction"), Str(p, "device_id"));
+        var (status, category, guest, since, until) = (Str(p, "status"), Str(p, "category"), Bool(p, "guest"), Long(p, "since"), Long(p, "until"));
         static long When(JsonObject e) => Long(e, "finished_at") ?? Long(e, "started_at") ?? 0;
+        static string Words(JsonObject e) => string.Join("\n", new[] { Str(e, "device_name"), Str(e, "text_excerpt") }
+            .Concat(Strs(e, "items") ?? []).Concat(Strs(e, "saved_as") ?? []));
         var all = store.History.OfType<JsonObject>().ToList();
         var matched = all.Where(e =>
-            (query == null || string.Join("\n", new[] { Str(e, "device_name"), Str(e, "text_excerpt") }
-                .Concat(Strs(e, "items") ?? []).Concat(Strs(e, "saved_as") ?? []).OfType<string>())
-                .Contains(query, StringComparison.OrdinalIgnoreCase))
+            (query == null || Words(e).Contains(query, StringComparison.OrdinalIgnoreCase))
             && (direction == null || (Str(e, "direction") ?? "receive") == direction)
             && (deviceId == null || Str(e, "device_id") == deviceId)
             && (status == null || Str(e, "status") == status)
             && (category == null || Str(e, "category") == category)
             && (guest == null || (Bool(e, "guest") ?? false) == guest)
-            && (since == null || When(e) >= since)
-            && (until == null || When(e) <= until))
+            && (since == null || When(e) >= since) && (until == null || When(e) <= until))
             .OrderByDescending(When).ToList();
         var page = matched.Skip(Math.Max(0, Int(p, "offset") ?? 0)).Take(Math.Max(0, Int(p, "limit") ?? int.MaxValue));
         return new JsonObject
         {
-            ["entries"] = new JsonArray(page.Select(e => e.DeepClone()).ToArray()),
-            ["total"] = all.Count,
-            ["matched"] = matched.Count,
+            ["entries"] = new JsonArray([.. page.Select(e => e.DeepClone())]), ["total"] = all.Count, ["matched"] = matched.Count,
         };
     }
 
+    private JsonObject HistoryEntry(string entryId) =>
+        store.History.OfType<JsonObject>().FirstOrDefault(e => Str(e, "entry_id") == entryId)
+            ?? throw new Fail("not_found", $"no history entry has the id {entryId}");
+
     private JsonObject RemoveHistoryEntry(string entryId)
     {
-        var entry = store.History.OfType<JsonObject>().FirstOrDefault(e => Str(e, "entry_id") == entryId)
-            ?? throw new Fail("not_found", $"no history entry has the id {entryId}");
-        store.History.Remove(entry);
+        store.History.Remove(HistoryEntry(entryId));
         store.Save();
         Event("history_changed", new JsonObject { ["total"] = store.History.Count });
         return new JsonObject();
@@ -522,23 +423,12 @@ public sealed partial class Core(Store store, Wire wire, string keyStore, string
         var removed = store.History.Count;
         store.History.Clear();
         store.Save();
-        Event("history_changed", new JsonObject { ["total"] = 0 });
+        Event("history_changed", Zeros("total"));
         return new JsonObject { ["removed"] = removed };
     }
 
-    private JsonObject RetryHistoryEntry(string entryId)
-    {
-        var entry = store.History.OfType<JsonObject>().FirstOrDefault(e => Str(e, "entry_id") == entryId)
-            ?? throw new Fail("not_found", $"no history entry has the id {entryId}");
-        throw UnknownDevice(Str(entry, "device_id") ?? "");
-    }
+    private void Event(string name, JsonObject data) => _after.Add(new JsonObject { ["t"] = "evt", ["event"] = name, ["data"] = data });
 
-    // ----- Helpers ---------------------------------------------------------
-
-    private void Event(string name, JsonObject data) =>
-        _after.Add(new JsonObject { ["t"] = "evt", ["event"] = name, ["data"] = data });
-
-    /// <summary>Sends the events of a timer, which has no reply to follow.</summary>
     private void Flush()
     {
         foreach (var message in _after) wire.Send(message);
@@ -555,21 +445,31 @@ public sealed partial class Core(Store store, Wire wire, string keyStore, string
         }
     }, TaskScheduler.Default);
 
-    private static JsonObject Empty(string name) => new() { [name] = new JsonArray() };
+    private static int SecondsTo(DateTime until) => Math.Max(0, (int)Math.Ceiling((until - DateTime.UtcNow).TotalSeconds));
     private static Fail Invalid(string message) => new("invalid_request", message);
     private static Fail UnknownDevice(string id) => new("not_found", $"no trusted device has the id {id}");
-    private static Fail Unreachable(IReadOnlyList<string> addresses) => new("unreachable",
-        (addresses.Count == 0 ? "no address to try" : "nobody answers at " + string.Join(", ", addresses)) + ": " + NoNetwork);
     private static Fail NoPeer(string code) => new("peer_not_there", $"no device is offering the code {code}: " + NoNetwork);
+    private static Fail Unreachable(List<string> addresses) => new("unreachable",
+        (addresses.Count == 0 ? "no address to try" : "nobody answers at " + string.Join(", ", addresses)) + ": " + NoNetwork);
+
+    private static JsonObject Zeros(params string[] keys)
+    {
+        var o = new JsonObject();
+        foreach (var key in keys) o[key] = 0;
+        return o;
+    }
+
+    private static JsonArray Array(IEnumerable<string> items) => new([.. items.Select(i => (JsonNode)i)]);
 
     private static string Base64Url(JsonObject body) =>
         Convert.ToBase64String(Encoding.UTF8.GetBytes(body.ToJsonString())).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
-    private static JsonObject FromBase64Url(string text)
+    /// <summary>The object a Base64Url text holds, or null when it holds none.</summary>
+    private static JsonObject? FromBase64Url(string text)
     {
         var raw = text.Replace('-', '+').Replace('_', '/');
-        raw = raw.PadRight(raw.Length + (4 - raw.Length % 4) % 4, '=');
-        return JsonNode.Parse(Convert.FromBase64String(raw)) as JsonObject ?? throw new JsonException("not an object");
+        try { return JsonNode.Parse(Convert.FromBase64String(raw.PadRight(raw.Length + (4 - raw.Length % 4) % 4, '='))) as JsonObject; }
+        catch (Exception e) when (e is FormatException or JsonException) { return null; }
     }
 
     private static string? Str(JsonObject o, string key) =>
@@ -577,33 +477,30 @@ public sealed partial class Core(Store store, Wire wire, string keyStore, string
 
     private static string Need(JsonObject o, string key) => Str(o, key) ?? throw Invalid($"\"{key}\" is required");
 
-    private static bool? Bool(JsonObject o, string key) => o[key]?.GetValueKind() switch
-    {
-        JsonValueKind.True => true,
-        JsonValueKind.False => false,
-        _ => null,
-    };
+    private static bool? Bool(JsonObject o, string key) => o[key]?.GetValueKind() is JsonValueKind.True ? true
+        : o[key]?.GetValueKind() is JsonValueKind.False ? false : null;
 
     private static long? Long(JsonObject o, string key) => o[key] is JsonValue v && v.TryGetValue<long>(out var n) ? n : null;
 
     private static int? Int(JsonObject o, string key) => Long(o, key) is { } n ? (int)Math.Clamp(n, int.MinValue, int.MaxValue) : null;
 
-    private static List<string>? Strs(JsonObject o, string key) =>
-        o[key] is JsonArray a ? [.. a.Select(x => x is JsonValue v && v.GetValueKind() == JsonValueKind.String ? v.GetValue<string>() : "")] : null;
+    private static List<string>? Strs(JsonObject o, string key) => o[key] is JsonArray a ? [.. a.Select(x => x?.GetValueKind() == JsonValueKind.String ? x.GetValue<string>() : "")] : null;
 
-    /// <summary>An address list, each entry an address with a port.</summary>
-    private static List<string>? Addresses(JsonObject o, string key)
+    /// <summary>The "addresses" list, each entry an address with a port.</summary>
+    private static List<string>? Addresses(JsonObject p)
     {
-        var list = Strs(o, key);
-        if (list != null && list.Any(a => !IPEndPoint.TryParse(a, out var ep) || ep.Port == 0))
-            throw Invalid("not an address with a port");
+        var list = Strs(p, "addresses");
+        if (list != null && list.Any(a => !IPEndPoint.TryParse(a, out var ep) || ep.Port == 0)) throw Invalid("not an address with a port");
         return list;
     }
+}
 
-    private static JsonArray Array(IEnumerable<string> items)
+internal static class JsonObjectExtensions
+{
+    /// <summary>Sets a key and returns the object, so small results read as one expression.</summary>
+    public static JsonObject With(this JsonObject o, string key, JsonNode? value)
     {
-        var a = new JsonArray();
-        foreach (var item in items) a.Add(item);
-        return a;
+        o[key] = value;
+        return o;
     }
 }

@@ -13,14 +13,9 @@ public static class Program
 {
     public static int Main(string[] args)
     {
-        string? Option(string name)
-        {
-            var i = Array.IndexOf(args, name);
-            return i >= 0 && i + 1 < args.Length ? args[i + 1] : null;
-        }
+        string? Option(string name) => Array.IndexOf(args, name) is var i and >= 0 && i + 1 < args.Length ? args[i + 1] : null;
         var wire = new Wire(Console.OpenStandardOutput());
-        var dataDir = Option("--data-dir");
-        if (string.IsNullOrEmpty(dataDir))
+        if (Option("--data-dir") is not { Length: > 0 } dataDir)
         {
             Console.Error.WriteLine("usage: beam-cored --data-dir <dir> --key-store os [--key-file F] [--bind B] [--reset-identity] [--reset-keep-devices]");
             return 64;
@@ -29,11 +24,11 @@ public static class Program
         try { store = Store.Open(dataDir); }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException or InvalidOperationException)
         {
-            wire.Send(new JsonObject { ["t"] = "fatal", ["error"] = Core.Error("io", "the state in " + dataDir + " cannot be used: " + e.Message) });
+            wire.Send(new JsonObject { ["t"] = "fatal", ["error"] = Core.Error("io", $"the state in {dataDir} cannot be used: {e.Message}") });
             return 2;
         }
-        // The command line reset happens before ready; there are no trusted devices, so keeping
-        // them (--reset-keep-devices) changes nothing.
+        // A reset asked for on the command line happens before ready. There are no trusted
+        // devices, so --reset-keep-devices has nothing to keep; --key-file is not used either.
         var reset = args.Contains("--reset-identity");
         if (reset && !store.Created) store.NewIdentity();
         var core = new Core(store, wire, Option("--key-store") ?? "os", Option("--bind"));
@@ -44,17 +39,13 @@ public static class Program
         });
         wire.Send(new JsonObject
         {
-            ["t"] = "ready",
-            ["protocol_min"] = 1,
-            ["protocol_max"] = 1,
-            ["identity_created"] = store.Created,
-            ["identity_reset"] = reset,
-            ["status"] = core.Status(),
+            ["t"] = "ready", ["protocol_min"] = 1, ["protocol_max"] = 1,
+            ["identity_created"] = store.Created, ["identity_reset"] = reset, ["status"] = core.Status(),
         });
         using var input = new StreamReader(Console.OpenStandardInput(), new UTF8Encoding(false));
         while (input.ReadLine() is { } line)
             if (line.Trim().Length > 0) core.Handle(line);
-        // stdin closed: the client is gone.
+        // stdin is closed: the client is gone.
         return 0;
     }
 }
@@ -75,11 +66,8 @@ public sealed class Wire(Stream output)
                 output.Write(bytes);
                 output.Flush();
             }
-            catch (IOException)
-            {
-                // Nobody reads stdout any more, so nobody is served.
-                Environment.Exit(0);
-            }
+            // Nobody reads stdout any more, so nobody is served.
+            catch (IOException) { Environment.Exit(0); }
         }
     }
 }

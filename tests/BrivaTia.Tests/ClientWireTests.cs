@@ -1,0 +1,108 @@
+using System.IO.Pipes;
+using System.Text;
+using System.Text.Json;
+using BrivaTia.Client;
+using BrivaTia.Client.Daemon;
+using BrivaTia.Client.Local;
+
+namespace BrivaTia.Tests;
+
+public class ClientWireTests
+{
+    [Fact]
+    public void BeamJsonReadsSnakeCaseAndUnknownEnumWords()
+    {
+        using var doc = JsonDocument.Parse("""
+            {"transfer_id":"t1","device_name":"Box","state":"verifying_integrity","direction":"sideways","total_bytes":12}
+            """);
+        var t = BeamJson.Read<TransferInfo>(doc.RootElement);
+        Assert.Equal("t1", t.TransferId);
+        Assert.Equal("Box", t.DeviceName);
+        Assert.Equal(TransferState.VerifyingIntegrity, t.State);
+        Assert.Equal(TransferDirection.Unknown, t.Direction);
+        Assert.Equal(12, t.TotalBytes);
+        Assert.Equal("over_size_limit", BeamJson.EnumText(AskReason.OverSizeLimit));
+    }
+
+    [Fact]
+    public void DaemonLaunchResolvesTheCoreAndItsDataFolder()
+    {
+        var plain = DaemonLaunch.Resolve([], "/opt/app", "/home/u/.local/share/BrivaTia/core");
+        Assert.Equal(Path.Combine("/opt/app", DaemonLaunch.BinaryName), plain.FileName);
+        Assert.Equal("/home/u/.local/share/BrivaTia/core", plain.DataDir);
+
+        var given = DaemonLaunch.Resolve(["--fake", "--CORE", "/tmp/c/beam-cored", "--data-dir", "/tmp/d", "--core"], "/opt/app", "/x");
+        Assert.Equal("/tmp/c/beam-cored", given.FileName);
+        Assert.Equal("/tmp/d", given.DataDir);
+        Assert.Equal(["--data-dir", "/tmp/d", "--key-store", "os"], given.Arguments());
+    }
+
+    [Fact]
+    public async Task AReadyLineOutsideProtocolOneFailsTheStart()
+    {
+        using var host = new ScriptedHost("""{"t":"ready","protocol_min":2,"protocol_max":3}""");
+        var client = new DaemonClient(host, new DaemonClientOptions { RestartDelays = [] });
+        var e = await Assert.ThrowsAnyAsync<BeamException>(() => client.StartAsync());
+        Assert.Equal(ErrorCodes.VersionUnsupported, e.Code);
+        Assert.Equal(CoreState.Failed, client.State);
+        await client.DisposeAsync();
+    }
+
+    [Fact]
+    public async Task AnErrorAnswerReachesTheCallerWithTheCoresCode()
+    {
+        using var host = new ScriptedHost("""{"t":"ready","protocol_min":1,"protocol_max":1}""");
+        var client = new DaemonClient(host);
+        await client.StartAsync();
+        var e = await Assert.ThrowsAsync<BeamException>(() => client.CallAsync("rename_device", new { device_id = "x", name = "y" }));
+        Assert.Equal("not_found", e.Code);
+        Assert.Equal("no device rename_device", e.Message);
+        await client.DisposeAsync();
+    }
+
+    /// <summary>A core in the test: it says the given ready line, then fails every request with not_found.</summary>
+    private sealed class ScriptedHost(string ready) : IDaemonHost
+    {
+        public IDaemonProcess Start(Action<string> stderrLine) => new Process(ready);
+
+        public void Dispose() { }
+
+        private sealed class Process : IDaemonProcess
+        {
+            private readonly AnonymousPipeServerStream _requests = new(PipeDirection.In);
+            private readonly AnonymousPipeServerStream _answers = new(PipeDirection.Out);
+            private readonly TaskCompletionSource<int> _exited = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+            public Process(string ready)
+            {
+                Input = new AnonymousPipeClientStream(PipeDirection.Out, _requests.ClientSafePipeHandle);
+                Output = new AnonymousPipeClientStream(PipeDirection.In, _answers.ClientSafePipeHandle);
+                _ = Task.Run(() => Serve(ready));
+            }
+
+            private async Task Serve(string ready)
+            {
+                var writer = new StreamWriter(_answers, new UTF8Encoding(false)) { AutoFlush = true };
+                await writer.WriteLineAsync(ready);
+                using var reader = new StreamReader(_requests);
+                while (await reader.ReadLineAsync() is { } line)
+                {
+                    using var req = JsonDocument.Parse(line);
+                    var id = req.RootElement.GetProperty("id").GetInt64();
+                    var method = req.RootElement.GetProperty("method").GetString();
+                    await writer.WriteLineAsync(JsonSerializer.Serialize(new
+                        { t = "res", id, ok = false, error = new { code = "not_found", message = "no device " + method } }));
+                }
+                _exited.TrySetResult(0);
+            }
+
+            public int? ProcessId => null;
+            public Stream Input { get; }
+            public Stream Output { get; }
+            public Task<int> Exited => _exited.Task;
+            public void Kill() { Input.Dispose(); _exited.TrySetResult(-1); }
+            public Task StopAsync(TimeSpan grace) { Kill(); return Task.CompletedTask; }
+            public void Dispose() { Input.Dispose(); Output.Dispose(); _requests.Dispose(); _answers.Dispose(); }
+        }
+    }
+}
