@@ -1,3 +1,4 @@
+using Avalonia;
 using BrivaTia.Foundation;
 using System;
 

@@ -5,6 +5,7 @@ using System.IO;
 using System.Text.Json;
 using System.Runtime.CompilerServices;
 using System.Text.Json.Serialization;
+using BrivaTia.Direct;
 
 namespace BrivaTia.Foundation
 {
@@ -179,6 +180,13 @@ public sealed class Preferences : INotifyPropertyChanged
     set => Set(ref _installId, value);
   }
 
+  /** The day this installation was last counted */
+  public string? InstallCountDay
+  {
+    get => field;
+    set => Set(ref field, value);
+  }
+
   string? _lastInstallCount;
   /** The installed app version that was sent to the distribution count */
   public string? LastInstallCount
@@ -190,7 +198,15 @@ public sealed class Preferences : INotifyPropertyChanged
 
   /** The folder holding the settings file */
   public static string Folder
-    => AppInfo.SettingsFolder;
+    => s_folder ?? AppInfo.SettingsFolder;
+  static string? s_folder;
+
+  /** Keeps the settings in another folder from here on, as a test run asks */
+  public static void UseFolder(string folder)
+  {
+    s_folder = folder;
+    s_shared = null;
+  }
   static string FilePath
     => Path.Combine(Folder, "settings.json");
 

@@ -22,7 +22,7 @@ public static class AppInstallCount
         var prefs = Preferences.Shared;
         // Assigned only while the preference is null, so the random id stays stable across runs
         // once saved.
-        return prefs.InstallationNumber ??= Guid.NewGuid().ToString();
+        return prefs.InstallId ??= Guid.NewGuid().ToString();
     });
 
     /// <summary>Whether this run counts at all: not opted out by the environment and not under test.</summary>

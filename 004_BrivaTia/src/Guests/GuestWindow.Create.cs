@@ -154,7 +154,7 @@ public sealed partial class GuestWindow
 
         // The notice comes before the service is first turned on. Its Continue sets the flag and
         // runs `again`, which passes through here once more.
-        if (!Preferences.Shared.PairingServiceNoticeShown)
+        if (!Preferences.Shared.PairingServiceAccepted)
         {
             ShowNotice(again, join);
             return false;
@@ -211,7 +211,7 @@ public sealed partial class GuestWindow
         {
             // The flag is set before the settings change, so a failed change does not bring the
             // notice back.
-            Preferences.Shared.PairingServiceNoticeShown = true;
+            Preferences.Shared.PairingServiceAccepted = true;
             try
             {
                 if (Model.Settings?.PairingServiceEnabled != true)

@@ -67,7 +67,7 @@ public static class HistoryRules
     {
         // Sent and received files both qualify. Text and links never do, because they have no
         // local path.
-        if (entry.Kind != HistoryKind.File || entry.State != TransferState.Completed) return null;
+        if (entry.Kind != HistoryKind.Files || entry.State != TransferState.Completed) return null;
         // Exactly one local path, or nothing. Several paths would leave no single thing to open,
         // and none leaves nothing at all.
         if (entry.LocalPaths is not { Count: 1 } paths) return null;
@@ -80,7 +80,7 @@ public static class HistoryRules
     // failing that, the folder it landed in, if that folder is still there.
     public static string? Showable(HistoryEntry entry)
     {
-        if (entry.Kind != HistoryKind.File) return null;
+        if (entry.Kind != HistoryKind.Files) return null;
         foreach (var path in entry.LocalPaths)
         {
             // Paths are tried in list order. A missing first path falls through to the next, so
@@ -101,7 +101,7 @@ public static class HistoryRules
     public static bool InSession(HistoryEntry entry, IBeamService service)
         => entry.Direction == TransferDirection.Send
            && service.Transfers.Any(t => t.TransferId == entry.TransferId && t.State is
-               TransferState.Accepted or TransferState.InProgress or TransferState.Verifying);
+               TransferState.AwaitingAcceptance or TransferState.Transferring or TransferState.VerifyingIntegrity);
 
     // Retry is offered for anything that did not complete and was not a guest's transfer,
     // where the entry can be sent again or the transfer is still live.
@@ -113,7 +113,7 @@ public static class HistoryRules
     // Text and folders have no preview, and nor does anything whose file is gone: that is the
     // truth of the row now, not of when it was written.
     public static string? ThumbnailPath(HistoryEntry? entry)
-        => entry is { Verified: true, State: TransferState.Completed, Kind: HistoryKind.File,
+        => entry is { Verified: true, State: TransferState.Completed, Kind: HistoryKind.Files,
                       Files: [{ IsFolder: false, Exists: true } file] }
             ? file.Path : null;
 
@@ -153,10 +153,10 @@ public static class HistoryRules
 
         // True only for text or links that have an excerpt. The title then shows the excerpt, so
         // the kind is named here instead.
-        var intentArt = entry.Kind != HistoryKind.File && entry.TextExcerpt is { Length: > 0 };
+        var intentArt = entry.Kind != HistoryKind.Files && entry.TextExcerpt is { Length: > 0 };
         if (intentArt) parts.Add(Strings.Get(entry.Kind == HistoryKind.Link ? "history.kind.link" : "history.kind.text"));
 
-        if (entry.Kind == HistoryKind.File)
+        if (entry.Kind == HistoryKind.Files)
         {
             // Either count can be the larger, so the larger is used: ItemCount 0 with 3 listed
             // items reads as 3. A single item shows no count.
@@ -166,7 +166,7 @@ public static class HistoryRules
 
         // A size of zero is left out. Text without an excerpt is also skipped, because its title
         // already carries the size.
-        if (entry.TotalBytes > 0 && (entry.Kind == HistoryKind.File || intentArt))
+        if (entry.TotalBytes > 0 && (entry.Kind == HistoryKind.Files || intentArt))
             parts.Add(Foundation.Formats.Size(entry.TotalBytes));
 
         // The date is always present and always last.
@@ -195,12 +195,12 @@ public static class HistoryRules
 
         // The receiver asserting its own bytes is exactly what this flag exists to qualify, so
         // it is said beside "Saved", not discovered later by opening a file.
-        if (entry.Kind == HistoryKind.File && entry.Direction == TransferDirection.Receive
-            && !entry.Verified && entry.State != TransferState.Verifying)
+        if (entry.Kind == HistoryKind.Files && entry.Direction == TransferDirection.Receive
+            && !entry.Verified && entry.State != TransferState.VerifyingIntegrity)
             parts.Add(Strings.Get("history.notVerified"));
 
         // Saved but since moved: none of the files is still there.
-        if (entry.Kind == HistoryKind.File && entry.Files.Count > 0 && entry.Files.All(f => !f.Exists))
+        if (entry.Kind == HistoryKind.Files && entry.Files.Count > 0 && entry.Files.All(f => !f.Exists))
             parts.Add(Strings.Get("history.file.missing"));
 
         return string.Join(", ", parts);

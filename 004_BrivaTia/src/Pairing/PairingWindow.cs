@@ -217,7 +217,7 @@ public sealed class PairingWindow : Window
             return Get("add.code.unavailable");
         // A service that is off blocks only once its notice has been seen. Before that, the notice
         // step turns it on.
-        if (!settings.PairingServiceEnabled && Preferences.Shared.PairingServiceNoticeShown)
+        if (!settings.PairingServiceEnabled && Preferences.Shared.PairingServiceAccepted)
             return Get("add.code.serviceOff");
         return null;
     }
@@ -244,7 +244,7 @@ public sealed class PairingWindow : Window
             ShowFailed(gate, Get("add.code.title"));
             return;
         }
-        if (!Preferences.Shared.PairingServiceNoticeShown)
+        if (!Preferences.Shared.PairingServiceAccepted)
         {
             ShowServiceNotice(then);
             return;
@@ -272,7 +272,7 @@ public sealed class PairingWindow : Window
         {
             // Marked as shown before the service is turned on. If turning it on fails, the next
             // attempt gets the gate's "service off" text instead of the notice.
-            Preferences.Shared.PairingServiceNoticeShown = true;
+            Preferences.Shared.PairingServiceAccepted = true;
             if (await TurnOnService(_flow.Model.Settings!))
                 await then();
         }

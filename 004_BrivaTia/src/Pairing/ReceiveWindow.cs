@@ -328,7 +328,7 @@ public sealed class ReceiveWindow : Window
         AskReason.DevicePolicy => Strings.Format("receive.reason.devicePolicy", transfer.DeviceName),
         AskReason.Guest => Strings.Get("receive.reason.guest"),
         AskReason.NoFolder => Strings.Get("receive.reason.noFolder"),
-        AskReason.OverSize => Strings.Get("receive.reason.overSize"),
+        AskReason.OverSizeLimit => Strings.Get("receive.reason.overSize"),
         AskReason.OverBudget => Strings.Get("receive.reason.overBudget"),
         _ => null,
     };
@@ -372,7 +372,7 @@ public sealed class ReceiveWindow : Window
     /// <summary>
     /// Any state other than Waiting counts as over.
     /// </summary>
-    private static bool Ended(TransferInfo transfer) => transfer.State is not TransferState.Waiting;
+    private static bool Ended(TransferInfo transfer) => transfer.State is not TransferState.AwaitingAcceptance;
 
     /// <summary>Whether it is over, as far as we can see without our own reply.</summary>
     private bool HasEnded()

@@ -69,7 +69,7 @@ public sealed class SleepGuard : IDisposable
     /// Whether the service is running and its current activity asks for the machine to stay awake.
     /// </summary>
     public static bool BytesMoving(IBeamService service) =>
-        service.State is CoreState.Running && service.Activity.KeepAwake;
+        service.State is CoreState.Ready && service.Activity.KeepAwake;
 
     /// <summary>
     /// A single handler serves all three events, whatever their argument type.
@@ -110,7 +110,7 @@ public sealed class SleepGuard : IDisposable
                     return;
                 }
                 var moved = _service.State;
-                if (!enabled || moved is not CoreState.Running)
+                if (!enabled || moved is not CoreState.Ready)
                 {
                     // Turned off, or the service is no longer running: the hold goes now, without
                     // waiting out the release delay.

@@ -84,7 +84,7 @@ public static class SystemAppearance
                         s_portalDark = dark;
                         Update();
                     });
-                });
+                }, null, false, ObserverFlags.None);
         }
         catch { /* no portal desktop on this session */ }
     }

@@ -58,12 +58,12 @@ public sealed class NotificationRelay : IDisposable
 
     public static string? Message(TransferInfo transfer) => transfer.State switch
     {
-        TransferState.Completed when Preferences.Shared.NotifyCompleted && transfer.Kind == TransferKind.Text && transfer.Direction == TransferDirection.Receiving
+        TransferState.Completed when Preferences.Shared.NotifyCompleted && transfer.Kind == TransferKind.Text && transfer.Direction == TransferDirection.Receive
             => Strings.Format("text.notification", transfer.DeviceName),
         TransferState.Completed when Preferences.Shared.NotifyCompleted
-            => Strings.Format(transfer.Direction == TransferDirection.Receiving ? "receive.done.notification" : "sent.done.notification", transfer.DeviceName),
-        TransferState.PeerUnavailable when TransfersViewModel.EndedHere(transfer) => null,
-        TransferState.Failed or TransferState.PeerUnavailable when Preferences.Shared.NotifyAttention
+            => Strings.Format(transfer.Direction == TransferDirection.Receive ? "receive.done.notification" : "sent.done.notification", transfer.DeviceName),
+        TransferState.NeedsAttention when TransfersViewModel.EndedHere(transfer) => null,
+        TransferState.Failed or TransferState.NeedsAttention when Preferences.Shared.NotifyAttention
             => Strings.Get("attention.notification"),
         _ => null,
     };

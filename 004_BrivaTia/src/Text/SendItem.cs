@@ -17,7 +17,7 @@ public sealed record SendItem(string Text, TextKind Hint, bool FromClipboard,
         // whitespace exactly.
         if (TextRules.WebLink(text) is not null)
             return new SendItem(text.Trim(), TextKind.Link, fromClipboard);
-        return new SendItem(text, TextKind.PlainText, fromClipboard);
+        return new SendItem(text, TextKind.Text, fromClipboard);
     }
 
     /// <summary>A picture file to hand over as an image; <see cref="Discard"/> removes it afterwards.</summary>

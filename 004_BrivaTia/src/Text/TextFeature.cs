@@ -157,7 +157,7 @@ public static class TextFeature
 
         var ok = await Ask.ConfirmAsync(owner, Strings.Get("text.openLink.title"), body,
                                         Strings.Get("text.openLink.confirm"),
-                                        kind: MessageBoxImage.Warning);
+                                        image: MessageBoxImage.Warning);
         if (!ok) return false;
 
         // The test hook counts as opened without starting the shell.

@@ -65,7 +65,7 @@ public static class TextRules
 
     /// <summary>What counts as a link, for the peer to keep it that way.</summary>
     public static TextKind Classify(string? text) =>
-        WebLink(text) is not null ? TextKind.Link : TextKind.PlainText;
+        WebLink(text) is not null ? TextKind.Link : TextKind.Text;
 
     /// <summary>
     /// The host exactly as its writing shows it, lowercase and punycoded for the

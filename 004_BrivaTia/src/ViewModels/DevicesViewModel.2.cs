@@ -89,9 +89,9 @@ public sealed class DevicesViewModel : ObservableObject
         // Queued counts only this device's transfers whose state falls in the Queued list. Those
         // to other devices and those in other states are not counted.
         var item = new DeviceItem(
-            id: d.DeviceId, name: d.DisplayName, os: OsText(d.Os), reach: ReachOf(reachability(d.DeviceId)),
-            queued: transfers.Count(t => t.DeviceId == d.DeviceId && TransfersViewModel.ListOf(t.State) == TransferList.Queued),
-            fingerprint: d.Fingerprint, pairedOn: d.PairedOn, lastConnected: d.LastConnected)
+            Id: d.DeviceId, Name: d.DisplayName, OsText: OsText(d.Os), Reach: ReachOf(reachability(d.DeviceId)),
+            Waiting: transfers.Count(t => t.DeviceId == d.DeviceId && TransfersViewModel.ListOf(t.State) == TransferList.Queued),
+            Fingerprint: d.Fingerprint, PairedOn: d.PairedOn, LastConnected: d.LastConnected)
         {
             // Any receive policy other than AlwaysAccept or Pause is shown as AskEveryTime. An
             // empty seen address is turned into null, so it is not shown as a blank value.
@@ -99,7 +99,7 @@ public sealed class DevicesViewModel : ObservableObject
             SeenFingerprint = d.Mismatch?.Fingerprint,
             SeenAddress = d.Mismatch?.Address is { Length: > 0 } a ? a : null,
             CanConnectNow = d.CanConnectNow,
-            ReceivePolicy = d.ReceivePolicy is ReceivePolicy.AlwaysAccept or ReceivePolicy.Pause ? d.ReceivePolicy : ReceivePolicy.AskEveryTime,
+            ReceivePolicy = d.ReceivePolicy is ReceivePolicy.Auto ? d.ReceivePolicy : ReceivePolicy.Ask,
             ReceiveDir = d.ReceiveDir,
             Addresses = d.Addresses,
             // The latest attempt to reach this device, when one is in flight or has just finished. Looked up by
@@ -114,13 +114,13 @@ public sealed class DevicesViewModel : ObservableObject
     /// say the device's identity has changed, rather than that it cannot be reached or cannot be trusted.
     /// </summary>
     public static bool IdentityChangedOf(TrustedDevice device) =>
-        device.LastStatus == LastStatus.IdentityChanged || device.Mismatch is not null;
+        device.LastStatus == LastStatus.IdentityMismatch || device.Mismatch is not null;
 
     /// <summary>How a device is reached, from the reachability the core reported for it.</summary>
     public static Reach ReachOf(DeviceReachability reachability) => reachability.State switch
     {
-        Reachability.Local => Reach.LocalDirect,
-        Reachability.Internet => Reach.InternetDirect,
+        Reachability.LocalDirect => Reach.LocalDirect,
+        Reachability.InternetDirect => Reach.InternetDirect,
         Reachability.NotReachable => Reach.NotReachable,
         _ => Reach.Checking,
     };

@@ -37,7 +37,7 @@ public sealed record DeviceItem
     public bool NeedsPairAgain => IdentityChanged || CanConnectNow is false;
 
     // The receive rules for this device and the folder it receives into.
-    public ReceivePolicy ReceivePolicy { get; init; } = ReceivePolicy.DefaultForEveryPeer;
+    public ReceivePolicy ReceivePolicy { get; init; } = ReceivePolicy.Default;
     public string? ReceiveDir { get; init; }
 
     // The peer's addresses and its latest connection state; empty and null until known.

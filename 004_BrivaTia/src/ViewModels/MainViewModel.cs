@@ -212,7 +212,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         // Any state except Off or NotAttempted counts as confirmed. Nothing here resets the flag,
         // and it raises no notification of its own.
         if (mapping.State is not (PortMappingState.Off
-                                  or PortMappingState.NotAttempted))
+                                  or PortMappingState.Unknown))
             PortMappingWasOn = true;
         // PortMapping reads through to the service and has no field for Set to compare, so it is
         // raised by hand on every event.
@@ -231,7 +231,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     /// set up: its notice was shown, and the service is not enabled.
     /// </summary>
     public bool ServiceSwitchedOff =>
-        Foundation.Preferences.Shared.PairingServiceNoticeShown &&
+        Foundation.Preferences.Shared.PairingServiceAccepted &&
         Settings?.PairingServiceEnabled != true;
 
     /// <summary>
@@ -354,7 +354,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         if (state != CoreState.Starting) _keyStoreWaiting = false;
         return state switch
         {
-            CoreState.Running => CorePhase.Ready,
+            CoreState.Ready => CorePhase.Ready,
             CoreState.Starting => _keyStoreWaiting
                 ? CorePhase.KeyStoreWaiting
                 : CorePhase.Starting,

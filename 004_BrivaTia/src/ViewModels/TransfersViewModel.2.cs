@@ -115,12 +115,12 @@ public sealed class TransfersViewModel : ObservableObject
     // Which list a state belongs in.
     public static TransferList? ListOf(TransferState state) => state switch
     {
-        TransferState.Locked or TransferState.Waiting or TransferState.Transferring
-            or TransferState.PausedPartial or TransferState.Resuming
-            or TransferState.Verifying => TransferList.Active,
-        TransferState.Pending or TransferState.Negotiating or TransferState.NoDirect => TransferList.Queued,
+        TransferState.Connecting or TransferState.AwaitingAcceptance or TransferState.Transferring
+            or TransferState.Paused or TransferState.Resuming
+            or TransferState.VerifyingIntegrity => TransferList.Active,
+        TransferState.WaitingForDevice or TransferState.CheckingAvailability or TransferState.DirectUnavailable => TransferList.Queued,
         TransferState.Completed or TransferState.Cancelled => TransferList.Completed,
-        TransferState.Interrupted or TransferState.Failed => TransferList.NeedsAttention,
+        TransferState.NeedsAttention or TransferState.Failed => TransferList.NeedsAttention,
         _ => null
     };
 
@@ -155,7 +155,7 @@ public sealed class TransfersViewModel : ObservableObject
     public static bool EndedHere(TransferInfo t) => DeclinedHere(t) || TimedOutHere(t);
 
     public static bool PausedByPeer(TransferInfo t) =>
-        t.State == TransferState.PausedPartial && t.By == Actor.Peer;
+        t.State == TransferState.Paused && t.By == Actor.Peer;
 
     // Remembers the byte count a transfer had when it was first seen resuming,
     // so that movement past it can be told apart from a stale figure.
@@ -198,8 +198,8 @@ public sealed class TransfersViewModel : ObservableObject
                 + (t.Guest ? ", " + Strings.Get("guest.badge") : ""),
             StateText(t),
             Fraction(t),
-            Cancellable: list == TransferList.Active
-                && t.State is TransferState.Transferring or TransferState.PausedPartial or TransferState.Resuming,
+            ShowsProgress: list == TransferList.Active
+                && t.State is TransferState.Transferring or TransferState.Paused or TransferState.Resuming,
             t.StartedAt,
             t.State,
             t.Error?.Code)
@@ -257,29 +257,29 @@ public sealed class TransfersViewModel : ObservableObject
         // text, and a local timeout wins over a decline.
         return t.State switch
         {
-            TransferState.Pending when t.Error?.Code == "timeout" && t.NextAttemptAt is { } retryAt =>
+            TransferState.WaitingForDevice when t.Error?.Code == "timeout" && t.NextAttemptAt is { } retryAt =>
                 Strings.Format(
                     "receive.unanswered",
                     t.DeviceName,
                     BeamTime.FromUnix(retryAt).ToLocalTime().ToString("t", CultureInfo.CurrentCulture)),
-            TransferState.Pending when t.Error?.Code == "rate_limited" && t.Kind == TransferKind.Text =>
+            TransferState.WaitingForDevice when t.Error?.Code == "rate_limited" && t.Kind == TransferKind.Text =>
                 Strings.Format("text.rateLimited", t.DeviceName),
-            TransferState.Pending => Strings.Format("state.waiting", t.DeviceName),
-            TransferState.Negotiating => Strings.Format("state.checking", t.DeviceName),
-            TransferState.Locked => Strings.Get("state.connecting"),
-            TransferState.Waiting => t.Direction == TransferDirection.Receive
+            TransferState.WaitingForDevice => Strings.Format("state.waiting", t.DeviceName),
+            TransferState.CheckingAvailability => Strings.Format("state.checking", t.DeviceName),
+            TransferState.Connecting => Strings.Get("state.connecting"),
+            TransferState.AwaitingAcceptance => t.Direction == TransferDirection.Receive
                 ? Strings.Format("receive.notification", t.DeviceName)
                 : Strings.Format("state.awaitingAccept", t.DeviceName),
             TransferState.Transferring => Progress(t),
-            TransferState.PausedPartial => PausedByPeer(t)
+            TransferState.Paused => PausedByPeer(t)
                 ? Strings.Format("transfer.pausedByPeer", t.DeviceName)
                 : Bytes(t) is { } at
                     ? Strings.Get("state.paused") + ", " + at
                     : Strings.Get("state.paused"),
             TransferState.Resuming => ResumedMoving(t) ? Progress(t) : Strings.Get("state.resuming"),
-            TransferState.Verifying => Strings.Get("state.verifying"),
+            TransferState.VerifyingIntegrity => Strings.Get("state.verifying"),
             TransferState.Completed => Strings.Get("state.completed"),
-            TransferState.NoDirect => Strings.Get("state.noDirect"),
+            TransferState.DirectUnavailable => Strings.Get("state.noDirect"),
             TransferState.Cancelled => Strings.Get("state.cancelled"),
             TransferState.Failed when TimedOutHere(t) => Strings.Get("receive.timedOut"),
             TransferState.Failed when DeclinedHere(t) => Strings.Get("transfer.declinedHere"),

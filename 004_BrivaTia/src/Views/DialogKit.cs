@@ -22,11 +22,12 @@ internal static class DialogKit
 {
     public const double Width = 480.0;
 
-    public static void Prepare(Window window, string title, double width = Width)
+    public static void Prepare(Window window, string title, double width = Width, double minWidth = 0)
     {
         Ui.Prepare(window);
         window.Title = title;
         window.Width = width;
+        window.MinWidth = minWidth;
         // The height follows the content up to MaxHeight (720). Past that, the scroller from
         // Layout scrolls the body.
         window.SizeToContent = SizeToContent.Height;
@@ -60,7 +61,7 @@ internal static class DialogKit
     /// on the right. Margins of the children are reset so only the footer's
     /// padding and the stack's spacing apply.
     /// </summary>
-    public static void FillFooter(DockPanel row, Control? left, System.Collections.Generic.IReadOnlyList<Button> buttons)
+    public static void FillFooter(DockPanel row, Control? left, params System.Collections.Generic.IReadOnlyList<Button> buttons)
     {
         // Clearing first lets the same row be filled again without doubling its children.
         row.Children.Clear();
@@ -117,9 +118,9 @@ internal static class DialogKit
         Margin = new Thickness(0, top, 0, 0),
     };
 
-    public static TextBlock Quiet(string text, double top = 8)
+    public static TextBlock Quiet(string text, double gap = 8)
     {
-        TextBlock block = Ui.Secondary(text, 0, top);
+        TextBlock block = Ui.Secondary(text, 0, gap);
         block.FontSize = 12;
         return block;
     }

@@ -23,7 +23,7 @@ public static class FilePicker
         var provider = top?.StorageProvider;
         if (provider is null) return null;
         var items = folder
-            ? await provider.OpenFolderPickerAsync(new FolderPickerOpenOptions { Title = BrivaTia.Client.Resources.Strings.Get("toolbar.send"), AllowMultiple = true })
+            ? (IReadOnlyList<IStorageItem>)await provider.OpenFolderPickerAsync(new FolderPickerOpenOptions { Title = BrivaTia.Client.Resources.Strings.Get("toolbar.send"), AllowMultiple = true })
             : await provider.OpenFilePickerAsync(new FilePickerOpenOptions { Title = BrivaTia.Client.Resources.Strings.Get("toolbar.send"), AllowMultiple = true });
         // Items with no local path are dropped. If none are left, null is returned instead of an
         // empty list.

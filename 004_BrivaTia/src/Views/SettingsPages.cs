@@ -172,10 +172,10 @@ public sealed class SettingsPages(MainViewModel model)
         }, "openAtLogin");
         // The switch shows the effective KeepsRunningInTray but stores KeepRunning. It is only
         // usable while the tray icon is shown.
-        var keepRunning = Switch(preferences.KeepsRunningInTray, on => preferences.KeepRunning = on, "keepRunning", preferences.ShowTrayIcon);
+        var keepRunning = Switch(preferences.KeepRunning, on => preferences.KeepRunning = on, "keepRunning", preferences.ShowTrayIcon);
         // After the tray icon changes, the keep-running switch re-reads the effective value rather
         // than keeping its previous state.
-        var showIcon = Switch(preferences.ShowTrayIcon, on => { preferences.ShowTrayIcon = on; keepRunning.IsEnabled = on; keepRunning.IsChecked = preferences.KeepsRunningInTray; }, "showIcon");
+        var showIcon = Switch(preferences.ShowTrayIcon, on => { preferences.ShowTrayIcon = on; keepRunning.IsEnabled = on; keepRunning.IsChecked = preferences.KeepRunning; }, "showIcon");
 
         // Pairing notifications have no switch. The icon gets an accessible name because it
         // carries no text.
@@ -271,7 +271,7 @@ public sealed class SettingsPages(MainViewModel model)
         var service = Switch(settings?.PairingServiceEnabled ?? false, on => {
             // The notice is recorded before the Service answers, so it stays recorded even if the
             // change is refused.
-            if (on) { Preferences.Shared.PairingServiceNoticeShown = true; }
+            if (on) { Preferences.Shared.PairingServiceAccepted = true; }
             _ = Change(page, new() { PairingServiceEnabled = on });
         }, "pairingService", ready);
         var serviceSheet = SettingsUi.Button(Strings.Get("service.learnMore"),
@@ -384,7 +384,7 @@ public sealed class SettingsPages(MainViewModel model)
         if (ListeningPort(_model.Service.Status?.ListenPort, _model.PortMapping) is not int port) { return false; }
         return await Ask.ConfirmAsync(Ui.WindowOf(page), Strings.Get("portMapping.confirm.title"),
             Strings.Format("portMapping.confirm.text", port), Strings.Get("portMapping.confirm.open"),
-            icon: MessageBoxImage.Warning);
+            image: MessageBoxImage.Warning);
     }
 
     /// <summary>The port other devices actually connect to: what the service bound, else what it asked for.</summary>
@@ -697,7 +697,7 @@ public sealed class SettingsPages(MainViewModel model)
         // Off forgets what is on disk, not only what is sent from now on, so it is asked for.
         if (!await Ask.ConfirmAsync(Ui.WindowOf(page), Strings.Get("settings.privacy.history.off.title"),
             Strings.Get("settings.privacy.history.off.text"), Strings.Get("settings.privacy.history.off.confirm"),
-            icon: MessageBoxImage.Warning)) {
+            image: MessageBoxImage.Warning)) {
             // The rebuild puts the choice back on the retention the Service still has.
             page.Rebuild();
             return;
@@ -710,7 +710,7 @@ public sealed class SettingsPages(MainViewModel model)
     private async Task ClearHistory(LivePage page) {
         var owner = Ui.WindowOf(page);
         if (!await Ask.ConfirmAsync(owner, Strings.Get("settings.privacy.clearHistory.title"),
-            Strings.Get("settings.privacy.clearHistory.text"), Strings.Get("history.clear.confirm"), icon: MessageBoxImage.Question)) {
+            Strings.Get("settings.privacy.clearHistory.text"), Strings.Get("history.clear.confirm"), image: MessageBoxImage.Question)) {
             return;
         }
         await Ask.RunAsync(owner, () => _model.Service.ClearHistoryAsync(), null);
@@ -719,7 +719,7 @@ public sealed class SettingsPages(MainViewModel model)
     private async Task RemoveAll(LivePage page) {
         var owner = Ui.WindowOf(page);
         if (!await Ask.ConfirmAsync(owner, Strings.Get("settings.devices.removeAll.title"),
-            Strings.Get("settings.devices.removeAll.text"), Strings.Get("device.remove.confirm"), icon: MessageBoxImage.Warning)) {
+            Strings.Get("settings.devices.removeAll.text"), Strings.Get("device.remove.confirm"), image: MessageBoxImage.Warning)) {
             return;
         }
         // A copy of the list is walked, as each removal changes the Service's list.
