@@ -77,7 +77,7 @@ public partial class App : Application
         // once.
         _show = new EventWaitHandle(false, EventResetMode.AutoReset, ShowSignal);
         _quit = new EventWaitHandle(false, EventResetMode.AutoReset, QuitSignal);
-        Listen(_show, () => MainWindow.ShowSingle());
+        Listen(_show, () => BrivaTia.Main.MainWindow.ShowSingle());
         Listen(_quit, Quit);
 
         AppLanguage.Apply();
@@ -90,7 +90,7 @@ public partial class App : Application
         IBeamService service = BeamServices.Create(e.Args);
         BeamModel model = new(service, service is BeamService ? "wss://relay.example/v1/ws" : null);
         Model = model;
-        MainWindow.Model = model;
+        BrivaTia.Main.MainWindow.Model = model;
         SettingsWindow.Model = model;
         PairingFlow.Shared = new PairingFlow(model);
         ReceiveWindow.Follow(model);
@@ -116,7 +116,7 @@ public partial class App : Application
         bool background = e.Args.Contains("--background", StringComparer.OrdinalIgnoreCase);
         if (!background)
         {
-            MainWindow.ShowSingle();
+            BrivaTia.Main.MainWindow.ShowSingle();
         }
 
         // Background launches skip the welcome window too.
@@ -141,7 +141,7 @@ public partial class App : Application
         if (BeamServices.IsAlreadyRunning(model.Service))
         {
             WindowClosing.WhenNoneClosing(() => MessageDialog.Show(
-                MainWindow.Current, T.Get("error.alreadyRunning"),
+                BrivaTia.Main.MainWindow.Current, T.Get("error.alreadyRunning"),
                 "BrivaTia", icon: MessageBoxImage.Warning));
         }
     }
@@ -241,7 +241,7 @@ public partial class App : Application
             };
             if (body is null) return;
             // No tray notice while the main window is active.
-            if (MainWindow.Current is { IsActive: true }) return;
+            if (BrivaTia.Main.MainWindow.Current is { IsActive: true }) return;
             if (preferences.NotifyNames) body = $"{Words.Title(transfer)}: {body}";
 
             _tray?.Notify("BrivaTia", body);

@@ -49,7 +49,7 @@ static class WindowClosing
     /// True only after the window is gone.
     public static bool IsClosed(Window window) => Disposed?.GetValue(window) is true;
 
-    public static void CloseSafely(Window window)
+    public static void CloseSafely(this Window window)
     {
         if (!IsClosingOrClosed(window)) window.Close();
     }

@@ -23,7 +23,7 @@ public static class HistoryActions
     {
         // Opening needs a finished beam with exactly one local path; zero or several paths give
         // null.
-        if (entry is not { Kind: HistoryKind.Beam, State: TransferState.Done, LocalPaths: [var one] }) return null;
+        if (entry is not { Kind: HistoryKind.Files, State: TransferState.Completed, LocalPaths: [var one] }) return null;
         return File.Exists(one) || Directory.Exists(one) ? one : null;
     }
 
@@ -38,14 +38,14 @@ public static class HistoryActions
     /// <summary>Het eerste afgeleverde pad dat nog op schijf staat.</summary>
     public static string Showable(HistoryEntry entry)
     {
-        if (entry.Kind != HistoryKind.Beam) return null;
+        if (entry.Kind != HistoryKind.Files) return null;
 
         // Paths are tried in stored order; the first that still exists wins, file or folder.
         foreach (var path in entry.LocalPaths)
             if (File.Exists(path) || Directory.Exists(path)) return path;
 
         // Bij een ontvangst valt het terug op de map waarin de bestanden aankwamen.
-        return entry.Direction == TransferDirection.Inbound && entry.Destination is { Length: > 0 } folder && Directory.Exists(folder)
+        return entry.Direction == TransferDirection.Receive && entry.Destination is { Length: > 0 } folder && Directory.Exists(folder)
             ? folder
             : null;
     }
@@ -55,15 +55,15 @@ public static class HistoryActions
     /// onbereikbaar is.
     /// </summary>
     private static bool InSession(HistoryEntry entry, IBeamService service) =>
-        entry.Direction == TransferDirection.Outbound &&
+        entry.Direction == TransferDirection.Send &&
         service.Transfers.Any(t => t.TransferId == entry.TransferId
-                                && t.State is TransferState.Failed or TransferState.Cancelled or TransferState.Unreachable);
+                                && t.State is TransferState.Failed or TransferState.Cancelled or TransferState.DirectUnavailable);
 
     /// <summary>
     /// Niet als het al afgeleverd is; anders als het logboek het toestaat of de service de overdracht nog kent.
     /// </summary>
     public static bool CanRetry(HistoryEntry entry, IBeamService service) =>
-        entry.State != TransferState.Done && (entry.CanRetry || InSession(entry, service));
+        entry.State != TransferState.Completed && (entry.CanRetry || InSession(entry, service));
 
     /// <summary>
     /// Opent het bestand met de standaardtoepassing als het veilig te openen is; anders wordt het

@@ -55,6 +55,56 @@ public sealed class HistoryPage : DockPanel
         }
     }
 
+    /// <summary>The search box and the five filters above the list, and Clear; the list fills on Loaded
+    /// and follows the service until Unloaded.</summary>
+    public HistoryPage(IBeamService service)
+    {
+        _service = service;
+        Thumbnails = ThumbnailService.Shared;
+        _deviceNames = [];
+        Margin = new Thickness(24, 16, 24, 0);
+        _search = new TextBox { MinWidth = 220, Margin = new Thickness(0, 0, 8, 8), VerticalContentAlignment = VerticalAlignment.Center };
+        AutomationProperties.SetName(_search, T.Get("history.search"));
+        AutomationIds.Id(_search, "History.Search");
+        ComboBox Box() => new() { MinWidth = 130, Margin = new Thickness(0, 0, 8, 8) };
+        (_direction, _device, _type, _status, _date) = (Box(), Box(), Box(), Box(), Box());
+        Fill(_direction, "history.filter.direction", ("history.filter.allDirections", null!),
+            ("history.filter.received", TransferDirection.Receive), ("history.filter.sent", TransferDirection.Send));
+        FillDevices();
+        AutomationProperties.SetName(_device, T.Get("history.filter.device"));
+        AutomationIds.Id(_device, "History.Filter.device");
+        _device.SelectionChanged += OnFilterSelectionChanged;
+        Fill(_type, "history.filter.type", ("history.filter.allTypes", null!),
+            ("history.type.images", HistoryCategory.Images), ("history.type.documents", HistoryCategory.Documents),
+            ("history.type.audio", HistoryCategory.Audio), ("history.type.video", HistoryCategory.Video),
+            ("history.type.folders", HistoryCategory.Folders), ("history.type.otherFiles", HistoryCategory.OtherFiles),
+            ("history.type.text", HistoryCategory.Text), ("history.type.links", HistoryCategory.Links));
+        Fill(_status, "history.filter.status", ("history.filter.anyStatus", null!),
+            ("history.status.completed", TransferState.Completed), ("history.status.failed", TransferState.Failed),
+            ("history.status.cancelled", TransferState.Cancelled));
+        Fill(_date, "history.filter.date", ("history.filter.anyTime", HistoryPeriod.AnyTime), ("history.date.today", HistoryPeriod.Today),
+            ("history.date.last7Days", HistoryPeriod.Last7Days), ("history.date.last30Days", HistoryPeriod.Last30Days));
+        _clear = new Button { Content = T.Get("settings.privacy.clearHistory"), Margin = new Thickness(0, 0, 0, 8), IsEnabled = false };
+        AutomationIds.Id(_clear, "History.Clear");
+        _clear.Click += OnClearClick;
+
+        var bar = new DockPanel();
+        DockPanel.SetDock(_clear, Dock.Right);
+        bar.Children.Add(_clear);
+        bar.Children.Add(new WrapPanel { Children = { _search, _direction, _device, _type, _status, _date } });
+        SetDock(bar, Dock.Top);
+        Children.Add(bar);
+        _list = new StackPanel { Margin = new Thickness(0, 4, 0, 16) };
+        Children.Add(Ui.Scrolling(_list));
+
+        // Typing waits for a pause of 300 ms before searching.
+        _typing = new DispatcherTimer(DispatcherPriority.Normal, Dispatcher) { Interval = TimeSpan.FromMilliseconds(300) };
+        _typing.Tick += OnTypingElapsed;
+        _search.TextChanged += (_, _) => { _typing.Stop(); _typing.Start(); };
+        Loaded += OnLoaded;
+        Unloaded += OnUnloaded;
+    }
+
     internal IReadOnlyDictionary<string, HistoryRow> Rows => _rows;
     internal IReadOnlyList<HistoryEntry> Entries => _entries;
     internal HistoryQuery LastQuery { get; private set; }

@@ -173,7 +173,7 @@ public sealed class HistoryRow : Border
         if (type is { Length: > 0 }) parts.Add(type);
         // Size is shown only for files with a positive size; text size appears in the title
         // instead.
-        if (entry.Kind == HistoryKind.File && entry.TotalBytes > 0) parts.Add(Words.Size(entry.TotalBytes));
+        if (entry.Kind == HistoryKind.Files && entry.TotalBytes > 0) parts.Add(Words.Size(entry.TotalBytes));
         // Only received entries name the sender; sent ones name the device in the destination
         // line.
         if (entry.Direction == TransferDirection.Receive) parts.Add(T.Format("transfer.from", entry.DeviceName));
@@ -184,7 +184,7 @@ public sealed class HistoryRow : Border
     // "PNG image", not the bare name; several items are counted instead.
     private static string TypeText(HistoryEntry entry)
     {
-        if (entry.Kind != HistoryKind.File) return "";
+        if (entry.Kind != HistoryKind.Files) return "";
         // The larger of the stated count and the item list is used, so either one alone can make
         // the entry count as several items.
         var count = Math.Max(entry.ItemCount, entry.Items.Count);
@@ -194,7 +194,7 @@ public sealed class HistoryRow : Border
             return FileIcons.TypeName(files[0].Name, files[0].IsFolder);
         // With no single file record, the type comes from the first known name, or an empty name
         // when there is none.
-        return FileIcons.TypeName(HistoryFilter.Names(entry).FirstOrDefault() ?? "", entry.Category == HistoryCategory.Folder);
+        return FileIcons.TypeName(HistoryFilter.Names(entry).FirstOrDefault() ?? "", entry.Category == HistoryCategory.Folders);
     }
 
     private static string Where(HistoryEntry entry) =>
@@ -212,11 +212,11 @@ public sealed class HistoryRow : Border
         };
         var parts = new List<string> { state };
         // Unverified is not added for failed transfers, whose failure already says more.
-        if (entry.Kind == HistoryKind.File && entry.Direction == TransferDirection.Receive && !entry.Verified && entry.State != TransferState.Failed)
+        if (entry.Kind == HistoryKind.Files && entry.Direction == TransferDirection.Receive && !entry.Verified && entry.State != TransferState.Failed)
             parts.Add(T.Get("history.notVerified"));
         // Missing is shown only when every file record says it is gone and no local path exists on
         // disk as a file or folder; this checks the disk on each build.
-        if (entry.Kind == HistoryKind.File && entry.Files.Count > 0
+        if (entry.Kind == HistoryKind.Files && entry.Files.Count > 0
             && entry.Files.All(file => !file.Exists)
             && !entry.LocalPaths.Any(path => File.Exists(path) || Directory.Exists(path)))
             parts.Add(T.Get("history.file.missing"));

@@ -270,8 +270,8 @@ public sealed class DevicesPage : Grid
     /// </summary>
     internal static TextBlock Mark(Reach reach)
     {
-        // Only Online and Direct count as up. Every other reach value draws the gray mark.
-        var up = reach is Reach.Online or Reach.Direct;
+        // Only LocalDirect and InternetDirect count as up. Every other reach value draws the gray mark.
+        var up = reach is Reach.LocalDirect or Reach.InternetDirect;
         var mark = new TextBlock
         {
             Text = up ? "\uE91F" : "\uF140",
@@ -608,19 +608,19 @@ public sealed class DevicesPage : Grid
         _model.Service.Connections.TryGetValue(device.DeviceId, out var state);
         // While a connect is pending or running, the same button cancels it instead of starting
         // another one.
-        var running = state?.State is ConnectState.Pending or ConnectState.Connecting;
+        var running = state?.State is ConnectState.Looking or ConnectState.Connecting;
         var now = AutomationIds.Id(new Button { Content = T.Get(running ? "common.cancel" : "device.connect"), IsEnabled = enabled,
                                                 VerticalAlignment = VerticalAlignment.Top }, running ? "Device.CancelConnect" : "Device.Connect");
         // The help text shows, in order: the block reason, the time left, the last error (only
         // when idle), idle help, or connecting without a deadline.
         var help = SettingsKit.Secondary(blocked is not null ? blocked
                                                              : running && (state?.ExpiresAt) is { } expires ? ConnectLeft(expires)
-                                                             : !running && state?.State == ConnectState.Error && state.Error is { } error ? ErrorText.For(error, device.DisplayName)
+                                                             : !running && state?.State == ConnectState.Failed && state.Error is { } error ? ErrorText.For(error, device.DisplayName)
                                                              : !running ? T.Get("device.connect.help")
                                                              : T.Get("state.connecting"));
         help.Margin = new Thickness(12, 0, 0, 0);
         help.VerticalAlignment = VerticalAlignment.Center;
-        if (state?.State == ConnectState.Error) help.SetResourceReference(TextBlock.ForegroundProperty, "SystemFillColorCriticalBrush");
+        if (state?.State == ConnectState.Failed) help.SetResourceReference(TextBlock.ForegroundProperty, "SystemFillColorCriticalBrush");
         now.Click += (_, _) => { if (!running) Connect(device); else BeamModel.Run(() => _model.Service.CancelConnectAsync(device.DeviceId), _window, device.DisplayName); };
         // The countdown ticks only while the text is on screen. Loaded and Unloaded start and stop
         // it, so a page that is rebuilt or closed leaves no timer running.

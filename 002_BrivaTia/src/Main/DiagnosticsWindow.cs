@@ -161,11 +161,11 @@ public sealed class DiagnosticsWindow : Window
             // With no connection history at all, the device falls back to one line from its
             // current reachability, and only Local or Internet count as fine.
             if (lines.All(line => line == null))
-                lines = new List<FrameworkElement?> { Line(device.Reachability == Reachability.Local || device.Reachability == Reachability.Internet,
+                lines = new List<FrameworkElement?> { Line(device.Reachability == Reachability.LocalDirect || device.Reachability == Reachability.InternetDirect,
                     Words.Text(device.Reachability switch
                     {
-                        Reachability.Local => Reach.LocalDirect,
-                        Reachability.Internet => Reach.InternetDirect,
+                        Reachability.LocalDirect => Reach.LocalDirect,
+                        Reachability.InternetDirect => Reach.InternetDirect,
                         Reachability.NotReachable => Reach.NotReachable,
                         _ => Reach.Checking,
                     }, device.Name)) };
@@ -197,12 +197,12 @@ public sealed class DiagnosticsWindow : Window
     FrameworkElement? PortMappingLine(PortMapping? mapping) => mapping?.State switch
     {
         null => null,
-        PortMappingState.Created => Line(true, T.Format("diag.portMapping.ok",
+        PortMappingState.Mapped => Line(true, T.Format("diag.portMapping.ok",
             mapping.ExternalAddress is { } external && external.LastIndexOf(':') is var colon and > 0
                 ? external[(colon + 1)..] : mapping.InternalPort.ToString(System.Globalization.CultureInfo.CurrentCulture))),
-        PortMappingState.Unsupported or PortMappingState.Refused or PortMappingState.Unreachable
+        PortMappingState.Unsupported or PortMappingState.Failed or PortMappingState.BehindAnotherNat
             => Line(false, T.Get("diag.portMapping.failed")),
-        PortMappingState.Disabled => null,                                              // already said above
+        PortMappingState.Off => null,                                              // already said above
         _ => Line(false, T.Get("diag.portMapping.off")),
     };
 

@@ -59,7 +59,7 @@ public sealed class JobRow : Border
 
         // Each member becomes a full transfer row showing its device, with an id derived from its
         // transfer id.
-        Lines = members.Select(m => new TransferRow(model, window, m, showDevice: true)
+        Lines = members.Select(m => new TransferRow(model, window, m, line: true)
                        .Id("Transfers.Transfer." + m.TransferId))
                        .ToList();
 
@@ -92,7 +92,7 @@ public sealed class JobRow : Border
         // The list is never empty here: when the model no longer holds any transfer of this job,
         // the rows built at construction stand in, so all[0] is always readable.
         _title.Text = Words.Title(all[0]);
-        var done = all.Count(t => t.State == TransferState.Done);
+        var done = all.Count(t => t.State == TransferState.Completed);
         _summary.Text = T.Count("transfer.toDevices", all.Count) + ", " + T.Format("transfer.delivered", done, all.Count);
         // Cancel-all shows only while at least two transfers are still running; with one left,
         // that transfer's own row is enough.
@@ -113,7 +113,7 @@ public sealed class JobRow : Border
         // The question is asked only when something has already reached a receiver: bytes moved on
         // a running transfer, or any transfer of the job done. A cancel of untouched transfers
         // goes ahead without asking.
-        if (active.Any(t => t.BytesDone > 0) || _model.Transfers.Any(t => t.JobId == _job && t.State == TransferState.Done))
+        if (active.Any(t => t.BytesDone > 0) || _model.Transfers.Any(t => t.JobId == _job && t.State == TransferState.Completed))
             if (MessageDialog.Ask(_window, T.Get("transfer.cancel.title"), T.Get("transfer.cancel.text"),
                                   MessageBoxImage.Question, MessageBoxResult.Cancel,
                                   new(string, MessageBoxResult)[] { (T.Get("transfer.cancel.confirm"), MessageBoxResult.OK), (T.Get("common.keep"), MessageBoxResult.Cancel) })

@@ -11,6 +11,7 @@ using BrivaTia.Model;
 using BrivaTia.Pairing;
 using BrivaTia.Settings;
 using BrivaTia.Shell;
+using HistoryPage = BrivaTia.History.HistoryPage;
 
 namespace BrivaTia.Main;
 
@@ -202,7 +203,7 @@ public sealed class MainWindow : Window
         return menu;
     }
 
-    internal void ChooseAndSend(bool folder)
+    internal void ChooseAndSend(bool folder = false)
     {
         var paths = FilePicker.Choose(this, folder);
         // A cancelled picker or an empty choice sends nothing.
@@ -342,15 +343,15 @@ public sealed class MainWindow : Window
         {
             // Both error and degraded states show the banner; only Error adds retry and log
             // buttons, and the background brush differs between the two.
-            case CoreState.Error or CoreState.Degraded:
+            case CoreState.Failed or CoreState.Restarting:
                 _coreBanner.SetResourceReference(Border.BackgroundProperty,
-                    _model.Service.State == CoreState.Error ? "SystemFillColorCriticalBackgroundBrush" : "SystemFillColorCautionBackgroundBrush");
+                    _model.Service.State == CoreState.Failed ? "SystemFillColorCriticalBackgroundBrush" : "SystemFillColorCautionBackgroundBrush");
                 // When the service reports no specific error, a generic core-error text is shown
                 // instead.
                 var text = new TextBlock { Text = _model.Service.CoreError is { } e ? ErrorText.ForCore(e) : T.Get("error.core"),
                                            TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center };
                 var row = new DockPanel();
-                if (_model.Service.State == CoreState.Error)
+                if (_model.Service.State == CoreState.Failed)
                 {
                     var retry = new Button { Content = T.Get("transfer.retry"), Margin = new Thickness(12, 0, 0, 0) }.Id("Core.Retry");
                     retry.Click += async (_, _) => await BeamModel.Run(() => _model.Service.RestartAsync(), this);

@@ -79,7 +79,7 @@ public sealed class TransferRow : Border
     /// <summary>How much answer time is left, for the person who has to give it.</summary>
     internal static string? AnswerLeft(TransferInfo transfer)
     {
-        if (transfer.State != TransferState.Pending || transfer.AnswerBy is not { } by) return null;
+        if (transfer.State != TransferState.AwaitingAcceptance || transfer.AnswerBy is not { } by) return null;
         // Time past the deadline shows as zero, never a negative count.
         return T.Count("receive.window", Math.Max(0, by - BeamTime.Now()));
     }
@@ -101,15 +101,15 @@ public sealed class TransferRow : Border
         _title.Text = _line ? transfer.DeviceName : Words.Title(transfer);
         // Queued rows show why they wait; other rows show the answer countdown, or else the
         // finished text, or nothing.
-        _waiting.Text = transfer.State != TransferState.Queued
+        _waiting.Text = transfer.State != TransferState.WaitingForDevice
             ? AnswerLeft(transfer) ?? Words.Finished(transfer) ?? ""
             : Words.Waiting(transfer);
         // The clock ticks only while an answer deadline exists, and stops on any other state so it
         // does not keep rewriting the text.
-        if (transfer.State == TransferState.Pending && transfer.AnswerBy is not null) _answerClock.Start();
+        if (transfer.State == TransferState.AwaitingAcceptance && transfer.AnswerBy is not null) _answerClock.Start();
         else _answerClock.Stop();
         _waiting.Visibility = _waiting.Text.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
-        _summary.Text = transfer.Direction == TransferDirection.Incoming
+        _summary.Text = transfer.Direction == TransferDirection.Receive
             ? T.Format("transfer.from", transfer.DeviceName)
             : T.Format("transfer.to", transfer.DeviceName);
         if (transfer.Guest) _summary.Text = T.Get("guest.badge") + " · " + _summary.Text;
@@ -117,9 +117,9 @@ public sealed class TransferRow : Border
         _state.SetResourceReference(TextBlock.ForegroundProperty,
             list == TransferList.Attention ? "SystemFillColorCriticalBrush" : "TextFillColorPrimaryBrush");
         // Paused keeps the bar shown, so a paused transfer still shows how far it got.
-        var moving = transfer.State is TransferState.PreparingTransfer or TransferState.Paused or TransferState.Transferring or TransferState.Verifying;
+        var moving = transfer.State is TransferState.PreparingClipboard or TransferState.Paused or TransferState.Transferring or TransferState.Resuming or TransferState.VerifyingIntegrity;
         _bar.Visibility = moving ? Visibility.Visible : Visibility.Collapsed;
-        _progress.Visibility = transfer.State == TransferState.PreparingTransfer ? Visibility.Visible : Visibility.Collapsed;
+        _progress.Visibility = transfer.State == TransferState.PreparingClipboard ? Visibility.Visible : Visibility.Collapsed;
         var fraction = Words.Fraction(transfer);
         // A bar moves forward; a late report showing less done must not pull it back.
         if (transfer.State is TransferState.Paused or TransferState.Transferring
@@ -132,7 +132,7 @@ public sealed class TransferRow : Border
         // Screen readers hear the bar as a whole percentage; 0.437 reads as "43 %", truncated
         // rather than rounded.
         AutomationProperties.SetName(_bar, $"{(int)(fraction * 100)} %");
-        if (transfer.State == TransferState.PreparingTransfer) _progress.Text = Words.Progress(transfer);
+        if (transfer.State == TransferState.PreparingClipboard) _progress.Text = Words.Progress(transfer);
         AutomationProperties.SetName(this, $"{_title.Text}, {_summary.Text}, {_state.Text}");
         if (moved || _buttons.Children.Count == 0) FillButtons(transfer, list);
         AutomationIds.Apply(_buttons);
@@ -153,9 +153,9 @@ public sealed class TransferRow : Border
             case TransferList.Active: case TransferList.Queued:
                 // A pause by the sender can be resumed only by the sender, so this side offers no
                 // Resume for it.
-                if (transfer.State == TransferState.Paused && transfer.By is not Actor.Sender)
+                if (transfer.State == TransferState.Paused && !(transfer.Direction == TransferDirection.Receive && transfer.By == Actor.Peer))
                     Action(T.Get("transfer.resume"), () => Command(s => s.ResumeTransferAsync(transfer.TransferId)), "Transfer.Resume");
-                else if (transfer.State is TransferState.Queued or TransferState.Accepted or TransferState.Connecting or TransferState.PreparingTransfer or TransferState.Transferring)
+                else if (transfer.State is TransferState.WaitingForDevice or TransferState.CheckingAvailability or TransferState.Connecting or TransferState.PreparingClipboard or TransferState.Transferring or TransferState.Resuming)
                     Action(T.Get("transfer.pause"), () => Command(s => s.PauseTransferAsync(transfer.TransferId)), "Transfer.Pause");
                 if (list == TransferList.Queued) Action(T.Get("transfer.tryNow"), () => Command(s => s.RetryTransferAsync(transfer.TransferId)), "Transfer.TryNow");
                 // An offer the sender withdrew cannot be resumed, so it is dismissed without the
@@ -166,7 +166,7 @@ public sealed class TransferRow : Border
             case TransferList.Attention:
                 // A discarded folder is the one failure the receiver can repair alone; the rest are answered
                 // where the person sits or cannot be repaired by retrying at all.
-                if (transfer.Direction == TransferDirection.Incoming && transfer.Error?.Code == "unsafe_path")
+                if (transfer.Direction == TransferDirection.Receive && transfer.Error?.Code == "unsafe_path")
                 {
                     Action(T.Get("send.chooseFolder"), ChooseFolderAgain, "Transfer.ChooseFolder");
                     break;
@@ -174,7 +174,7 @@ public sealed class TransferRow : Border
                 // The && binds tighter than "or" inside the pattern, so the error-code exclusion
                 // applies to all three states. Identity, expiry and trust failures would fail
                 // again on retry, so they get no Retry button.
-                if (transfer.State is TransferState.Failed or TransferState.PairingRejected or TransferState.Cancelled && transfer.Error?.Code is not ("identity_mismatch" or "expired" or "not_trusted"))
+                if (transfer.State is TransferState.Failed or TransferState.NeedsAttention or TransferState.Cancelled && transfer.Error?.Code is not ("identity_mismatch" or "expired" or "not_trusted"))
                 {
                     Action(T.Get("transfer.retry"), () => Command(s => s.RetryTransferAsync(transfer.TransferId)), "Transfer.Retry");
                     // What failed is often between the two computers — the firewall, the network profile,
@@ -188,12 +188,12 @@ public sealed class TransferRow : Border
                     Action(T.Get("diagnostics.open"), () => SettingsWindow.ShowSingle(SettingsSection.Network));
                 break;
             case TransferList.Completed:
-                if (transfer.Direction == TransferDirection.Incoming && transfer.State == TransferState.Completed && transfer.Kind == TransferKind.Text)
+                if (transfer.Direction == TransferDirection.Receive && transfer.State == TransferState.Completed && transfer.Kind == TransferKind.Text)
                 {
                     Action(T.New("transfer.showText"), () => Text.TextFeature.ShowReceived(_model, transfer.TransferId, _window), "Transfer.ShowText");
                     break;
                 }
-                if (transfer.Direction == TransferDirection.Incoming && transfer.State == TransferState.Completed && transfer.Destination is { } folder)
+                if (transfer.Direction == TransferDirection.Receive && transfer.State == TransferState.Completed && transfer.Destination is { } folder)
                     Action(T.Get("transfer.showInFolder"), () => ShowInFolder(folder, transfer.SavedAs?.FirstOrDefault()));
                 break;
         }
@@ -210,7 +210,7 @@ public sealed class TransferRow : Border
         var menu = new ContextMenu { PlacementTarget = anchor, Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom };
         // Remove is shown for every transfer but enabled only once it has ended, so the menu keeps
         // the same shape.
-        var done = Transfer.IsFinal || Transfer.State is TransferState.Completed or TransferState.Rejected or TransferState.Cancelled;
+        var done = Transfer.IsFinal || Transfer.State is TransferState.Completed or TransferState.Failed or TransferState.Cancelled;
         var remove = new MenuItem { Header = T.Get("transfer.remove"), IsEnabled = done }.Id("Transfer.Remove");
         // The id is captured now, so a click removes the transfer this menu was opened for even if
         // the row is updated meanwhile.
@@ -231,8 +231,8 @@ public sealed class TransferRow : Border
 
     /// <summary>The sender has withdrawn the offer and it cannot be resumed.</summary>
     internal static bool IsWithdrawnOffer(TransferInfo transfer) =>
-        transfer.Direction == TransferDirection.Incoming && transfer.State == TransferState.Paused
-        && transfer.By is Actor.Sender && !transfer.Resumable;
+        transfer.Direction == TransferDirection.Receive && transfer.State == TransferState.Paused
+        && transfer.By is Actor.Peer && !transfer.Resumable;
 
     /// <summary>Pick a folder again for a transfer whose folder was discarded.</summary>
     internal void ChooseFolderAgain()

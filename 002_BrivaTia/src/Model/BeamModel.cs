@@ -77,7 +77,7 @@ public sealed class BeamModel
         {
             // Set once a check shows more than relay-only or unchecked; nothing here clears it
             // again.
-            if (m.State != PortMappingState.RelayOnly && m.State != PortMappingState.Unchecked)
+            if (m.State != PortMappingState.Off && m.State != PortMappingState.Unknown)
                 PortMappingWasOn = true;
         };
         service.DeviceChecked += (_, c) => { _checks[c.DeviceId] = c; Raise(); };
@@ -138,7 +138,7 @@ public sealed class BeamModel
     public TrustedDevice? Device(string id) => Service.Devices.FirstOrDefault(d => d.DeviceId == id);
 
     public static bool IdentityChanged(TrustedDevice device)
-        => device.LastStatus == Client.LastStatus.AuthFailed || device.Mismatch is not null;
+        => device.LastStatus == Client.LastStatus.IdentityMismatch || device.Mismatch is not null;
 
     /// <summary>
     /// Reversed so the newest entries come first, assuming the service lists them oldest first.
@@ -168,11 +168,11 @@ public sealed class BeamModel
     /// </summary>
     public static TransferList ListOf(TransferInfo transfer) => transfer.State switch
     {
-        TransferState.Queued => TransferList.Queued,
-        TransferState.Done or TransferState.Sent => TransferList.Completed,
-        TransferState.Failed when transfer.Direction == TransferDirection.Out
+        TransferState.WaitingForDevice => TransferList.Queued,
+        TransferState.Completed => TransferList.Completed,
+        TransferState.Failed when transfer.Direction == TransferDirection.Send
             && transfer.Error?.Code is "declined" or "timeout" => TransferList.Completed,
-        TransferState.Failed or TransferState.Cancelled or TransferState.Interrupted => TransferList.Attention,
+        TransferState.Failed or TransferState.Cancelled or TransferState.NeedsAttention => TransferList.Attention,
         _ => TransferList.Active
     };
 
@@ -237,9 +237,13 @@ public sealed class BeamModel
     /// Only BeamException is caught: it is logged with the caller's member name and shown as a
     /// warning once no window is closing. Other exceptions pass to the caller.
     /// </summary>
+    /// <param name="activity">Names the device in the error text when <paramref name="device"/> is not given.</param>
+    /// <param name="verb">The action's name in the error log, in place of the caller's name (<paramref name="edge"/> likewise).</param>
     public static async Task Run(Func<Task> command, System.Windows.Window? owner = null, string? device = null,
-        [System.Runtime.CompilerServices.CallerMemberName] string action = "")
+        [System.Runtime.CompilerServices.CallerMemberName] string action = "", string? activity = null, string? verb = null, string? edge = null)
     {
+        device ??= activity;
+        action = verb ?? edge ?? action;
         try { await command(); }
         catch (BeamException error)
         {

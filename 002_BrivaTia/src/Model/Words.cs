@@ -64,12 +64,12 @@ public static class Words
     /// </summary>
     public static string State(TransferInfo transfer) => transfer.State switch
     {
-        TransferState.Queued when transfer.Error?.Code == "timeout" && transfer.NextAttemptAt is { } later =>
+        TransferState.WaitingForDevice when transfer.Error?.Code == "timeout" && transfer.NextAttemptAt is { } later =>
             T.Format("receive.unanswered", transfer.DeviceName, Clock(BeamTime.FromUnix(later))),
-        TransferState.Queued => T.Format("state.waiting", transfer.DeviceName),
-        TransferState.Connecting => T.Format("state.checking", transfer.DeviceName),
-        TransferState.Negotiating => T.Get("state.connecting"),
-        TransferState.RequestingUser =>
+        TransferState.WaitingForDevice => T.Format("state.waiting", transfer.DeviceName),
+        TransferState.CheckingAvailability => T.Format("state.checking", transfer.DeviceName),
+        TransferState.Connecting => T.Get("state.connecting"),
+        TransferState.AwaitingAcceptance =>
             transfer.Direction == TransferDirection.Send
                 ? T.Format("state.awaitingAccept", transfer.DeviceName)
                 : T.Get("state.connecting"),
@@ -78,11 +78,11 @@ public static class Words
             ? T.Format("transfer.pausedByPeer", transfer.DeviceName)
             : T.Get("state.paused"), transfer),
         TransferState.Resuming => T.Get("state.resuming"),
-        TransferState.Verifying => T.Get("state.verifying"),
+        TransferState.VerifyingIntegrity => T.Get("state.verifying"),
         TransferState.Completed => T.Get("state.completed"),
-        TransferState.NeedsDirect => T.Get("state.noDirect"),
+        TransferState.DirectUnavailable => T.Get("state.noDirect"),
         TransferState.Cancelled => T.Get("state.cancelled"),
-        TransferState.Failed or TransferState.Rejected => Attention(transfer),
+        TransferState.Failed or TransferState.NeedsAttention => Attention(transfer),
         _ => T.Get("state.connecting"),
     };
 
@@ -154,12 +154,12 @@ public static class Words
     /// </summary>
     public static string? AskReason(TransferInfo transfer) => transfer.AskReason switch
     {
-        Client.AskReason.PolicyAsks => T.New("receive.reason.policy"),
-        Client.AskReason.DevicePolicyAsks => T.NewFormat("receive.reason.devicePolicy", transfer.DeviceName),
-        Client.AskReason.GuestGrant => T.New("receive.reason.guest"),
+        Client.AskReason.Policy => T.New("receive.reason.policy"),
+        Client.AskReason.DevicePolicy => T.NewFormat("receive.reason.devicePolicy", transfer.DeviceName),
+        Client.AskReason.Guest => T.New("receive.reason.guest"),
         Client.AskReason.NoFolder => T.New("receive.reason.noFolder"),
         Client.AskReason.OverSizeLimit => T.New("receive.reason.overSize"),
-        Client.AskReason.OverSaveBudget => T.New("receive.reason.overBudget"),
+        Client.AskReason.OverBudget => T.New("receive.reason.overBudget"),
         _ => null,
     };
 

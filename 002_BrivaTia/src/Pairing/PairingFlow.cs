@@ -63,7 +63,7 @@ public sealed class PairingFlow
 
     public void PairNearby(Window owner, NearbyDevice device) => Window(owner).StartNearby(device);
     public void CreateInvitation(Window owner) => Window(owner).ShowInvitation();
-    public void SendToGuest(Window owner) => Window(owner).ShowGuestIntro();
+    public void SendToGuest(Window? owner = null) => Window(owner).ShowGuestIntro();
     public void JoinAsGuest(Window owner) => Window(owner).ShowGuestJoin();
     public void Repair(Window owner, TrustedDevice device) => Window(owner).StartRepair(device);
 

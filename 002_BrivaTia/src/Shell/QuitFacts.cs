@@ -57,7 +57,7 @@ public sealed record QuitFacts(
         // No shared flow or no current pairing means nothing to cancel.
         var w = PairingFlow.Shared?.Current;
         return w?.PairingId is not null && w.Step is PairingStep.Code
-            or (>= PairingStep.Host and <= PairingStep.AddedFolder) or PairingStep.GuestInvitation;
+            or (>= PairingStep.Waiting and <= PairingStep.Confirmed) or PairingStep.GuestInvitation;
     }
 
     /// <summary>

@@ -70,12 +70,12 @@ public sealed class TrayIcon : IDisposable
         // work only counts when nothing is moving.
         var state = activity.Sending > 0 ? TrayState.Sending
             : activity.Receiving > 0 ? TrayState.Receiving
-            : activity.State == ActivityState.Paused ? TrayState.Sending
-            : activity.Queued > 0 || activity.State == ActivityState.Held ? TrayState.Waiting
+            : activity.State == ActivityState.Transferring ? TrayState.Sending
+            : activity.Queued > 0 || activity.State == ActivityState.WaitingForDevice ? TrayState.Waiting
             : TrayState.Idle;
         // Attention is independent of the tint, so a sending icon can also carry the attention
         // mark.
-        var flag = activity.NeedsAttention > 0 || activity.State == ActivityState.Attention;
+        var flag = activity.NeedsAttention > 0 || activity.State == ActivityState.NeedsAttention;
         return (state, flag);
     }
 
@@ -256,7 +256,7 @@ public sealed class TrayIcon : IDisposable
         {
             var row = new StackPanel { Margin = new Thickness(0, 2, 0, 6) };
             row.Children.Add(new TextBlock { Text = Words.Title(info), FontWeight = FontWeights.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis });
-            row.Children.Add(Quiet(info.Direction == TransferDirection.Receiving
+            row.Children.Add(Quiet(info.Direction == TransferDirection.Receive
                 ? T.Format("transfer.from", info.DeviceName) : T.Format("transfer.to", info.DeviceName)));
             if (info.State == TransferState.Transferring)
             {

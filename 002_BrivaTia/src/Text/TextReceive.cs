@@ -117,7 +117,7 @@ public sealed class TextOfferWindow : Window {
     Dispatcher.BeginInvoke(new Action(() => WindowClosing.CloseSafely(this)));
   }
 
-  private readonly TransferOffer _offer;
+  private TransferOffer _offer;
 
   /// <summary>
   /// Runs at most once per successful answer: _answered is set before awaiting, so a second click
@@ -132,7 +132,9 @@ public sealed class TextOfferWindow : Window {
     try {
       // The offer's transfer is replaced with the one returned by Accept or Decline, so later
       // reads of Offer see the updated transfer.
-      _offer.Transfer = accept ? await _offer.Accept() : await _offer.Decline();
+      var id = _offer.Transfer.TransferId;
+      await _model.Service.RespondOfferAsync(id, accept);
+      _offer = _offer with { Transfer = _model.Service.Transfers.FirstOrDefault(t => t.TransferId == id) ?? _offer.Transfer };
     } catch (BeamException error) {
       _answered = false;
       MessageDialog.Show(MainWindow.Current, TextFeature.ErrorFor(error.Error, _offer.Transfer.DeviceName),
@@ -223,11 +225,11 @@ internal sealed record SendItem(string? Text, TextKind Kind, byte[]? Png, bool F
   internal static SendItem Of(string text, bool fromClipboard = false) =>
     TextContent.WebLink(text) is not null
       ? new(text.Trim(), TextKind.Link, null, fromClipboard)
-      : new(text, TextKind.Plain, null, fromClipboard);
+      : new(text, TextKind.Text, null, fromClipboard);
   /// <summary>
   /// Images always count as coming from the clipboard and carry no text, so IsImage depends only on
   /// Png.
   /// </summary>
-  internal static SendItem Image(byte[] png) => new(null, TextKind.None, png, true);
+  internal static SendItem Image(byte[] png) => new(null, TextKind.Unknown, png, true);
   internal bool IsImage => Png is not null;
 }

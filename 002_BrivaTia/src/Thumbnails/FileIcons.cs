@@ -53,7 +53,7 @@ public static partial class FileIcons
 /// <summary>The icon, glyph or thumbnail square that rows and history menus use: a shell icon
 /// first, a Fluent glyph when there is no icon, replaced when a verified thumbnail has been
 /// decoded.</summary>
-public sealed class PreviewImage : Grid
+public sealed partial class PreviewImage : Grid
 {
     readonly System.Windows.Controls.Image _image = new() { Stretch = System.Windows.Media.Stretch.UniformToFill,
         VerticalAlignment = System.Windows.VerticalAlignment.Center, HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
@@ -121,8 +121,7 @@ public sealed class PreviewImage : Grid
     {
         switch (entry.Kind)
         {
-            case Client.HistoryKind.Message: ShowGlyph("\uE8C1"); return;
-            case Client.HistoryKind.Clipboard: ShowGlyph("\uE71B"); return;
+            case Client.HistoryKind.Text or Client.HistoryKind.Link: ShowGlyph(entry.Origin == Client.TransferOrigin.Clipboard ? "\uE71B" : "\uE8C1"); return;
         }
         // Several items show the folder glyph rather than one item's icon.
         if (Math.Max(entry.ItemCount, entry.Items.Count) > 1 || entry.Files.Count > 1) { ShowGlyph("\uE8B7"); return; }
@@ -133,7 +132,7 @@ public sealed class PreviewImage : Grid
         var name = entry.Items.FirstOrDefault() ?? paths.Select(Client.TransferNames.LastPart).FirstOrDefault() ?? "";
         // A file is given only when there is exactly one local path; otherwise only the icon by
         // name shows.
-        Show(paths.Count == 1 ? paths[0] : null, name, entry.Category == Client.HistoryCategory.Folder, verified);
+        Show(paths.Count == 1 ? paths[0] : null, name, entry.Category == Client.HistoryCategory.Folders, verified);
     }
 
     async Task LoadAsync(string path, bool verified, CancellationTokenSource cts)
