@@ -286,7 +286,7 @@ public sealed class SettingsPages(MainViewModel model)
 
         // 0 is the automatic port. An empty or invalid number stays on screen for the user to fix
         // instead of being applied.
-        int port = settings?.ListenPort is null or 0 ? 0 : settings.ListenPort.Value;
+        int port = settings?.ListenPort is null or 0 ? 0 : settings.ListenPort;
         SettingsTextField? number = null;
         number = Field(port > 0 ? port.ToString(CultureInfo.InvariantCulture) : "", "port", 90, text => {
             // NumberStyles.None accepts digits only, with no sign. Zero, ports below 1024 and
@@ -412,7 +412,7 @@ public sealed class SettingsPages(MainViewModel model)
                 ? Strings.Format("portMapping.routerRule", externalPort, internalPort)
                 : Strings.Format("portMapping.listening", internalPort);
         }
-        if (enabled && mapping.State == PortMappingState.Checking) { return Strings.Format("portMapping.listening", internalPort); }
+        if (enabled && mapping.State == PortMappingState.Asking) { return Strings.Format("portMapping.listening", internalPort); }
         // When off, failed or unsupported, the user is told to forward the same port number on
         // both sides. For example, 47470 goes to 47470.
         return Strings.Format("portMapping.manualRule", internalPort, internalPort);
@@ -423,10 +423,10 @@ public sealed class SettingsPages(MainViewModel model)
         // States not listed here add no lines. Off and Requesting only mention removal when the
         // mapping was on before.
         switch (mapping.State) {
-            case PortMappingState.Off or PortMappingState.Requesting:
+            case PortMappingState.Off or PortMappingState.Unknown:
                 if (wasOn) { yield return Note(Strings.Get("portMapping.removed")); }
                 break;
-            case PortMappingState.Checking:
+            case PortMappingState.Asking:
                 yield return Note(Strings.Get("portMapping.status.asking"));
                 break;
             case PortMappingState.Mapped:
@@ -469,11 +469,11 @@ public sealed class SettingsPages(MainViewModel model)
         var change = Id(SettingsUi.Button(Strings.Get("common.change"), () => _ = ChooseFolder(page, folder), enabled: ready), "downloadDirChange");
         var collision = Ui.Choice<CollisionRule>(
             [
-                (Strings.Get("settings.transfers.collision.keepBoth"), CollisionRule.KeepBoth),
+                (Strings.Get("settings.transfers.collision.keepBoth"), CollisionRule.Rename),
                 (Strings.Get("settings.transfers.collision.skip"), CollisionRule.Skip),
-                (Strings.Get("settings.transfers.collision.replace"), CollisionRule.Replace),
+                (Strings.Get("settings.transfers.collision.replace"), CollisionRule.Overwrite),
             ],
-            settings?.CollisionRule is CollisionRule.Skip or CollisionRule.Replace ? settings!.CollisionRule : CollisionRule.KeepBoth,
+            settings?.CollisionRule is CollisionRule.Skip or CollisionRule.Overwrite ? settings!.CollisionRule : CollisionRule.Rename,
             rule => { if (rule != _model.Settings?.CollisionRule) { _ = Change(page, new() { CollisionRule = rule }); } },
             width: 160);
         Id(collision, "collision");
