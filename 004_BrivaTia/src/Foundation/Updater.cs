@@ -7,6 +7,7 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using BrivaTia.Client.Resources;
+using BrivaTia.Direct;
 
 namespace BrivaTia.Foundation;
 
@@ -56,7 +57,8 @@ public sealed partial class Updater
     private bool _checkedSinceLaunch;
     private UpdateDialog? _notice;
     private UpdateProgressWindow? _progress;
-    private static readonly Uri? Origin = null;
+    /// <summary>Where the update server is; BELSAREL_UPDATE_ORIGIN points a run at another, such as one on this machine.</summary>
+    private static readonly Uri? Origin = Environment.GetEnvironmentVariable("BELSAREL_UPDATE_ORIGIN") is { Length: > 0 } origin ? new Uri(origin) : null;
     private static readonly string Elevate = "pkexec";
 
     private static readonly bool InstallsAtOnce = false;

@@ -12,6 +12,7 @@ public static class Bus
     static DBusConnection? s_system;
 
     public static DBusConnection Session => s_session ?? throw new InvalidOperationException("Not connected to the session bus.");
+    public static bool IsConnected => s_session is not null;
 
     public static async Task ConnectAsync()
     {
