@@ -86,7 +86,7 @@ sealed class HistoryRowView : Border
 		}
 
 		var status = Ui.Secondary(StatusText);
-		if (entry.State == TransferState.Undelivered)
+		if (entry.State == TransferState.Failed)
 		{
 			Palette.Brush(status, TextBlock.ForegroundProperty, "SystemFillColorCriticalBrush");
 		}
@@ -126,10 +126,10 @@ sealed class HistoryRowView : Border
 	{
 		var glyph = Entry.Kind switch
 		{
-			HistoryKind.Clipboard => "\uE558",
-			HistoryKind.Note => "\uF4E5",
-			_ => Entry.Category == HistoryCategory.AppImage ? "\uF419"
-				: Entry.Direction == TransferDirection.ToThisComputer ? "\uF151"
+			HistoryKind.Text => "\uE558",
+			HistoryKind.Link => "\uF4E5",
+			_ => Entry.Category == HistoryCategory.Folders ? "\uF419"
+				: Entry.Direction == TransferDirection.Receive ? "\uF151"
 				: "\uF1A5",
 		};
 		var symbol = Ui.Icon(glyph, 20);

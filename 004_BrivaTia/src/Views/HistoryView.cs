@@ -64,14 +64,14 @@ public sealed class HistoryView : DockPanel
         // Stopping inside the tick makes the timer one-shot.
         _typing.Tick += (_, _) => { _typing.Stop(); _ = RefreshAsync(); };
         _direction = Filter("history.filter.direction", "historyDirection",
-            ("history.filter.allDirections", null!), ("history.filter.sent", TransferDirection.Sent),
-            ("history.filter.received", TransferDirection.Received));
+            ("history.filter.allDirections", null!), ("history.filter.sent", TransferDirection.Send),
+            ("history.filter.received", TransferDirection.Receive));
         _type = Filter("history.filter.type", "historyType",
-            ("history.filter.allTypes", null!), ("history.type.images", HistoryCategory.Image),
-            ("history.type.documents", HistoryCategory.Document), ("history.type.audio", HistoryCategory.Audio),
-            ("history.type.video", HistoryCategory.Video), ("history.type.folders", HistoryCategory.Folder),
-            ("history.type.otherFiles", HistoryCategory.OtherFile), ("history.type.text", HistoryCategory.Text),
-            ("history.type.links", HistoryCategory.Link));
+            ("history.filter.allTypes", null!), ("history.type.images", HistoryCategory.Images),
+            ("history.type.documents", HistoryCategory.Documents), ("history.type.audio", HistoryCategory.Audio),
+            ("history.type.video", HistoryCategory.Video), ("history.type.folders", HistoryCategory.Folders),
+            ("history.type.otherFiles", HistoryCategory.OtherFiles), ("history.type.text", HistoryCategory.Text),
+            ("history.type.links", HistoryCategory.Links));
         _status = Filter("history.filter.status", "historyStatus",
             ("history.filter.anyStatus", null!), ("history.status.completed", TransferState.Completed),
             ("history.status.failed", TransferState.Failed), ("history.status.cancelled", TransferState.Cancelled));

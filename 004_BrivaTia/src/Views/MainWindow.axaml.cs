@@ -105,6 +105,8 @@ public sealed class MainWindow : Window {
         // Tunnel routing lets the window see shortcuts before the focused child. Keys a handler
         // upstream has already handled are skipped.
         AddHandler(KeyDownEvent, OnShortcut, RoutingStrategies.Tunnel, handledEventsToo: false);
+        DragDrop.SetAllowDrop(this, true);
+        AddHandler(DragDrop.DropEvent, (_, e) => SendTo.Dropped(_model, e, _send));
         // Initial state is applied after the handlers are attached, so no model change is missed.
         UpdateCommands();
         ShowSection();
