@@ -1,4 +1,8 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Input.Raw;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using BrivaTia.Client;
@@ -31,10 +35,15 @@ public class AppTransferTests
         await using var _ = service;
         var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "budget.ods");
         await File.WriteAllTextAsync(file, "figures");
-        var window = new Window { Content = new Button() };
+        var window = new MainWindow(model);
         window.Show();
+        var dropped = new DataTransfer();
+        dropped.Add(DataTransferItem.CreateFile((await window.StorageProvider.TryGetFileFromPathAsync(new Uri(file)))!));
+        foreach (var step in new[] { RawDragEventType.DragEnter, RawDragEventType.DragOver, RawDragEventType.Drop })
+            window.DragDrop(new Point(600, 300), step, dropped, DragDropEffects.Copy);
 
-        var send = SendTo.Open(model, [file], (Control)window.Content!);
+        var send = SendTo.Current!;
+        Assert.Equal([file], send.Paths);
         var (box, device) = send.Choices.First(c => c.Box.IsEnabled && c.Device.Reach == Reach.LocalDirect);
         box.IsChecked = true;
         await send.Send();
@@ -111,6 +120,17 @@ public class AppTransferTests
         Assert.False(await preview.Send());
         preview.Close();
     });
+
+    [Fact]
+    public void APictureThatSaysItIsHugeOrIsNoPictureIsNotDecoded()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        byte[] huge = [137, 80, 78, 71, 13, 10, 26, 10, 0, 0, 0, 13, (byte)'I', (byte)'H', (byte)'D', (byte)'R', 0, 1, 0, 0, 0, 1, 0, 0, 8, 6, 0, 0, 0];
+        File.WriteAllBytes(Path.Combine(folder, "huge.png"), huge);
+        File.WriteAllText(Path.Combine(folder, "note.png"), "not a picture at all");
+        Assert.Null(Platform.Thumbnails.DecodeLimited(Path.Combine(folder, "huge.png"), 432));
+        Assert.Null(Platform.Thumbnails.DecodeLimited(Path.Combine(folder, "note.png"), 432));
+    }
 
     [Fact]
     public void OnlyALinkOnItsOwnIsALink()
