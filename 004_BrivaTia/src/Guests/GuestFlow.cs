@@ -110,7 +110,7 @@ public sealed class GuestFlow : IDisposable
         }
         // A session the daemon already has when the desktop talks again: show it, rather than
         // leaving the person to discover it some other way.
-        if (session?.State == GuestState.Active && session.Restored && Current?.IsBusy != true)
+        if (session?.State == GuestState.Ready && session.Restored && Current?.IsBusy != true)
             Window(null).ShowSession(session);
     }
 

@@ -214,7 +214,7 @@ public sealed partial class GuestWindow
         }
         else if (Step is not (GuestStep.Compare or GuestStep.Confirmed or GuestStep.Failed or GuestStep.Session or GuestStep.Ended or GuestStep.Expired))
         {
-            ShowWaiting(current?.State == PairingState.Verifying ? Strings.Get("state.verifyingIdentity") : Strings.Get("state.awaitingApproval"), host: false);
+            ShowWaiting(current?.State == PairingState.VerifyingDeviceIdentity ? Strings.Get("state.verifyingIdentity") : Strings.Get("state.awaitingApproval"), host: false);
         }
     }
 
@@ -249,7 +249,7 @@ public sealed partial class GuestWindow
             return;
         }
 
-        if (update.State == PairingState.Verifying)
+        if (update.State == PairingState.VerifyingDeviceIdentity)
         {
             ShowWaiting(Strings.Get("state.verifyingIdentity"), host: false);
         }

@@ -156,7 +156,7 @@ public sealed partial class GuestWindow
         // Kept so that later session, transfer and end events can be matched to this window.
         _session = session;
         _peerName = session.Name;
-        var receive = session.Role == GuestRole.Receive;
+        var receive = session.Role == GuestRole.Host;
         var body = DialogKit.Column();
         var named = Strings.Format("guest.session.title", session.Name);
         body.Children.Add(DialogKit.Heading(named));
@@ -184,7 +184,7 @@ public sealed partial class GuestWindow
         AutomationProperties.SetName(_sessionState, _sessionState.Text);
         body.Children.Add(_sessionState);
         // File and text sending appears only for the Receive role while the session is active.
-        if (receive && session.State == GuestState.Active)
+        if (receive && session.State == GuestState.Ready)
         {
             Button? files = null;
             Button? folder = null;
@@ -251,7 +251,7 @@ public sealed partial class GuestWindow
     internal string StateText(GuestSession session) => session.State switch
     {
         GuestState.Connecting => Strings.Get("guest.state.connecting"),
-        GuestState.Active => session.Role == GuestRole.Receive
+        GuestState.Ready => session.Role == GuestRole.Host
             ? Strings.Get("guest.state.ready")
             : Strings.Format("guest.state.readyGuest", session.Name),
         GuestState.Interrupted => Strings.Format("guest.state.interrupted",

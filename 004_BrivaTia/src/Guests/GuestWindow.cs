@@ -37,6 +37,21 @@ public sealed partial class GuestWindow : Avalonia.Controls.Window
     /// Set once the window has closed.
     public bool IsClosed { get; private set; }
 
+    public GuestWindow(GuestFlow flow)
+    {
+        _flow = flow;
+        DialogKit.Prepare(this, Strings.Get("guest.title"));
+        _body = new ContentControl { Focusable = false };
+        _footerBand = DialogKit.Footer(out _footer);
+        Content = DialogKit.Layout(_body, _footerBand);
+        _clock = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+        _clock.Tick += OnTick;
+        // Tunnel, so a request's Enter or Escape is answered once, before the default button sees it.
+        AddHandler(KeyDownEvent, OnKey, Avalonia.Interactivity.RoutingStrategies.Tunnel);
+        Closing += OnClosing;
+        Closed += OnClosed;
+    }
+
     /// <summary>
     /// Each step sets this through Show, and the guards below compare against it to drop events and
     /// answers that reach a step that is no longer shown.

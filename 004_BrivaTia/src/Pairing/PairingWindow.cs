@@ -49,6 +49,21 @@ public sealed class PairingWindow : Window
     /// <summary>Whether the window has been closed.</summary>
     public bool IsClosed { get; private set; }
 
+    public PairingWindow(PairingFlow flow)
+    {
+        _flow = flow;
+        DialogKit.Prepare(this, Get("add.title"));
+        _body = new ContentControl { Focusable = false };
+        _footerBand = DialogKit.Footer(out _footer);
+        Content = DialogKit.Layout(_body, _footerBand);
+        _clock = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+        _clock.Tick += OnClockTick;
+        // Tunnel, so a request's Enter or Escape is answered once, before the default button sees it.
+        AddHandler(KeyDownEvent, OnKey, Avalonia.Interactivity.RoutingStrategies.Tunnel);
+        Closing += OnClosing;
+        Closed += OnClosed;
+    }
+
     /// <summary>
     /// Clock the code window runs on. Real time in the product; tests set their own and
     /// ask for seconds with <see cref="Advance"/> instead of waiting minutes.
@@ -583,9 +598,9 @@ public sealed class PairingWindow : Window
             DialogKit.Plain(Get("device.createInvitation"), ShowInvitation),
             DialogKit.Plain(Get("add.invitation.paste"), ShowPasteInvitation))));
 
-        var card = Ui.Card([.. ways]);
-        card.Margin = new(0, 16, 0, 0);
-        body.Children.Add(card);
+        var list = Ui.Card([.. ways]);
+        list.Margin = new(0, 16, 0, 0);
+        body.Children.Add(list);
         Show(PairingStep.Add, Get("add.title"), body, Cancel());
     }
 
@@ -609,8 +624,8 @@ public sealed class PairingWindow : Window
 
     private static string StatusOf(PairingState state) => state switch
     {
-        PairingState.AwaitingApproval => Get("state.awaitingApproval"),
-        PairingState.VerifyingIdentity => Get("state.verifyingIdentity"),
+        PairingState.AwaitingPairingApproval => Get("state.awaitingApproval"),
+        PairingState.VerifyingDeviceIdentity => Get("state.verifyingIdentity"),
         _ => Get("state.connecting"),
     };
 
@@ -621,8 +636,25 @@ public sealed class PairingWindow : Window
         // pane, are ignored. Results go through ShowResult.
         if (update.PairingId != _pairingId || Step != PairingStep.Waiting)
             return;
-        if (update.State is PairingState.Connecting or PairingState.AwaitingApproval or PairingState.VerifyingIdentity)
+        if (update.State is PairingState.Connecting or PairingState.AwaitingPairingApproval or PairingState.VerifyingDeviceIdentity)
             ShowWaiting(StatusOf(update.State));
+    }
+
+    /// <summary>A new code for the pairing whose code is on screen.</summary>
+    internal void OnCode(PairingCode code)
+    {
+        if (code.PairingId == _pairingId && Step == PairingStep.Code)
+            ShowCode(code);
+    }
+
+    /// <summary>The other side's name, once known, for the waiting pane's heading.</summary>
+    internal void OnPeer(PairingPeer peer)
+    {
+        if (peer.PairingId != _pairingId || peer.PeerName.Length == 0)
+            return;
+        _peerName = peer.PeerName;
+        if (Step == PairingStep.Waiting)
+            ShowWaiting(StatusOf(Service.GetPairing(peer.PairingId)?.State ?? PairingState.Connecting));
     }
 
     /// <summary>
