@@ -49,8 +49,8 @@ public sealed class DevicesPage : ContentControl
         Update();
     }
 
-    public ListBox List => _list;
-    public Control? Detail => _detail.Content as Control;
+    internal ListBox List => _list;
+    internal Control? Detail => _detail.Content as Control;
 
     private Window? Owner => Ui.WindowOf(this);
 
