@@ -70,21 +70,7 @@ public sealed class ReleaseFeed(HttpClient http, Uri address)
         var from = release.Installer ?? throw new InvalidOperationException("the release has no installer");
         Directory.CreateDirectory(folder);
         var path = Path.Combine(folder, Path.GetFileName(from.LocalPath));
-        using (var response = await http.GetAsync(from, HttpCompletionOption.ResponseHeadersRead, ct))
-        {
-            response.EnsureSuccessStatusCode();
-            var total = response.Content.Headers.ContentLength;
-            await using var input = await response.Content.ReadAsStreamAsync(ct);
-            await using var output = File.Create(path);
-            var buffer = new byte[81920];
-            long done = 0;
-            for (int n; (n = await input.ReadAsync(buffer, ct)) > 0;)
-            {
-                await output.WriteAsync(buffer.AsMemory(0, n), ct);
-                done += n;
-                if (total > 0) progress?.Report((double)done / total.Value);
-            }
-        }
+        await FetchAsync(http, from, path, progress, ct);
         if (release.Sha256 is { } expected)
         {
             await using var file = File.OpenRead(path);
@@ -96,6 +82,24 @@ public sealed class ReleaseFeed(HttpClient http, Uri address)
             }
         }
         return path;
+    }
+
+    /// <summary>Saves what the address serves into the file, telling the share done as it goes.</summary>
+    public static async Task FetchAsync(HttpClient http, Uri address, string path, IProgress<double>? progress, CancellationToken ct)
+    {
+        using var response = await http.GetAsync(address, HttpCompletionOption.ResponseHeadersRead, ct);
+        response.EnsureSuccessStatusCode();
+        var total = response.Content.Headers.ContentLength;
+        await using var input = await response.Content.ReadAsStreamAsync(ct);
+        await using var output = File.Create(path);
+        var buffer = new byte[81920];
+        long done = 0;
+        for (int n; (n = await input.ReadAsync(buffer, ct)) > 0;)
+        {
+            await output.WriteAsync(buffer.AsMemory(0, n), ct);
+            done += n;
+            if (total > 0) progress?.Report((double)done / total.Value);
+        }
     }
 }
 

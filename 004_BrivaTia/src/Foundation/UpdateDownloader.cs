@@ -23,21 +23,7 @@ public sealed class UpdateDownloader(HttpClient http, byte[] publicKey)
     {
         Directory.CreateDirectory(folder);
         var path = Path.Combine(folder, Path.GetFileName(package.File));
-        using (var response = await http.GetAsync(package.Address, HttpCompletionOption.ResponseHeadersRead, ct))
-        {
-            response.EnsureSuccessStatusCode();
-            var total = response.Content.Headers.ContentLength;
-            await using var input = await response.Content.ReadAsStreamAsync(ct);
-            await using var output = File.Create(path);
-            var buffer = new byte[81920];
-            long done = 0;
-            for (int n; (n = await input.ReadAsync(buffer, ct)) > 0;)
-            {
-                await output.WriteAsync(buffer.AsMemory(0, n), ct);
-                done += n;
-                if (total > 0) progress?.Report((double)done / total.Value);
-            }
-        }
+        await BrivaTia.Direct.ReleaseFeed.FetchAsync(http, package.Address, path, progress, ct);
         bool valid;
         using (var key = ECDsa.Create())
         await using (var file = File.OpenRead(path))
