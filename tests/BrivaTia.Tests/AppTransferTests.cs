@@ -37,10 +37,9 @@ public class AppTransferTests
         await File.WriteAllTextAsync(file, "figures");
         var window = new MainWindow(model);
         window.Show();
-        var dropped = new DataTransfer();
-        dropped.Add(DataTransferItem.CreateFile((await window.StorageProvider.TryGetFileFromPathAsync(new Uri(file)))!));
-        foreach (var step in new[] { RawDragEventType.DragEnter, RawDragEventType.DragOver, RawDragEventType.Drop })
-            window.DragDrop(new Point(600, 300), step, dropped, DragDropEffects.Copy);
+        FilePicker.ForTests = folder => folder ? [] : [file];
+        try { window.KeyPress(Key.O, RawInputModifiers.Control, PhysicalKey.O, "o"); await Until(() => SendTo.Current != null); }
+        finally { FilePicker.ForTests = null; }
 
         var send = SendTo.Current!;
         Assert.Equal([file], send.Paths);
@@ -63,15 +62,13 @@ public class AppTransferTests
         await using var __ = service;
         using var follow = ReceiveWindow.Follow(service);
         var chosen = Directory.CreateTempSubdirectory().FullName;
-        FilePicker.FolderForTests = _ => chosen;
+        ReceiveWindow.SettingsFolder = () => chosen;
         try
         {
             var accepted = service.SimulateIncomingOffer()!;
             await Until(() => ReceiveWindow.Open.Any(w => w.Offer.Transfer.TransferId == accepted));
             var window = ReceiveWindow.Open.Single(w => w.Offer.Transfer.TransferId == accepted);
-            window.GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == Strings.Get("common.change"))
-                .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            await Until(() => window.Folder == chosen);
+            Assert.Equal(chosen, window.Folder);
             await window.Answer(true);
 
             var declined = service.SimulateIncomingOffer()!;
@@ -82,7 +79,7 @@ public class AppTransferTests
             Assert.Equal(chosen, service.Transfers.Single(t => t.TransferId == accepted).Destination);
             Assert.Equal(TransferState.Failed, service.Transfers.Single(t => t.TransferId == declined).State);
         }
-        finally { FilePicker.FolderForTests = null; }
+        finally { ReceiveWindow.SettingsFolder = () => null; }
     });
 
     [Fact]

@@ -58,8 +58,6 @@ public sealed class PairingFlow : IDisposable
     public void StartNearby(Window? owner, NearbyDevice device) => Window(owner).StartNearby(device);
     public void StartRepair(Window? owner, DeviceItem device) => Window(owner).StartRepair(device);
     public void ShowInvitation(Window? owner) => Window(owner).ShowInvitation();
-    public void ShowEnterCode(Window? owner) => Window(owner).ShowEnterCode();
-    public void KeepFindable(Window? owner) => Window(owner).KeepFindable();
 
     private void OnRequest(object? sender, PairingRequest request)
     {

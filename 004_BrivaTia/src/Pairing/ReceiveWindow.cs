@@ -293,9 +293,21 @@ public sealed class ReceiveWindow : Window
     {
         try
         {
-            // The shared folder picker starts in the current folder only if that folder exists.
-            var chosen = await FilePicker.ChooseFolderAsync(this, Strings.Get("receive.saveTo"), Folder);
-            // Cancelling the picker, or a pick with no local path, keeps the current folder.
+            // The picker starts in the current folder only if that folder exists.
+            var start = Directory.Exists(Folder)
+                ? await StorageProvider.TryGetFolderFromPathAsync(Folder)
+                : null;
+            var folders = await StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions
+            {
+                Title = Strings.Get("receive.saveTo"),
+                AllowMultiple = false,
+                SuggestedStartLocation = start,
+            });
+            // Cancelling the picker keeps the current folder.
+            if (folders.Count == 0) { return; }
+
+            var chosen = folders[0].TryGetLocalPath();
+            // A pick with no local path is ignored.
             if (chosen is null) { return; }
 
             Folder = chosen;

@@ -105,8 +105,6 @@ public sealed class MainWindow : Window {
         // Tunnel routing lets the window see shortcuts before the focused child. Keys a handler
         // upstream has already handled are skipped.
         AddHandler(KeyDownEvent, OnShortcut, RoutingStrategies.Tunnel, handledEventsToo: false);
-        DragDrop.SetAllowDrop(this, true);
-        AddHandler(DragDrop.DropEvent, (_, e) => SendTo.Dropped(_model, e, _send));
         // Initial state is applied after the handlers are attached, so no model change is missed.
         UpdateCommands();
         ShowSection();
@@ -143,15 +141,14 @@ public sealed class MainWindow : Window {
         _nav.Padding = new Thickness(0, 0, 24, 0);
         AutomationProperties.SetName(_nav, "BrivaTia");
         _settingsNav.Items.Add(Ui.NavItem(Ui.NavLine("\uF6AA", BrivaTia.Client.Resources.Strings.Get("nav.settings")), "settings", BrivaTia.Client.Resources.Strings.Get("nav.settings")));
-        _settingsNav.Items.Add(Ui.NavItem(Ui.NavLine("\uF4A4", BrivaTia.Client.Resources.Strings.Get("settings.section.about")), "about", BrivaTia.Client.Resources.Strings.Get("menu.about")));
         _settingsNav.Padding = new Thickness(0, 0, 24, 0);
         ScrollViewer.SetVerticalScrollBarVisibility(_settingsNav, ScrollBarVisibility.Disabled);
         // The settings entry acts as a button: its selection is cleared at once, so it can be
         // clicked again. Clearing it re-enters this handler, which returns at the null check.
         _settingsNav.SelectionChanged += (_, _) => {
-            if (_settingsNav.SelectedItem is not ListBoxItem { Tag: var tag }) return;
+            if (_settingsNav.SelectedItem == null) return;
             _settingsNav.SelectedItem = null;
-            if (tag is "about") AboutWindow.ShowSingle(); else OpenSettings(null, _nav);
+            OpenSettings(null, _nav);
         };
         var narrow = new DockPanel { Margin = new Thickness(8, 8, 8, 8) };
         DockPanel.SetDock(_settingsNav, Dock.Bottom);

@@ -4,8 +4,6 @@ using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
-using Avalonia.Input;
-using Avalonia.Platform.Storage;
 using Avalonia.Layout;
 using Avalonia.Media;
 using BrivaTia.ViewModels;
@@ -52,18 +50,6 @@ public sealed class SendTo
         Current = send;
         MenuPlacement.ShowDropDown(send._flyout, anchor);
         return send;
-    }
-
-    /// <summary>Files dropped on the window open the flyout at the anchor; a drop on a device's row
-    /// selects that device first, so it starts checked.</summary>
-    public static void Dropped(MainViewModel model, DragEventArgs e, Control anchor)
-    {
-        var paths = e.DataTransfer.TryGetFiles()?.Select(f => f.TryGetLocalPath()).OfType<string>().ToList();
-        if (paths is not { Count: > 0 } || !model.CanSend) return;
-        e.Handled = true;
-        if ((e.Source as Control)?.DataContext is DeviceItem device)
-            model.Devices.Selected = device;
-        Open(model, paths, anchor);
     }
 
     private SendTo(MainViewModel model, IReadOnlyList<string> paths)
