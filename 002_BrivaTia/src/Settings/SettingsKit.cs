@@ -99,6 +99,8 @@ public static class SettingsKit
         return box;
     }
 
+    public static CheckBox Toggle(bool on, Action<bool> changed) => Kit.Toggle(on, changed);
+
     // A drop-down setting, bound to the selected item's value via Tag.
     public static ComboBox Choice<T>(string path, IEnumerable<(string label, T value)> items, double minWidth = 180)
     {

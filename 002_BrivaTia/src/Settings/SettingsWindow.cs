@@ -16,6 +16,7 @@ using BrivaTia.Main;
 using BrivaTia.Model;
 using BrivaTia.Pairing;
 using Strings = BrivaTia.Foundation.T;
+using PanelKit = BrivaTia.Settings.SettingsKit;
 
 namespace BrivaTia.Settings;
 
@@ -180,7 +181,7 @@ public sealed class SettingsWindow : Window
     // A secondary line under a section header.
     static TextBlock Note(string text)
     {
-        var note = SettingsKit.Secondary(text, 2, 0);
+        var note = PanelKit.Secondary(text, 2, 0);
         note.Margin = new(2, 0, 0, 8);
         return note;
     }
@@ -192,7 +193,7 @@ public sealed class SettingsWindow : Window
 
     FrameworkElement GeneralPage()
     {
-        var appearance = SettingsKit.Choice("Appearance", new[]
+        var appearance = PanelKit.Choice("Appearance", new[]
         {
             (Strings.Get("settings.general.appearance.system"), "system"),
             (Strings.Get("settings.general.appearance.light"), "light"),
@@ -208,7 +209,7 @@ public sealed class SettingsWindow : Window
         foreach (var (tag, name) in AppLanguage.Languages)
             languages.Items.Add(new ComboBoxItem { Content = name, Tag = tag });
         languages.SelectedValue = startedWith;
-        var restart = SettingsKit.Row(Strings.Get("Language_RestartNote"), control: SettingsKit.Button(Strings.Get("Language_RestartNow"), App.Restart));
+        var restart = PanelKit.Row(Strings.Get("Language_RestartNote"), control: PanelKit.Button(Strings.Get("Language_RestartNow"), App.Restart));
         restart.Visibility = Visibility.Collapsed;
         languages.SelectionChanged += (_, _) =>
         {
@@ -238,50 +239,50 @@ public sealed class SettingsWindow : Window
 
         // Keeping the program running only means something while the tray icon is shown, so the switch follows
         // that setting.
-        var keepRunning = SettingsKit.Switch("KeepRunning");
+        var keepRunning = PanelKit.Switch("KeepRunning");
         void UpdateKeepRunning() => keepRunning.IsEnabled = Preferences.Shared.ShowTrayIcon;
         UpdateKeepRunning();
         Follow(Preferences.Shared, nameof(Preferences.ShowTrayIcon), UpdateKeepRunning);
 
         // The startup state is read once when the page is built, so a change made outside the
         // window shows only after a rebuild.
-        var openAtLogin = Kit.Toggle(Startup.IsEnabled, on => Startup.Set(on));
+        var openAtLogin = PanelKit.Toggle(Startup.IsEnabled, on => Startup.Set(on));
 
         // The pairing notifications row, marked with a tick.
-        var notifyConsent = SettingsKit.Row(Strings.Get("settings.notifications.pairing"));
+        var notifyConsent = PanelKit.Row(Strings.Get("settings.notifications.pairing"));
         var notifyTick = new TextBlock { Text = "\uE73E", Style = Ui.IconStyle, FontSize = 14, Margin = new(0, 8, 16, 8), VerticalAlignment = VerticalAlignment.Center };
         Grid.SetColumn(notifyTick, 1);
         notifyConsent.Children.Add(notifyTick);
-        return SettingsKit.Page(SectionTitle(SettingsSection.General),
+        return PanelKit.Page(SectionTitle(SettingsSection.General),
         [
-            SettingsKit.Card(
-                SettingsKit.Row(Strings.Get("settings.general.appearance"), control: appearance),
-                SettingsKit.Row(Strings.Get("settings.general.language"), control: languages),
+            PanelKit.Card(
+                PanelKit.Row(Strings.Get("settings.general.appearance"), control: appearance),
+                PanelKit.Row(Strings.Get("settings.general.language"), control: languages),
                 restart,
-                SettingsKit.Row(Strings.Get("settings.general.name"), control: computerName)),
-            SettingsKit.Header(Strings.Get("settings.general.notificationArea")),
-            SettingsKit.Card(
-                SettingsKit.SwitchRow(Strings.Get("settings.general.showIcon"), "ShowTrayIcon"),
-                SettingsKit.Row(Strings.Get("settings.general.keepRunning"), control: keepRunning),
-                SettingsKit.Row(Strings.Get("settings.general.openAtLogin"), control: openAtLogin)),
-            SettingsKit.Footer(Strings.Get("settings.general.keepRunning.help")),
-            SettingsKit.Footer(Strings.Get("limits.asleep")),
-            SettingsKit.Header(Strings.Get("power.title")),
-            SettingsKit.Card(SettingsKit.Row(Strings.Get("power.preventSleep"), control: AutomationIds.Id(SettingsKit.Switch("KeepAwake"), "Settings.KeepAwake"))),
-            SettingsKit.Footer(Strings.Get("power.help")),
-            SettingsKit.Footer(Strings.Get("power.honest")),
-            SettingsKit.Header(Strings.Get("settings.notifications.title")),
-            SettingsKit.Card(
+                PanelKit.Row(Strings.Get("settings.general.name"), control: computerName)),
+            PanelKit.Header(Strings.Get("settings.general.notificationArea")),
+            PanelKit.Card(
+                PanelKit.SwitchRow(Strings.Get("settings.general.showIcon"), "ShowTrayIcon"),
+                PanelKit.Row(Strings.Get("settings.general.keepRunning"), control: keepRunning),
+                PanelKit.Row(Strings.Get("settings.general.openAtLogin"), control: openAtLogin)),
+            PanelKit.Footer(Strings.Get("settings.general.keepRunning.help")),
+            PanelKit.Footer(Strings.Get("limits.asleep")),
+            PanelKit.Header(Strings.Get("power.title")),
+            PanelKit.Card(PanelKit.Row(Strings.Get("power.preventSleep"), control: AutomationIds.Id(PanelKit.Switch("KeepAwake"), "Settings.KeepAwake"))),
+            PanelKit.Footer(Strings.Get("power.help")),
+            PanelKit.Footer(Strings.Get("power.honest")),
+            PanelKit.Header(Strings.Get("settings.notifications.title")),
+            PanelKit.Card(
                 notifyConsent,
-                SettingsKit.SwitchRow(Strings.Get("settings.notifications.requests"), "NotifyRequests"),
-                SettingsKit.SwitchRow(Strings.Get("settings.notifications.completed"), "NotifyCompleted"),
-                SettingsKit.SwitchRow(Strings.Get("settings.notifications.attention"), "NotifyAttention"),
-                SettingsKit.SwitchRow(Strings.Get("settings.notifications.names"), "NotifyNames")),
-            SettingsKit.Header(Strings.Get("about.help")),
-            SettingsKit.Card(
-                SettingsKit.Row(Strings.Get("About_WelcomeGuide"), control: SettingsKit.Button(Strings.Get("About_WelcomeGuide"), () => WelcomeWindow.ShowSingle())),
-                SettingsKit.Row(Strings.Get("settings.general.help"), control: SettingsKit.Button(Strings.Get("about.help"), () => Website.Open(Website.Page.Help))),
-                SettingsKit.Row(Strings.Get("menu.suggest"), control: SettingsKit.Button(Strings.Get("menu.suggest"), DirectApp.SuggestFeature))),
+                PanelKit.SwitchRow(Strings.Get("settings.notifications.requests"), "NotifyRequests"),
+                PanelKit.SwitchRow(Strings.Get("settings.notifications.completed"), "NotifyCompleted"),
+                PanelKit.SwitchRow(Strings.Get("settings.notifications.attention"), "NotifyAttention"),
+                PanelKit.SwitchRow(Strings.Get("settings.notifications.names"), "NotifyNames")),
+            PanelKit.Header(Strings.Get("about.help")),
+            PanelKit.Card(
+                PanelKit.Row(Strings.Get("About_WelcomeGuide"), control: PanelKit.Button(Strings.Get("About_WelcomeGuide"), () => WelcomeWindow.ShowSingle())),
+                PanelKit.Row(Strings.Get("settings.general.help"), control: PanelKit.Button(Strings.Get("about.help"), () => Website.Open(Website.Page.Help))),
+                PanelKit.Row(Strings.Get("menu.suggest"), control: PanelKit.Button(Strings.Get("menu.suggest"), DirectApp.SuggestFeature))),
             .. (DirectApp.Updates?.SettingsSection() ?? []),
             .. InstallationIdSettings.Section(),
         ]);
@@ -290,8 +291,8 @@ public sealed class SettingsWindow : Window
     FrameworkElement NetworkPage()
     {
         var settings = Model?.Settings;
-        var visible = Kit.Toggle(settings?.LanVisible ?? false, on => Change(new() { LanVisible = on }));
-        var nearby = Kit.Toggle(settings?.LanBrowse == true, on => Change(new() { LanBrowse = on }));
+        var visible = PanelKit.Toggle(settings?.LanVisible ?? false, on => Change(new() { LanVisible = on }));
+        var nearby = PanelKit.Toggle(settings?.LanBrowse == true, on => Change(new() { LanBrowse = on }));
 
         // How long an approval stays valid, from the service's own list; any other stored value shows the
         // default until a choice is made.
@@ -342,8 +343,8 @@ public sealed class SettingsWindow : Window
         AutomationProperties.SetName(number, Strings.Get("settings.network.port"));
         var port2 = new StackPanel { Orientation = Orientation.Horizontal, Children = { automatic, number } };
 
-        var internet = Kit.Toggle(settings?.InternetReachable == true, on => Change(new() { InternetReachable = on }));
-        var pairForMe = Kit.Toggle(settings?.PairingServiceEnabled == true, on =>
+        var internet = PanelKit.Toggle(settings?.InternetReachable == true, on => Change(new() { InternetReachable = on }));
+        var pairForMe = PanelKit.Toggle(settings?.PairingServiceEnabled == true, on =>
         {
             // Turning the pairing service on here also records that it was accepted.
             if (on) Preferences.Shared.PairingServiceAccepted = true;
@@ -357,31 +358,31 @@ public sealed class SettingsWindow : Window
             : Model.ServiceSwitchedOff ? Strings.Get("settings.network.reachable.serviceOff")
             : null;
         internet.IsEnabled = internetHelp is null;
-        var info = SettingsKit.Button(Strings.Get("service.learnMore"), () => PairingWindow.ServiceSheet(this));
+        var info = PanelKit.Button(Strings.Get("service.learnMore"), () => PairingWindow.ServiceSheet(this));
 
-        return SettingsKit.Page(SectionTitle(SettingsSection.Network),
+        return PanelKit.Page(SectionTitle(SettingsSection.Network),
         [
-            SettingsKit.Header(Strings.Get("settings.network.local")),
+            PanelKit.Header(Strings.Get("settings.network.local")),
             Note(Strings.Get("settings.network.firewall")),
-            SettingsKit.Card(
-                SettingsKit.Row(Strings.Get("settings.network.visible"), control: visible),
-                SettingsKit.Row(Strings.Get("settings.network.lookNearby"), control: nearby),
-                SettingsKit.Row(Strings.Get("settings.network.approvalWindow"), control: window)),
-            SettingsKit.Footer(Strings.Get("settings.network.local.help")),
+            PanelKit.Card(
+                PanelKit.Row(Strings.Get("settings.network.visible"), control: visible),
+                PanelKit.Row(Strings.Get("settings.network.lookNearby"), control: nearby),
+                PanelKit.Row(Strings.Get("settings.network.approvalWindow"), control: window)),
+            PanelKit.Footer(Strings.Get("settings.network.local.help")),
 
-            SettingsKit.Header(Strings.Get("settings.service.title")),
-            SettingsKit.Card(
-                SettingsKit.Row(Strings.Get("settings.service.enabled"), Strings.Get("settings.service.enabled.help"), pairForMe),
-                SettingsKit.Row(Strings.Get("service.title"), control: info)),
-            SettingsKit.Footer(Strings.Get("settings.service.help")),
+            PanelKit.Header(Strings.Get("settings.service.title")),
+            PanelKit.Card(
+                PanelKit.Row(Strings.Get("settings.service.enabled"), Strings.Get("settings.service.enabled.help"), pairForMe),
+                PanelKit.Row(Strings.Get("service.title"), control: info)),
+            PanelKit.Footer(Strings.Get("settings.service.help")),
 
-            SettingsKit.Header(Strings.Get("settings.network.internet.title")),
-            SettingsKit.Card(
-                SettingsKit.Row(Strings.Get("settings.network.reachable"), control: internet),
-                SettingsKit.Row(Strings.Get("settings.network.port"), control: port2),
+            PanelKit.Header(Strings.Get("settings.network.internet.title")),
+            PanelKit.Card(
+                PanelKit.Row(Strings.Get("settings.network.reachable"), control: internet),
+                PanelKit.Row(Strings.Get("settings.network.port"), control: port2),
                 PortMappingRow()),
-            SettingsKit.Footer(internetHelp ?? Strings.Get("settings.network.reachable.help")),
-            SettingsKit.Footer(Strings.Get("limits.router")),
+            PanelKit.Footer(internetHelp ?? Strings.Get("settings.network.reachable.help")),
+            PanelKit.Footer(Strings.Get("limits.router")),
         ]);
     }
 
@@ -399,7 +400,7 @@ public sealed class SettingsWindow : Window
         // `wasOn` turns true once the mapping has been in any state other than off or removed, so "removed" is
         // only said when the mapping actually ended.
         CheckBox toggle = null;
-        toggle = Kit.Toggle(settings?.PortMappingEnabled == true, on =>
+        toggle = PanelKit.Toggle(settings?.PortMappingEnabled == true, on =>
         {
             if (!on)
             {
@@ -445,7 +446,7 @@ public sealed class SettingsWindow : Window
             model.Service.PortMappingChanged -= changed;
             model.Service.StatusChanged -= listeningChanged;
         };
-        var row = SettingsKit.Row(Strings.Get("settings.network.portMapping"), Strings.Get("settings.network.portMapping.help"), toggle);
+        var row = PanelKit.Row(Strings.Get("settings.network.portMapping"), Strings.Get("settings.network.portMapping.help"), toggle);
         return new StackPanel { Children = { row, status } };
     }
 
@@ -476,13 +477,13 @@ public sealed class SettingsWindow : Window
         switch (mapping.State)
         {
             case PortMappingState.Off:
-                if (wasOn) yield return SettingsKit.Footer(Strings.Get("portMapping.removed"));
+                if (wasOn) yield return PanelKit.Footer(Strings.Get("portMapping.removed"));
                 break;
             case PortMappingState.Asking:
-                yield return SettingsKit.Footer(Strings.Get("portMapping.status.asking"));
+                yield return PanelKit.Footer(Strings.Get("portMapping.status.asking"));
                 break;
             case PortMappingState.Mapped:
-                if (externalPort is { } port) yield return SettingsKit.Footer(Strings.Format("portMapping.status.mapped", port));
+                if (externalPort is { } port) yield return PanelKit.Footer(Strings.Format("portMapping.status.mapped", port));
 
                 string shown = mapping.ExternalAddress;
                 if (shown is not null)
@@ -490,25 +491,25 @@ public sealed class SettingsWindow : Window
                     var copy = AutomationIds.Id(Kit.CopyButton(() => shown), "Settings.PortMappingCopy");
                     copy.HorizontalAlignment = HorizontalAlignment.Left;
                     copy.Margin = new(2, 4, 0, 0);
-                    yield return SettingsKit.Footer(Strings.Format("portMapping.status.mapped.address", shown));
+                    yield return PanelKit.Footer(Strings.Format("portMapping.status.mapped.address", shown));
                     yield return copy;
                 }
 
                 // This line uses the client library's string table, not the app's T alias.
-                if (mapping.LifetimeRemainingSecs is { } seconds) yield return SettingsKit.Footer(BrivaTia.Client.Resources.Strings.Format("portMapping.status.lifetime", Words.Duration(seconds)));
-                if (mapping.PortDiffers && externalPort is { } other) yield return SettingsKit.Footer(Strings.Format("portMapping.status.otherPort", other));
-                if (mapping.Changed) yield return SettingsKit.Footer(Strings.Get("portMapping.status.changed"));
-                yield return SettingsKit.Footer(Strings.Get("portMapping.status.notTested"));
+                if (mapping.LifetimeRemainingSecs is { } seconds) yield return PanelKit.Footer(BrivaTia.Client.Resources.Strings.Format("portMapping.status.lifetime", Words.Duration(seconds)));
+                if (mapping.PortDiffers && externalPort is { } other) yield return PanelKit.Footer(Strings.Format("portMapping.status.otherPort", other));
+                if (mapping.Changed) yield return PanelKit.Footer(Strings.Get("portMapping.status.changed"));
+                yield return PanelKit.Footer(Strings.Get("portMapping.status.notTested"));
                 break;
             case PortMappingState.Unsupported:
-                yield return SettingsKit.Footer(Strings.Get("portMapping.status.unsupported"));
+                yield return PanelKit.Footer(Strings.Get("portMapping.status.unsupported"));
                 break;
             case PortMappingState.BehindAnotherNat:
-                yield return SettingsKit.Footer(Strings.Get("portMapping.status.behindAnotherNat"));
+                yield return PanelKit.Footer(Strings.Get("portMapping.status.behindAnotherNat"));
                 break;
             case PortMappingState.Failed:
-                yield return SettingsKit.Footer(Strings.Get("portMapping.status.failed"));
-                if (mapping.LastError?.Message is { Length: > 0 } detail) yield return SettingsKit.Footer(detail);
+                yield return PanelKit.Footer(Strings.Get("portMapping.status.failed"));
+                if (mapping.LastError?.Message is { Length: > 0 } detail) yield return PanelKit.Footer(detail);
                 break;
         }
 
@@ -524,7 +525,7 @@ public sealed class SettingsWindow : Window
                     => Strings.Format("portMapping.listening", want),
                 _ => Strings.Format("portMapping.manualRule", want, want),
             };
-        yield return SettingsKit.Footer(recovery);
+        yield return PanelKit.Footer(recovery);
     }
 
     // The port this program receives on: the service's reported listening port when it is a valid one, else the
@@ -537,7 +538,7 @@ public sealed class SettingsWindow : Window
     FrameworkElement TransfersPage()
     {
         var folder = Model?.Settings?.DownloadDir;
-        var placeText = AutomationIds.Id(SettingsKit.Secondary(folder ?? Strings.New("settings.receiving.notSet"), 0, 2), "Settings.DownloadDir");
+        var placeText = AutomationIds.Id(PanelKit.Secondary(folder ?? Strings.New("settings.receiving.notSet"), 0, 2), "Settings.DownloadDir");
         placeText.TextTrimming = TextTrimming.CharacterEllipsis;
         placeText.TextWrapping = TextWrapping.NoWrap;
         placeText.ToolTip = folder;
@@ -549,11 +550,11 @@ public sealed class SettingsWindow : Window
         }
 
         // Show-in-folder is offered only once a folder is set.
-        var place = SettingsKit.Row(Strings.Get("settings.transfers.saveTo"), control: folder is null
-            ? SettingsKit.Buttons(AutomationIds.Id(SettingsKit.Button(Strings.Get("send.chooseFolder"), ChooseFolder), "Settings.ChooseDownloadDir"))
-            : SettingsKit.Buttons(
-                SettingsKit.Button(Strings.Get("transfer.showInFolder"), () => Reveal(folder)),
-                AutomationIds.Id(SettingsKit.Button(Strings.Get("common.change"), ChooseFolder), "Settings.ChooseDownloadDir")));
+        var place = PanelKit.Row(Strings.Get("settings.transfers.saveTo"), control: folder is null
+            ? PanelKit.Buttons(AutomationIds.Id(PanelKit.Button(Strings.Get("send.chooseFolder"), ChooseFolder), "Settings.ChooseDownloadDir"))
+            : PanelKit.Buttons(
+                PanelKit.Button(Strings.Get("transfer.showInFolder"), () => Reveal(folder)),
+                AutomationIds.Id(PanelKit.Button(Strings.Get("common.change"), ChooseFolder), "Settings.ChooseDownloadDir")));
         ((StackPanel)place.Children[0]).Children.Add(placeText);
 
         var settings = Model?.Settings;
@@ -563,11 +564,11 @@ public sealed class SettingsWindow : Window
             if (collisionBox.SelectedValue is CollisionRule rule && rule != Model?.Settings?.CollisionRule)
                 Change(new() { CollisionRule = rule });
         };
-        var collision = SettingsKit.Row(Strings.Get("settings.transfers.collision"), control: collisionBox);
+        var collision = PanelKit.Row(Strings.Get("settings.transfers.collision"), control: collisionBox);
         // Keeping dates defaults to on when the snapshot is missing, since only an explicit false
         // turns it off.
-        var dates = Kit.Toggle(settings?.PreserveMtime != false, on => Change(new() { PreserveMtime = on }));
-        var partial = Kit.Toggle(settings?.KeepPartialOnCancel == true, on => Change(new() { KeepPartialOnCancel = on }));
+        var dates = PanelKit.Toggle(settings?.PreserveMtime != false, on => Change(new() { PreserveMtime = on }));
+        var partial = PanelKit.Toggle(settings?.KeepPartialOnCancel == true, on => Change(new() { KeepPartialOnCancel = on }));
 
         // A limit is on when its stored byte count is positive; turning it on sends the typed
         // number in units, turning it off sends the "none" change from the given builder.
@@ -578,7 +579,7 @@ public sealed class SettingsWindow : Window
             var number = AutomationIds.Id(new TextBox { Width = 80, Text = on ? WholeText(bytes!.Value, unit) : "10" }, id + "Value");
             // If the box holds invalid text when switched on, WholeBytes gives null and the "none"
             // change is sent although the switch shows on.
-            var toggle = AutomationIds.Id(Kit.Toggle(on, value => Change(change(value ? WholeBytes(number.Text, unit) : null))), id);
+            var toggle = AutomationIds.Id(PanelKit.Toggle(on, value => Change(change(value ? WholeBytes(number.Text, unit) : null))), id);
             number.IsEnabled = on;
             toggle.Click += (_, _) => number.IsEnabled = toggle.IsChecked == true;
             void Commit()
@@ -627,50 +628,50 @@ public sealed class SettingsWindow : Window
         };
 
         // Asking before receiving defaults to on when the snapshot is missing.
-        var alwaysAsk = AutomationIds.Id(Kit.Toggle(settings?.AskBeforeReceiving != false, on => Change(new() { AskBeforeReceiving = on })), "Settings.AskBeforeReceiving");
-        var autoTrusted = AutomationIds.Id(Kit.Toggle(settings?.AutoAcceptTrusted == true, on => Change(new() { AutoAcceptTrusted = on })), "Settings.AutoAcceptTrusted");
-        var autoText = AutomationIds.Id(Kit.Toggle(settings?.AutoAcceptText == true, on => Change(new() { AutoAcceptText = on })), "Settings.AutoAcceptText");
+        var alwaysAsk = AutomationIds.Id(PanelKit.Toggle(settings?.AskBeforeReceiving != false, on => Change(new() { AskBeforeReceiving = on })), "Settings.AskBeforeReceiving");
+        var autoTrusted = AutomationIds.Id(PanelKit.Toggle(settings?.AutoAcceptTrusted == true, on => Change(new() { AutoAcceptTrusted = on })), "Settings.AutoAcceptTrusted");
+        var autoText = AutomationIds.Id(PanelKit.Toggle(settings?.AutoAcceptText == true, on => Change(new() { AutoAcceptText = on })), "Settings.AutoAcceptText");
         var autoMax = LimitBox(settings?.AutoAcceptMaxBytes, MB, "Settings.AutoAcceptMax", Strings.New("settings.receiving.sizeUnit"),
             value => value.HasValue ? new() { AutoAcceptMaxBytes = value } : new() { NoAutoAcceptMaxBytes = true });
         var autoTotal = LimitBox(settings?.AutoAcceptBudgetBytes, MB, "Settings.AutoAcceptBudget", Strings.New("settings.receiving.sizeUnit"),
             value => value.HasValue ? new() { AutoAcceptBudgetBytes = value } : new() { NoAutoAcceptBudgetBytes = true });
         UIElement[] receiving =
         [
-            SettingsKit.Header(Strings.New("settings.receiving.automatic")),
-            SettingsKit.Card(
-                SettingsKit.Row(Strings.Get("settings.transfers.askBeforeReceiving"), control: alwaysAsk),
-                SettingsKit.Row(Strings.New("settings.receiving.autoAcceptTrusted"), control: autoTrusted),
-                SettingsKit.Row(Strings.New("settings.receiving.autoAcceptText"), control: autoText),
-                SettingsKit.Row(Strings.New("settings.receiving.maxSize"), control: autoMax),
-                SettingsKit.Row(Strings.New("settings.receiving.budget"), control: autoTotal),
-                SettingsKit.Row(Strings.New("settings.receiving.openFolder"), control: AutomationIds.Id(Kit.Toggle(settings?.OpenFolderAfterReceive == true, on => Change(new() { OpenFolderAfterReceive = on })), "Settings.OpenFolderAfterReceive"))),
-            SettingsKit.Footer(Strings.New("settings.receiving.help")),
+            PanelKit.Header(Strings.New("settings.receiving.automatic")),
+            PanelKit.Card(
+                PanelKit.Row(Strings.Get("settings.transfers.askBeforeReceiving"), control: alwaysAsk),
+                PanelKit.Row(Strings.New("settings.receiving.autoAcceptTrusted"), control: autoTrusted),
+                PanelKit.Row(Strings.New("settings.receiving.autoAcceptText"), control: autoText),
+                PanelKit.Row(Strings.New("settings.receiving.maxSize"), control: autoMax),
+                PanelKit.Row(Strings.New("settings.receiving.budget"), control: autoTotal),
+                PanelKit.Row(Strings.New("settings.receiving.openFolder"), control: AutomationIds.Id(PanelKit.Toggle(settings?.OpenFolderAfterReceive == true, on => Change(new() { OpenFolderAfterReceive = on })), "Settings.OpenFolderAfterReceive"))),
+            PanelKit.Footer(Strings.New("settings.receiving.help")),
         ];
 
-        return SettingsKit.Page(SectionTitle(SettingsSection.Transfers),
+        return PanelKit.Page(SectionTitle(SettingsSection.Transfers),
         [
-            SettingsKit.Header(Strings.Get("settings.transfers.receiving")),
-            SettingsKit.Card(
+            PanelKit.Header(Strings.Get("settings.transfers.receiving")),
+            PanelKit.Card(
                 place,
                 collision,
-                SettingsKit.Row(Strings.Get("settings.transfers.keepDates"), control: dates),
-                SettingsKit.Row(Strings.Get("settings.transfers.keepPartialOnCancel"), control: partial)),
-            SettingsKit.Footer(Strings.Get("settings.transfers.help")),
+                PanelKit.Row(Strings.Get("settings.transfers.keepDates"), control: dates),
+                PanelKit.Row(Strings.Get("settings.transfers.keepPartialOnCancel"), control: partial)),
+            PanelKit.Footer(Strings.Get("settings.transfers.help")),
 
             .. receiving,
 
-            SettingsKit.Header(Strings.Get("settings.transfers.speed")),
-            SettingsKit.Card(
-                SettingsKit.Row(Strings.Get("settings.transfers.limitUp"), control: LimitBox(settings?.SendLimitBps, Mbps, "Settings.LimitUp", Strings.Get("settings.transfers.limitUnit"),
+            PanelKit.Header(Strings.Get("settings.transfers.speed")),
+            PanelKit.Card(
+                PanelKit.Row(Strings.Get("settings.transfers.limitUp"), control: LimitBox(settings?.SendLimitBps, Mbps, "Settings.LimitUp", Strings.Get("settings.transfers.limitUnit"),
                     value => value.HasValue ? new() { SendLimitBps = value } : new() { ClearSendLimit = true })),
-                SettingsKit.Row(Strings.Get("settings.transfers.limitDown"), control: LimitBox(settings?.ReceiveLimitBps, Mbps, "Settings.LimitDown", Strings.Get("settings.transfers.limitUnit"),
+                PanelKit.Row(Strings.Get("settings.transfers.limitDown"), control: LimitBox(settings?.ReceiveLimitBps, Mbps, "Settings.LimitDown", Strings.Get("settings.transfers.limitUnit"),
                     value => value.HasValue ? new() { ReceiveLimitBps = value } : new() { ClearReceiveLimit = true })),
-                SettingsKit.Row(Strings.Get("settings.transfers.parallel"), control: parallel)),
-            SettingsKit.Footer(Strings.Get("limits.noRelay")),
+                PanelKit.Row(Strings.Get("settings.transfers.parallel"), control: parallel)),
+            PanelKit.Footer(Strings.Get("limits.noRelay")),
 
-            SettingsKit.Header(Strings.Get("guest.title")),
-            SettingsKit.Card(
-                SettingsKit.Row(Strings.Get("settings.guests.resume"), control: resume)),
+            PanelKit.Header(Strings.Get("guest.title")),
+            PanelKit.Card(
+                PanelKit.Row(Strings.Get("settings.guests.resume"), control: resume)),
         ]);
     }
 
@@ -727,28 +728,28 @@ public sealed class SettingsWindow : Window
         };
 
         // Removing every trusted device asks first, then revokes each one.
-        var removeAll = SettingsKit.Button(Strings.Get("settings.devices.removeAll"), RemoveAll);
+        var removeAll = PanelKit.Button(Strings.Get("settings.devices.removeAll"), RemoveAll);
         // False also when there is no model, since the lifted comparison with null gives false.
         removeAll.IsEnabled = Model?.Devices.Count > 0;
 
-        return SettingsKit.Page(SectionTitle(SettingsSection.Privacy),
+        return PanelKit.Page(SectionTitle(SettingsSection.Privacy),
         [
             .. Model is { } privacyModel ? new UIElement[]
             {
-                SettingsKit.Header(Strings.Get("settings.privacy.historyGroup")),
-                SettingsKit.Card(
-                    SettingsKit.Row(Strings.Get("settings.privacy.history"), control: HistorySettings.Retention(privacyModel, () => this)),
-                    SettingsKit.Row(Strings.Get("settings.privacy.clearHistory"), control: AutomationIds.Id(SettingsKit.Button(Strings.Get("settings.privacy.clearHistory"), () => HistoryActions.ClearAsync(privacyModel.Service, this)), "Settings.ClearHistory"))),
-                SettingsKit.Footer(Strings.Get("settings.privacy.history.help") + " " + Strings.Get("history.footer")),
+                PanelKit.Header(Strings.Get("settings.privacy.historyGroup")),
+                PanelKit.Card(
+                    PanelKit.Row(Strings.Get("settings.privacy.history"), control: HistorySettings.Retention(privacyModel, () => this)),
+                    PanelKit.Row(Strings.Get("settings.privacy.clearHistory"), control: AutomationIds.Id(PanelKit.Button(Strings.Get("settings.privacy.clearHistory"), () => HistoryActions.ClearAsync(privacyModel.Service, this)), "Settings.ClearHistory"))),
+                PanelKit.Footer(Strings.Get("settings.privacy.history.help") + " " + Strings.Get("history.footer")),
             } : [],
-            SettingsKit.Header(Strings.Get("settings.privacy.trust")),
-            SettingsKit.Card(SettingsKit.Row(Strings.Get("settings.devices.removeAll"), control: removeAll)),
-            SettingsKit.Header(Strings.Get("settings.privacy.security")),
-            SettingsKit.Card(
-                SettingsKit.Row(Strings.Get("settings.privacy.keyStore"), keyStore),
-                SettingsKit.Row(Strings.Get("settings.privacy.reset"), control: AutomationIds.Id(SettingsKit.Button(Strings.Get("settings.privacy.reset"), () => { if (Model is { } resetModel) IdentityReset.ResetAsync(resetModel, this); }), "Settings.ResetIdentity"))),
-            SettingsKit.Footer(Strings.Get("settings.privacy.facts")),
-            SettingsKit.Footer(Strings.Get("settings.privacy.limits")),
+            PanelKit.Header(Strings.Get("settings.privacy.trust")),
+            PanelKit.Card(PanelKit.Row(Strings.Get("settings.devices.removeAll"), control: removeAll)),
+            PanelKit.Header(Strings.Get("settings.privacy.security")),
+            PanelKit.Card(
+                PanelKit.Row(Strings.Get("settings.privacy.keyStore"), keyStore),
+                PanelKit.Row(Strings.Get("settings.privacy.reset"), control: AutomationIds.Id(PanelKit.Button(Strings.Get("settings.privacy.reset"), () => { if (Model is { } resetModel) IdentityReset.ResetAsync(resetModel, this); }), "Settings.ResetIdentity"))),
+            PanelKit.Footer(Strings.Get("settings.privacy.facts")),
+            PanelKit.Footer(Strings.Get("settings.privacy.limits")),
         ]);
     }
 
