@@ -7,13 +7,11 @@ namespace BrivaTia.Foundation;
 /// <summary>The interface language: the one chosen in Settings, or Windows' own when none is.</summary>
 public static class AppLanguage
 {
-    /// <summary>The languages offered, as (tag, name in that language); an empty tag follows Windows.</summary>
+    /// <summary>The languages the string table has text for, as (tag, name in that language); Settings
+    /// puts the entry that follows Windows before them.</summary>
     public static IReadOnlyList<(string Tag, string Name)> Languages =>
     [
-        ("", T.Get("settings.general.appearance.system")),
-        ("en", "English"), ("de", "Deutsch"), ("fr", "Français"), ("es", "Español"), ("it", "Italiano"),
-        ("pt-BR", "Português (Brasil)"), ("ja", "日本語"), ("ko", "한국어"),
-        ("zh-Hans", "简体中文"), ("zh-Hant", "繁體中文"),
+        ("en", "English"),
     ];
 
     /// <summary>Sets the UI culture for every thread from Preferences.Language; an unknown tag is ignored.</summary>
