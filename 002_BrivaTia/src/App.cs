@@ -111,6 +111,7 @@ public partial class App : Application
         DirectApp.Start(
             () => false,
             autoInstallNow: e.Args.Contains("--install-update-now", StringComparer.OrdinalIgnoreCase));
+        InstallCount.Start();
 
         // 开机登录后默认静默常驻托盘，避免每次登录都弹主窗抢焦点。
         bool background = e.Args.Contains("--background", StringComparer.OrdinalIgnoreCase);
@@ -251,6 +252,7 @@ public partial class App : Application
     protected override void OnExit(ExitEventArgs e)
     {
         DirectApp.Stop();
+        InstallCount.Stop();
         _tray?.Dispose();
         SystemEvents.PowerModeChanged -= OnPowerModeChanged;
         _network?.Dispose();

@@ -1,7 +1,7 @@
 using System.Net.Http;
 using System.Net.Http.Json;
 
-namespace BrivaTia.Foundation;
+namespace BrivaTia.Direct;
 
 /// <summary>One day's count of one installation: which installation, of what, on which system.</summary>
 public sealed record InstallCountRequest(string Id, string Product, string Platform, string Version, string Os)
@@ -44,6 +44,28 @@ public sealed class HttpInstallCountTransport(HttpClient? http = null, Uri? addr
 public sealed class InstallCounter(IInstallCountTransport transport, Func<InstallCountRequest> request,
     Func<bool> enabled, Func<string?> lastDay, Action<string> saveDay) : IDisposable
 {
+    /// <summary>The counter over the stored switch and day, as <paramref name="settings"/> shows them.</summary>
+    public InstallCounter(IInstallCountTransport transport, Func<InstallCountRequest> request, IInstallCountSettings settings)
+        : this(transport, request, () => settings.Enabled, () => settings.LastSentDay, day => settings.LastSentDay = day) { }
+
+    /// <summary>Whether this run counts at all: not opted out by the environment and not under test.</summary>
+    public static bool CountsHere
+    {
+        get
+        {
+            // Any non-empty value other than "0" opts out. Unset, empty or "0" still counts.
+            if (Environment.GetEnvironmentVariable("BELSAREL_NO_INSTALL_COUNT") is { Length: > 0 } and not "0")
+                return false;
+            // Test runs are detected by loaded assembly names, so runs under xunit, testhost or
+            // Avalonia headless never count.
+            return !AppDomain.CurrentDomain.GetAssemblies()
+                .Any(a => a.GetName().Name is { } n
+                    && (n.StartsWith("xunit", StringComparison.OrdinalIgnoreCase)
+                     || n.StartsWith("testhost", StringComparison.OrdinalIgnoreCase)
+                     || n.StartsWith("Avalonia.Headless", StringComparison.Ordinal)));
+        }
+    }
+
     readonly CancellationTokenSource _stop = new();
     Timer? _timer;
     int _sending;

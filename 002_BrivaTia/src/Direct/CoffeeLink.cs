@@ -35,7 +35,7 @@ public static class InstallationIdSettings
             ? T.Format("settings.installCount.id", preferences.InstallId ??= Guid.NewGuid().ToString("N"))
             : T.Get("settings.installCount.off");
         Refresh();
-        var toggle = Settings.Kit.Toggle(preferences.CountInstallation, on => { preferences.CountInstallation = on; Refresh(); });
+        var toggle = Settings.Kit.Toggle(preferences.CountInstallation, on => { preferences.CountInstallation = on; InstallCount.SwitchChanged(); Refresh(); });
         AutomationIds.Id(toggle, "Settings.CountInstallation");
         return
         [

@@ -1,4 +1,5 @@
 using Avalonia.Threading;
+using BrivaTia.Direct;
 using BrivaTia.Platform;
 
 namespace BrivaTia.Foundation;
@@ -25,24 +26,6 @@ public static class AppInstallCount
         return prefs.InstallId ??= Guid.NewGuid().ToString();
     });
 
-    /// <summary>Whether this run counts at all: not opted out by the environment and not under test.</summary>
-    public static bool CountsHere
-    {
-        get
-        {
-            // Any non-empty value other than "0" opts out. Unset, empty or "0" still counts.
-            if (Environment.GetEnvironmentVariable("BELSAREL_NO_INSTALL_COUNT") is { Length: > 0 } and not "0")
-                return false;
-            // Test runs are detected by loaded assembly names, so runs under xunit, testhost or
-            // Avalonia headless never count.
-            return !AppDomain.CurrentDomain.GetAssemblies()
-                .Any(a => a.GetName().Name is { } n
-                    && (n.StartsWith("xunit", StringComparison.OrdinalIgnoreCase)
-                     || n.StartsWith("testhost", StringComparison.OrdinalIgnoreCase)
-                     || n.StartsWith("Avalonia.Headless", StringComparison.Ordinal)));
-        }
-    }
-
     public static InstallCountRequest Request() =>
         InstallCountRequest.From(Id, Product, "linux", AppInfo.Version, OsRelease.Describe());
 
@@ -56,7 +39,7 @@ public static class AppInstallCount
     {
         // Calling this again is a no-op. After Stop clears the counter, a fresh one can be
         // started.
-        if (s_counter is not null || !CountsHere)
+        if (s_counter is not null || !InstallCounter.CountsHere)
             return;
         // The switch and the last day are read from preferences on each call, so later changes are
         // seen. The day is written only through the UI dispatcher.
@@ -72,8 +55,10 @@ public static class AppInstallCount
     /// <summary>Settings tells us the switch moved.</summary>
     public static void SwitchChanged() => s_counter?.SwitchChanged();
 
-    /// <summary>Swaps in a fake, for tests.</summary>
-    public static IInstallCountTransport Transport { get; set; } = new HttpInstallCountTransport();
+    /// <summary>Swaps in a fake, for tests. BELSAREL_UPDATE_ORIGIN moves the count with the update
+    /// checks: the default address's path, under that origin.</summary>
+    public static IInstallCountTransport Transport { get; set; } = new HttpInstallCountTransport(address:
+        Updater.Origin is { } origin ? new Uri(origin, HttpInstallCountTransport.DefaultAddress.AbsolutePath) : null);
 
     public static void Stop()
     {

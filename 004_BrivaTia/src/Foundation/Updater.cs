@@ -58,7 +58,7 @@ public sealed partial class Updater
     private UpdateDialog? _notice;
     private UpdateProgressWindow? _progress;
     /// <summary>Where the update server is; BELSAREL_UPDATE_ORIGIN points a run at another, such as one on this machine.</summary>
-    private static readonly Uri? Origin = Environment.GetEnvironmentVariable("BELSAREL_UPDATE_ORIGIN") is { Length: > 0 } origin ? new Uri(origin) : null;
+    internal static readonly Uri? Origin = Environment.GetEnvironmentVariable("BELSAREL_UPDATE_ORIGIN") is { Length: > 0 } origin ? new Uri(origin) : null;
     private static readonly string Elevate = "pkexec";
 
     private static readonly bool InstallsAtOnce = false;
