@@ -60,7 +60,7 @@ public sealed partial class FakeBeamService : BeamServiceBase
         {
             CoreVersion = "fake", ProtocolVersion = 1, DeviceId = id, Fingerprint = fingerprint,
             ShortId = ShortIdOf(fingerprint), Os = OperatingSystem.IsWindows() ? "windows" : "linux",
-            KeyStore = "os",
+            KeyStore = OperatingSystem.IsWindows() ? "windows_credential_manager" : "linux_secret_service",
         };
         if (!_o.SeedDevices) return;
         var now = BeamTime.Now();
@@ -194,8 +194,8 @@ public sealed partial class FakeBeamService : BeamServiceBase
     public override Task RenameDeviceAsync(string deviceId, string name, CancellationToken ct = default)
     {
         EnsureReady();
-        // An empty name goes back to the name the device gives itself.
-        ReplaceDevice(Device(deviceId) with { LocalName = name.Trim() });
+        // An empty or null name goes back to the name the device gives itself.
+        ReplaceDevice(Device(deviceId) with { LocalName = name?.Trim() ?? "" });
         return Task.CompletedTask;
     }
 
@@ -236,10 +236,10 @@ public sealed partial class FakeBeamService : BeamServiceBase
     {
         EnsureReady();
         var device = Device(deviceId);
-        // An empty folder goes back to the general download folder.
-        if (directory.Length > 0 && !Path.IsPathFullyQualified(directory))
+        // An empty or null folder goes back to the general download folder.
+        if (directory is { Length: > 0 } && !Path.IsPathFullyQualified(directory))
             throw Invalid("the folder must be an absolute path");
-        ReplaceDevice(device with { ReceiveDir = directory.Length > 0 ? directory : null });
+        ReplaceDevice(device with { ReceiveDir = directory is { Length: > 0 } ? directory : null });
         return Task.CompletedTask;
     }
 

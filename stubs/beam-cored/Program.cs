@@ -31,7 +31,8 @@ public static class Program
         // devices, so --reset-keep-devices has nothing to keep; --key-file is not used either.
         var reset = args.Contains("--reset-identity");
         if (reset && !store.Created) store.NewIdentity();
-        var core = new Core(store, wire, Option("--key-store") ?? "os", Option("--bind"));
+        // The stand-in keeps its keys in state.json whatever --key-store asks for, so its store is "file".
+        var core = new Core(store, wire, "file", Option("--bind"));
         using var term = PosixSignalRegistration.Create(PosixSignal.SIGTERM, c =>
         {
             c.Cancel = true;

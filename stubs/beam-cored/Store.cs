@@ -19,7 +19,7 @@ public sealed class Store(string file, JsonObject root)
     // (not negative), b bool; a trailing ? allows null.
     private static readonly (string Key, JsonNode? Default, string Kind)[] Table =
     [
-        ("format", 1, "i"), ("device_name", "", "s"), ("listen_port", 47470, "i"), ("lan_visible", false, "b"),
+        ("format", 1, "i"), ("device_name", null, "s?"), ("listen_port", 47470, "i"), ("lan_visible", false, "b"),
         ("download_dir", null, "s?"), ("collision_rule", "rename", "s"), ("approval_window_secs", 60, "i"),
         ("lan_browse", null, "b?"), ("preserve_mtime", true, "b"), ("send_limit_bps", null, "i?"), ("receive_limit_bps", null, "i?"),
         ("max_parallel_transfers", 4, "i"), ("keep_partial_on_cancel", false, "b"), ("port_mapping_enabled", false, "b"),

@@ -46,8 +46,12 @@ public static class MessageDialog
             button.Click += (_, _) => { answer.TrySetResult(b.Result); window.Close(); };
             return button;
         }).ToArray();
+        // The buttons wrap onto a second line when they are wider than the dialog, so none is cut off.
         var footer = DialogKit.Footer(out var footerRow);
-        DialogKit.FillFooter(footerRow, null, row);
+        var wrap = new WrapPanel { ItemSpacing = 8, LineSpacing = 8, HorizontalAlignment = HorizontalAlignment.Right };
+        wrap.Children.AddRange(row);
+        DockPanel.SetDock(wrap, Dock.Right);
+        footerRow.Children.Add(wrap);
         window.Content = DialogKit.Layout(body, footer);
         window.Closed += (_, _) => answer.TrySetResult(defaultResult);
         DialogKit.Present(window, owner);

@@ -277,6 +277,10 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         // This runs whether or not the restart threw, so the window always sees the state after
         // the attempt.
         Refresh();
+        // A failed start loaded no settings; a try that reaches Ready loads them, as App's start does.
+        if (!IsReady) return;
+        await LoadSettingsAsync();
+        await CheckPortMappingAsync();
     }
 
     /// <summary>

@@ -4,7 +4,7 @@ using BrivaTia.Client.Resources;
 
 namespace BrivaTia.ViewModels;
 
-public enum TransferList { Active, Queued, NeedsAttention, Completed }
+public enum TransferList { Active, Queued, Completed, NeedsAttention }
 
 /// JobId-oriented grouping summary: how many recipients this
 /// job has, how many delivered, how many are still open.
