@@ -21,3 +21,15 @@ internal static class UiThread
             AppBuilder.Configure<TestApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
     }
 }
+
+/// <summary>Keeps every test's data, settings and cache in a temporary folder, never in the real home.</summary>
+internal static class TemporaryHome
+{
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void Set()
+    {
+        var home = Directory.CreateTempSubdirectory("brivatia-tests-").FullName;
+        foreach (var name in new[] { "XDG_DATA_HOME", "XDG_CONFIG_HOME", "XDG_CACHE_HOME" })
+            Environment.SetEnvironmentVariable(name, Path.Combine(home, name));
+    }
+}
