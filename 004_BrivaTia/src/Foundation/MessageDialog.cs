@@ -48,7 +48,7 @@ public static class MessageDialog
         }).ToArray();
         // The buttons wrap onto a second line when they are wider than the dialog, so none is cut off.
         var footer = DialogKit.Footer(out var footerRow);
-        var wrap = new WrapPanel { ItemSpacing = 8, LineSpacing = 8, HorizontalAlignment = HorizontalAlignment.Right };
+        var wrap = new WrapPanel { ItemSpacing = 8, LineSpacing = 8, HorizontalAlignment = HorizontalAlignment.Right, ItemsAlignment = WrapPanelItemsAlignment.End };
         wrap.Children.AddRange(row);
         DockPanel.SetDock(wrap, Dock.Right);
         footerRow.Children.Add(wrap);
