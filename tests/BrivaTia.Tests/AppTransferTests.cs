@@ -1,4 +1,5 @@
 using Avalonia;
+using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Input;
@@ -119,15 +120,63 @@ public class AppTransferTests
     });
 
     [Fact]
-    public void APictureThatSaysItIsHugeOrIsNoPictureIsNotDecoded()
+    public Task TextSentToTwoDevicesCompletesOnBoth() => UiThread.Run(async () =>
     {
-        var folder = Directory.CreateTempSubdirectory().FullName;
-        byte[] huge = [137, 80, 78, 71, 13, 10, 26, 10, 0, 0, 0, 13, (byte)'I', (byte)'H', (byte)'D', (byte)'R', 0, 1, 0, 0, 0, 1, 0, 0, 8, 6, 0, 0, 0];
-        File.WriteAllBytes(Path.Combine(folder, "huge.png"), huge);
-        File.WriteAllText(Path.Combine(folder, "note.png"), "not a picture at all");
-        Assert.Null(Platform.Thumbnails.DecodeLimited(Path.Combine(folder, "huge.png"), 432));
-        Assert.Null(Platform.Thumbnails.DecodeLimited(Path.Combine(folder, "note.png"), 432));
+        var (service, model) = await Started();
+        await using var _ = service;
+        var to = model.Devices.Trusted.Where(d => d.Name is "Anna's MacBook" or "Office PC").Select(d => d.Id).ToList();
+        var preview = TextSendPreview.Open(model, SendItem.Of("Gate code 4711"), to[0], null);
+        await preview.Checked;
+        preview.Choices.Single(c => c.Device.Id == to[1]).Box.IsChecked = true;
+        Assert.True(await preview.Send());
+        await Until(() => to.All(id => service.Transfers.Any(t => t.DeviceId == id && t.Kind == TransferKind.Text && t.State == TransferState.Completed)));
+    });
+
+    /// <summary>A clipboard that has the focus and holds the given bytes as its picture.</summary>
+    sealed class PictureClipboard(byte[] png) : Platform.IClipboardAccess
+    {
+        public bool IsFocused => true;
+        public Task<string?> GetTextAsync() => Task.FromResult<string?>(null);
+        public Task<byte[]?> GetPngAsync() => Task.FromResult<byte[]?>(png);
+        public Task SetTextAsync(string text) => Task.CompletedTask;
     }
+
+    [Fact]
+    public Task AClipboardPictureThatSaysItIsHugeOrIsNoPictureIsRefused() => UiThread.Run(async () =>
+    {
+        var (service, model) = await Started();
+        await using var _ = service;
+        var window = new MainWindow(model);
+        window.Show();
+        await Until(() => model.CanSend);
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var told = Ask.Told = [];
+        var clipboard = TextFeature.ClipboardFor;
+        TextFeature.ClipboardFolder = Path.Combine(folder, "clipboard");
+        var paste = window.SendMenu.Items.OfType<MenuItem>().Single(i => AutomationProperties.GetAutomationId(i) == "menuSendClipboard");
+        try
+        {
+            // A PNG header that declares 65536 by 65536 pixels, then a 1 by 1 one without the PNG signature.
+            byte[] huge = [137, 80, 78, 71, 13, 10, 26, 10, 0, 0, 0, 13, (byte)'I', (byte)'H', (byte)'D', (byte)'R', 0, 1, 0, 0, 0, 1, 0, 0, 8, 6, 0, 0, 0];
+            byte[] unsigned = [0, 80, 78, 71, 13, 10, 26, 10, 0, 0, 0, 13, (byte)'I', (byte)'H', (byte)'D', (byte)'R', 0, 0, 0, 1, 0, 0, 0, 1, 8, 6, 0, 0, 0];
+            foreach (var png in new[] { huge, unsigned })
+            {
+                TextFeature.ClipboardFor = _ => new PictureClipboard(png);
+                var before = told.Count;
+                paste.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+                await Until(() => told.Count > before);
+            }
+            Assert.Equal([Strings.Get("text.clipboard.tooLarge"), Strings.Get("text.clipboard.empty")], told);
+            Assert.False(Directory.Exists(TextFeature.ClipboardFolder) && Directory.EnumerateFiles(TextFeature.ClipboardFolder).Any());
+        }
+        finally
+        {
+            Ask.Told = null;
+            TextFeature.ClipboardFolder = null;
+            TextFeature.ClipboardFor = clipboard;
+            window.Close();
+        }
+    });
 
     [Fact]
     public void OnlyALinkOnItsOwnIsALink()

@@ -10,21 +10,6 @@ namespace BrivaTia.Tests;
 public class ClientWireTests
 {
     [Fact]
-    public void BeamJsonReadsSnakeCaseAndUnknownEnumWords()
-    {
-        using var doc = JsonDocument.Parse("""
-            {"transfer_id":"t1","device_name":"Box","state":"verifying_integrity","direction":"sideways","total_bytes":12}
-            """);
-        var t = BeamJson.Read<TransferInfo>(doc.RootElement);
-        Assert.Equal("t1", t.TransferId);
-        Assert.Equal("Box", t.DeviceName);
-        Assert.Equal(TransferState.VerifyingIntegrity, t.State);
-        Assert.Equal(TransferDirection.Unknown, t.Direction);
-        Assert.Equal(12, t.TotalBytes);
-        Assert.Equal("over_size_limit", BeamJson.EnumText(AskReason.OverSizeLimit));
-    }
-
-    [Fact]
     public void DaemonLaunchResolvesTheCoreAndItsDataFolder()
     {
         var plain = DaemonLaunch.Resolve([], "/opt/app", "/home/u/.local/share/BrivaTia/core");

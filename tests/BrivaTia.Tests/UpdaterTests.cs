@@ -1,5 +1,7 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using BrivaTia.Direct;
 using BrivaTia.Foundation;
@@ -37,22 +39,50 @@ public class UpdaterTests
         public void Dispose() => _listener.Close();
     }
 
+    [DllImport("libc")]
+    static extern int kill(int pid, int signal);
+
     [Fact]
-    public async Task AManifestServedHereIsAvailableAndAnnouncedOnce()
+    public async Task AManifestServedHereIsAnnouncedByTheRunningApp()
     {
-        var manifest = """{"version":"2.5.0.1","displayVersion":"2.5","download":"/beam/download","minimumKernel":"5.4","packages":[]}""";
-        using var server = new LocalServer(new() { ["/beam/releases/linux-x64.json"] = System.Text.Encoding.UTF8.GetBytes(manifest) });
-        var checker = new UpdateChecker(new HttpClient(), UpdateManifest.ServerAddress("linux-x64", server.Origin),
-            UpdateManifest.Address("linux-x64", server.Origin), server.Origin);
-
-        var check = await checker.CheckAsync(new Version(2, 4, 1), "6.1.0-18-amd64");
-
-        Assert.Equal(UpdateStatus.Available, check.Status);
-        Assert.Equal("2.5", check.Update!.DisplayVersion);
-        Assert.Equal(new Uri(server.Origin, "/beam/download"), check.Update.Download);
-        var now = DateTimeOffset.UtcNow;
-        Assert.True(UpdateAnnouncement.ShouldAnnounce("2.5-1", false, null, null, true, now));
-        Assert.False(UpdateAnnouncement.ShouldAnnounce("2.5-1", false, "2.5-1", null, true, now));
+        var platform = "linux-" + RuntimeInformation.OSArchitecture.ToString().ToLowerInvariant();
+        var manifest = """{"version":"99.0.0.1","displayVersion":"99.0","download":"/beam/download","packages":[]}""";
+        using var server = new LocalServer(new() { [$"/beam/releases/{platform}.json"] = System.Text.Encoding.UTF8.GetBytes(manifest) });
+        // The app itself, since a test process never checks: on a display of its own, over the stand-in core,
+        // with its update origin on the server above and its own folders.
+        using var display = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -nolisten tcp")
+            { RedirectStandardOutput = true, RedirectStandardError = true })!;
+        display.BeginErrorReadLine();
+        var home = Directory.CreateTempSubdirectory().FullName;
+        var start = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "BrivaTia")) { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var argument in new[] { "--core", CoreDaemonTests.StandInCore(), "--data-dir", Path.Combine(home, "core"), "--ui-testing", home })
+            start.ArgumentList.Add(argument);
+        start.Environment.Remove("BELSAREL_NO_UPDATE_CHECK");
+        start.Environment.Remove("DBUS_SESSION_BUS_ADDRESS");
+        start.Environment["BELSAREL_UPDATE_ORIGIN"] = server.Origin.AbsoluteUri;
+        start.Environment["BELSAREL_NO_INSTALL_COUNT"] = "1";
+        foreach (var folder in new[] { "XDG_CONFIG_HOME", "XDG_CACHE_HOME", "XDG_DATA_HOME" })
+            start.Environment[folder] = Path.Combine(home, folder);
+        Process? app = null;
+        try
+        {
+            start.Environment["DISPLAY"] = ":" + await display.StandardOutput.ReadLineAsync();
+            app = Process.Start(start)!;
+            app.BeginOutputReadLine();
+            app.BeginErrorReadLine();
+            // The first check comes a minute after launch; what the app announces, it records.
+            var record = Path.Combine(home, "XDG_CONFIG_HOME", "BrivaTia", "updates.json");
+            await FakeBeamServiceTests.Until(() => UpdateRecord.Load(record).AnnouncedVersion == "99.0-1", 120);
+        }
+        finally
+        {
+            app?.Kill(entireProcessTree: true);
+            app?.WaitForExit();
+            app?.Dispose();
+            // SIGTERM, so the display takes its socket and lock file with it.
+            kill(display.Id, 15);
+            display.WaitForExit();
+        }
     }
 
     [Fact]
