@@ -61,6 +61,7 @@ public class UpdaterTests
         start.Environment.Remove("DBUS_SESSION_BUS_ADDRESS");
         start.Environment["BELSAREL_UPDATE_ORIGIN"] = server.Origin.AbsoluteUri;
         start.Environment["BELSAREL_NO_INSTALL_COUNT"] = "1";
+        start.Environment["HOME"] = home;
         foreach (var folder in new[] { "XDG_CONFIG_HOME", "XDG_CACHE_HOME", "XDG_DATA_HOME" })
             start.Environment[folder] = Path.Combine(home, folder);
         Process? app = null;
