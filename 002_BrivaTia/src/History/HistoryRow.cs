@@ -197,9 +197,9 @@ public sealed class HistoryRow : Border
         return FileIcons.TypeName(HistoryFilter.Names(entry).FirstOrDefault() ?? "", entry.Category == HistoryCategory.Folders);
     }
 
-    private static string Where(HistoryEntry entry) =>
-        entry.Direction == TransferDirection.Receive && entry.Destination is { Length: > 0 } destination
-            ? T.Format("history.savedIn", destination)
+    private static string? Where(HistoryEntry entry) =>
+        entry.Direction == TransferDirection.Receive
+            ? entry.Destination is { Length: > 0 } destination ? T.Format("history.savedIn", destination) : null
             : T.Format("transfer.to", entry.DeviceName);
 
     private static string Status(HistoryEntry entry)
