@@ -261,8 +261,7 @@ public sealed class DiagnosticsWindow : Window
         _body.Children.Add(SettingsKit.Header(title));
         _body.Children.Add(SettingsKit.Card(shown));
         // A blank line separates groups in the copied report.
-        _report.Add("");
-        _report.Add(title);
+        _report.InsertRange(_report.Count - shown.Length, new[] { "", title });
     }
 
     // A round status mark and a sentence; wrapping, because the sentence is short in one
