@@ -38,10 +38,11 @@ public sealed class PairingFlow
         // dialog about to disappear.
         if (_window == null || WindowClosing.IsClosingOrClosed(_window))
         {
-            _window = new PairingWindow(this);
+            var created = new PairingWindow(this);
+            _window = created;
             // Clearing the field on close lets the next call build a fresh window instead of
             // touching a closed one.
-            _window.Closed += (_, _) => _window = null;
+            created.Closed += (_, _) => { if (ReferenceEquals(_window, created)) _window = null; };
             // Falls back to the main window as owner when the caller gives none or an unusable
             // one; with neither, the dialog opens unowned.
             if ((WindowClosing.Owner(owner) ?? WindowClosing.Owner(Main.MainWindow.Current)) is { } main)
