@@ -771,12 +771,11 @@ public sealed class PairingWindow : Window
             ShowResult(earlier);
             return;
         }
-        // A verification already held is shown unless the window is on compare or waiting. Without
-        // one, the waiting pane shows the held state unless the window is on compare, waiting or
-        // done.
-        if (project?.Verification is { } shown && Step is not (PairingStep.Compare or PairingStep.Waiting))
+        // A verification already held is shown unless the window is on compare. Without one, the
+        // waiting pane shows the held state unless the window is on compare or done.
+        if (project?.Verification is { } shown && Step is not PairingStep.Compare)
             ShowCompare(shown);
-        else if (project?.Verification is null && Step is not (PairingStep.Compare or PairingStep.Waiting or PairingStep.Done))
+        else if (project?.Verification is null && Step is not (PairingStep.Compare or PairingStep.Done))
             ShowWaiting(StatusOf(project?.State ?? PairingState.Connecting));
     }
 
