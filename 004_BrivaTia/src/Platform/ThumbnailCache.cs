@@ -124,7 +124,10 @@ public static class ThumbnailCache
         { return true; }
         if (decimal.TryParse(text, NumberStyles.AllowDecimalPoint,
             CultureInfo.InvariantCulture, out var whole))
-        { seconds = (long)decimal.Truncate(whole); return true; }
+        {
+            if (decimal.Truncate(whole) > long.MaxValue) { return false; }
+            seconds = (long)decimal.Truncate(whole); return true;
+        }
         return false;
     }
 
