@@ -30,6 +30,22 @@ public class ClientWireTests
         var e = await Assert.ThrowsAnyAsync<BeamException>(() => client.StartAsync());
         Assert.Equal(ErrorCodes.VersionUnsupported, e.Code);
         Assert.Equal(CoreState.Failed, client.State);
+        // Starting again ends the core that failed the check rather than leaving it running.
+        await Assert.ThrowsAnyAsync<BeamException>(() => client.StartAsync());
+        Assert.True(host.Started[0].Exited.IsCompleted);
+        await client.DisposeAsync();
+    }
+
+    [Fact]
+    public async Task ARestartThatWaitsTooLongForTheKeyStoreFails()
+    {
+        using var host = new ScriptedHost("""{"t":"ready","protocol_min":1,"protocol_max":1}""",
+            """{"t":"evt","event":"key_store_waiting","data":{}}""");
+        var client = new DaemonClient(host, new DaemonClientOptions { RestartDelays = [], KeyStoreTimeout = TimeSpan.FromMilliseconds(100) });
+        await client.StartAsync();
+        host.Started[0].Crash();
+        await FakeBeamServiceTests.Until(() => client.State == CoreState.Failed);
+        Assert.Equal(ErrorCodes.KeyStoreUnavailable, client.Error?.Code);
         await client.DisposeAsync();
     }
 
@@ -45,14 +61,24 @@ public class ClientWireTests
         await client.DisposeAsync();
     }
 
-    /// <summary>A core in the test: it says the given ready line, then fails every request with not_found.</summary>
-    private sealed class ScriptedHost(string ready) : IDaemonHost
+    /// <summary>
+    /// A core in the test: each start says the next given line (the last one again once they run out),
+    /// then fails every request with not_found.
+    /// </summary>
+    private sealed class ScriptedHost(params string[] lines) : IDaemonHost
     {
-        public IDaemonProcess Start(Action<string> stderrLine) => new Process(ready);
+        public List<Process> Started { get; } = [];
+
+        public IDaemonProcess Start(Action<string> stderrLine)
+        {
+            var process = new Process(lines[Math.Min(Started.Count, lines.Length - 1)]);
+            Started.Add(process);
+            return process;
+        }
 
         public void Dispose() { }
 
-        private sealed class Process : IDaemonProcess
+        public sealed class Process : IDaemonProcess
         {
             private readonly AnonymousPipeServerStream _requests = new(PipeDirection.In);
             private readonly AnonymousPipeServerStream _answers = new(PipeDirection.Out);
@@ -86,6 +112,8 @@ public class ClientWireTests
             public Stream Output { get; }
             public Task<int> Exited => _exited.Task;
             public void Kill() { Input.Dispose(); _exited.TrySetResult(-1); }
+            /// <summary>Stops unasked, as a crash does: its output ends and it exits with 1.</summary>
+            public void Crash() { _answers.Dispose(); _exited.TrySetResult(1); }
             public Task StopAsync(TimeSpan grace) { Kill(); return Task.CompletedTask; }
             public void Dispose() { Input.Dispose(); Output.Dispose(); _requests.Dispose(); _answers.Dispose(); }
         }

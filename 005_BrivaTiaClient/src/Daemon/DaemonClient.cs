@@ -157,6 +157,8 @@ public sealed class DaemonClient : IAsyncDisposable
     /// </param>
     private async Task StartOnceAsync(CancellationToken ct, IReadOnlyList<string>? extraArguments = null)
     {
+        // A process left from an earlier start that failed its protocol check is ended first.
+        KillCurrent();
         var proc = extraArguments == null ? _host.Start(OnStderrLine) : _host.Start(OnStderrLine, extraArguments);
         int gen;
         CancellationTokenSource waiting;
@@ -187,6 +189,14 @@ public sealed class DaemonClient : IAsyncDisposable
             {
                 await StopProcessAsync().ConfigureAwait(false);
                 throw;
+            }
+            finally
+            {
+                lock (_lock)
+                {
+                    if (_readyWait == waiting) _readyWait = null;
+                    WaitingForKeyStore = false;
+                }
             }
         }
         var r = ReadyLine!.Value;
@@ -415,7 +425,13 @@ public sealed class DaemonClient : IAsyncDisposable
                 _log.Write("[app] core restarted");
                 return;
             }
-            catch (OperationCanceledException) { return; }
+            catch (OperationCanceledException)
+            {
+                // Without disposal, the wait ended because the key store was not unlocked in time.
+                if (!_life.IsCancellationRequested)
+                    SetState(CoreState.Failed, new BeamError("key_store_unavailable", "the key store was not unlocked in time"));
+                return;
+            }
             catch (BeamException e)
             {
                 _log.Write($"[app] restart failed: {e.Error}");
