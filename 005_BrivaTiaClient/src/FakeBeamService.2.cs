@@ -136,7 +136,7 @@ public sealed partial class FakeBeamService : BeamServiceBase
         {
             // A later opening changes the version, so an older timer does nothing, and only a
             // window still open is closed here.
-            if (version != _pairingWindowVersion || _pairingOpenUntil is not { } until || until < DateTime.UtcNow) return;
+            if (version != _pairingWindowVersion || _pairingOpenUntil is null) return;
             _pairingOpenUntil = null;
         }
         OnStatus(CurrentStatus());

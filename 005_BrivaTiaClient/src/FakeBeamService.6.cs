@@ -165,9 +165,8 @@ public sealed partial class FakeBeamService : BeamServiceBase
         await Delay(after.TotalMilliseconds, default);
         lock (Gate)
         {
-            // Nothing is closed if the window was reopened (its version changed), already closed,
-            // or its end already passed.
-            if (version != _pairingWindowVersion || _pairingOpenUntil is not { } until || until < DateTime.UtcNow)
+            // Nothing is closed if the window was reopened (its version changed) or already closed.
+            if (version != _pairingWindowVersion || _pairingOpenUntil is null)
                 return;
             _pairingOpenUntil = null;
         }
