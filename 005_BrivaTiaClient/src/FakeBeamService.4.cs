@@ -181,7 +181,7 @@ public sealed partial class FakeBeamService : BeamServiceBase {
             if (entry.EndedAt == 0) entry = entry with { EndedAt = BeamTime.Now() };
             // A text or link entry is forced to text content with the matching category, whatever
             // ContentKind it came with.
-            if (entry.Kind is HistoryKind.Text or HistoryKind.Link && entry.ContentKind != TransferKind.Text)
+            if (entry.Kind is HistoryKind.Text or HistoryKind.Link)
                 entry = entry with { ContentKind = TransferKind.Text,
                     Category = entry.Kind == HistoryKind.Link ? HistoryCategory.Links : HistoryCategory.Text };
             else if (entry.Category == 0) entry = entry with {
