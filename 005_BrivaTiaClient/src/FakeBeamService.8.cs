@@ -394,7 +394,7 @@ public sealed partial class FakeBeamService : BeamServiceBase
     {
         // Six digits, shown as "123 456".
         string code = RandomNumberGenerator.GetInt32(0, 1_000_000).ToString("D6");
-        lock (Gate) p.Code = code;
+        lock (Gate) { if (p.Ended) return; p.Code = code; }
         Update(p, PairingState.VerifyingDeviceIdentity);
         OnPairingVerify(new PairingVerification {
             PairingId = p.Id, DeviceId = p.Peer.DeviceId, Fingerprint = p.Peer.Fingerprint,

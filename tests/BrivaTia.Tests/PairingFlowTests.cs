@@ -49,6 +49,21 @@ public class PairingFlowTests
     });
 
     [Fact]
+    public async Task ARepairPairingDeclinedAtTheFirstComparisonAsksNoMore()
+    {
+        await using var service = new FakeBeamService(new FakeOptions { TimeScale = 0.1, IncomingPairingAfter = null, IncomingOfferAfter = null, SeedTransfers = false });
+        await service.StartAsync();
+        var asked = 0;
+        service.PairingVerify += (_, v) => { if (Interlocked.Increment(ref asked) == 1) _ = service.ConfirmPairingAsync(v.PairingId, false); };
+        // The ending RRR scripts a repair, which compares twice.
+        var id = await service.PairWithCodeAsync("012345-ACD-EFH-RRR");
+        await Until(() => service.GetPairing(id)?.Result is not null);
+        await Task.Delay(300);
+        Assert.Equal(1, asked);
+        Assert.Equal(PairingState.Failed, service.GetPairing(id)!.State);
+    }
+
+    [Fact]
     public Task AnIncomingRequestApprovedAddsTheDevice() => UiThread.Run(async () =>
     {
         await using var service = new FakeBeamService(new FakeOptions { TimeScale = 0.01, IncomingOfferAfter = null, SeedTransfers = false });
