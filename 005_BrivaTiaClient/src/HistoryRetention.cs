@@ -1,29 +1,37 @@
 namespace BrivaTia.Client;
 
-/// <summary>
-/// How long History keeps a completed transfer's <b>metadata</b>.
-/// </summary>
+/// <summary>The history keep-policy values; no enum, the wire value is the name.</summary>
 public static class HistoryRetention
 {
-    /// <summary>
-    /// These strings are the wire values that settings checks accept.
-    /// </summary>
     public const string Off = "off";
+
     public const string Days7 = "7d";
+
     public const string Days30 = "30d";
+
     public const string Days90 = "90d";
+
     public const string Forever = "forever";
 
-    /// <summary>The default keeps a month.</summary>
+    /// <summary>
+    /// Also the fallback Keep uses for an unknown value.
+    /// </summary>
     public const string Default = Days30;
 
     /// <summary>
-    /// Only these five values pass the settings check. Keep treats any other value as Default, 30
-    /// days.
+    /// Validation list for history_retention; a new policy must be added here and in Keep.
     /// </summary>
-    public static readonly IReadOnlyList<string> All = new[] { Off, Days7, Days30, Days90, Forever };
+    public static readonly IReadOnlyList<string> All =
+    [
+        Off,
+        Days7,
+        Days30,
+        Days90,
+        Forever,
+    ];
 
-    /// <summary>How long metadata is kept; <c>null</c> keeps it forever.</summary>
+    /// <summary>How long a time-closed log entry is kept under a policy: zero for off (never
+    /// keeps), null for forever, the named span otherwise. An unknown policy keeps 30 days.</summary>
     public static TimeSpan? Keep(string value) => value switch
     {
         Off => TimeSpan.Zero,
@@ -31,6 +39,6 @@ public static class HistoryRetention
         Days30 => TimeSpan.FromDays(30),
         Days90 => TimeSpan.FromDays(90),
         Forever => null,
-        _ => Keep(Default)
+        _ => Keep(Days30),
     };
 }

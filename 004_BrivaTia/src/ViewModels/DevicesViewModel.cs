@@ -1,90 +1,156 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+using Avalonia.Threading;
 using BrivaTia.Client;
 using BrivaTia.Client.Resources;
+using BrivaTia.Foundation;
 
 namespace BrivaTia.ViewModels;
 
-// One row in Devices.
-public sealed record DeviceItem
+/// <summary>This computer's own identity, for being compared at a glance.</summary>
+public sealed record ThisComputerItem(string Name, string Fingerprint, string ReachText);
+
+/// <summary>The devices, and the identity of this computer.</summary>
+public sealed class DevicesViewModel : ObservableObject
 {
-    public DeviceItem(string Id, string Name, string OsText, Reach Reach, int Waiting,
-        string Fingerprint, DateTimeOffset PairedOn, DateTimeOffset? LastConnected)
+    /// <summary>Who this app is acting as - its own fingerprint, and how it currently reaches people.</summary>
+    public ThisComputerItem ThisComputer { get => _thisComputer; private set => Set(ref _thisComputer, value); }
+    /// <summary>
+    /// Until the first Update this shows the machine name, an empty fingerprint and the toolbar's
+    /// off text.
+    /// </summary>
+    private ThisComputerItem _thisComputer
+        = new(Environment.MachineName, "", Strings.Get("status.toolbar.off"));
+
+    public ObservableCollection<DeviceItem> Trusted { get; } = new();
+    public ObservableCollection<NearbyItem> Nearby { get; } = new();
+
+    private bool _showsNearby;
+    public bool ShowsNearby { get => _showsNearby; private set => Set(ref _showsNearby, value); }
+    public bool HasDevices => Trusted.Count > 0;
+
+    private object? _selected;
+    public object? Selected { get => _selected; set => Set(ref _selected, value); }
+    /// <summary>
+    /// Null when this computer is selected or nothing is.
+    /// </summary>
+    public DeviceItem? SelectedDevice => Selected as DeviceItem;
+
+    /// <summary>
+    /// Rebuild every collection from one readout.
+    /// </summary>
+    internal void Update(BeamStatus status,
+        IReadOnlyList<TrustedDevice> devices, IReadOnlyList<NearbyDevice> nearby, IReadOnlyList<TransferInfo> transfers,
+        System.Func<string, DeviceReachability> reachability, IReadOnlyDictionary<string, ConnectUpdate>? connections = null)
     {
-        // Only the eight constructor values are set here; the later properties keep their defaults
-        // unless set through init.
-        this.Id = Id; this.Name = Name; this.OsText = OsText; this.Reach = Reach;
-        this.Waiting = Waiting; this.Fingerprint = Fingerprint;
-        this.PairedOn = PairedOn; this.LastConnected = LastConnected;
+        // This must be assigned before the selection is restored at the end, which re-points a
+        // selected ThisComputerItem at this new instance. An empty or missing device name falls
+        // back to the machine name, and a missing status gives an empty fingerprint.
+        ThisComputer = new ThisComputerItem(
+            string.IsNullOrEmpty(status?.DeviceName) ? Environment.MachineName : status!.DeviceName,
+            status?.Fingerprint ?? "",
+            ThisComputerReach(status));
+
+        // Sorted by name in the current culture, ignoring case, so "bob" still comes after
+        // "Alice".
+        var trusted = devices
+            .Select(d => Item(d, transfers, reachability, connections))
+            .OrderBy(d => d.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
+        // ReplaceWith's result decides whether HasDevices is announced below. HasDevices is
+        // computed from Trusted and has no setter, so nothing else raises it.
+        var changed = Trusted.ReplaceWith(trusted);
+
+        // Nearby devices that already map to a trusted device are left out, so a paired device is
+        // listed under Trusted and not again here.
+        Nearby.ReplaceWith(
+            nearby.Where(n => n.TrustedDeviceId is null)
+                  .Select(n => new NearbyItem(n.ShortId, n.Name)).ToList());
+
+        // With no status, the nearby section stays hidden.
+        ShowsNearby = status?.LanVisible ?? false;
+        // Skipped when the trusted list came out the same, so an unchanged readout raises nothing
+        // for HasDevices.
+        if (changed) Raise(nameof(HasDevices));
+
+        // Keep the selection pointed at the same thing rather than at a stale copy of it. A device that no longer
+        // exists leaves nothing selected.
+        if (Selected is DeviceItem chosen)
+            Selected = Trusted.FirstOrDefault(d => d.Id == chosen.Id);
+        else if (Selected is ThisComputerItem)
+            Selected = ThisComputer;
     }
 
-    public string Id { get; init; }
-    public string Name { get; init; }
-    public string OsText { get; init; }
-    public Reach Reach { get; init; }
-    public int Waiting { get; init; }
-    public string? Fingerprint { get; init; }
-    public DateTimeOffset PairedOn { get; init; }
-    public DateTimeOffset? LastConnected { get; init; }
-
-    // The key is the same; the fingerprint isn't -- reinstalled or a different machine.
-    public bool IdentityChanged { get; init; }
-    public string? SeenFingerprint { get; init; }
-    public string? SeenAddress { get; init; }
-
-    // Whether the peer can be reached now; null until that is known.
-    public bool? CanConnectNow { get; init; }
-
-    // On an identity change, or when the peer can't be reached now.
-    public bool NeedsPairAgain => IdentityChanged || CanConnectNow is false;
-
-    // The receive rules for this device and the folder it receives into.
-    public ReceivePolicy ReceivePolicy { get; init; } = ReceivePolicy.Default;
-    public string? ReceiveDir { get; init; }
-
-    // The peer's addresses and its latest connection state; empty and null until known.
-    public IReadOnlyList<string> Addresses { get; init; } = Array.Empty<string>();
-    /// <summary>
-    /// Compared with object.Equals, so null on both sides counts as equal.
-    /// </summary>
-    public ConnectUpdate? Connection { get; init; }
-
-    public string ReachText => DevicesViewModel.ReachText(Reach, Name);
-    public string ReachHelp => DevicesViewModel.ReachHelp(Reach);
-
-    /// <summary>
-    /// Null rather than a zero count when Waiting is zero or less.
-    /// </summary>
-    public string? WaitingText => Waiting > 0 ? Strings.Count("device.waitingCount", Waiting) : null;
-
-    /// <summary>
-    /// Addresses are compared element by element; a record's generated equality would compare the
-    /// list reference, so two items with equal address lists would be unequal.
-    /// </summary>
-    public bool Equals(DeviceItem? other) => other is not null
-        && Id == other.Id && Name == other.Name && OsText == other.OsText && Reach == other.Reach
-        && Waiting == other.Waiting && Fingerprint == other.Fingerprint && PairedOn == other.PairedOn
-        && LastConnected == other.LastConnected && IdentityChanged == other.IdentityChanged
-        && SeenFingerprint == other.SeenFingerprint && SeenAddress == other.SeenAddress
-        && CanConnectNow == other.CanConnectNow && ReceivePolicy == other.ReceivePolicy
-        && ReceiveDir == other.ReceiveDir && Addresses.SequenceEqual(other.Addresses)
-        && Equals(Connection, other.Connection);
-
-    /// <summary>
-    /// Hashes only fields that Equals also compares, so equal items always hash alike.
-    /// </summary>
-    public override int GetHashCode() => HashCode.Combine(Id, Name, Reach, Waiting,
-        IdentityChanged, CanConnectNow, ReceivePolicy, ReceiveDir);
-
-    /// <summary>
-    /// Yields only the eight constructor values; the later init properties are left out.
-    /// </summary>
-    public void Deconstruct(out string Id, out string Name, out string OsText, out Reach Reach, out int Waiting,
-        out string? Fingerprint, out DateTimeOffset PairedOn, out DateTimeOffset? LastConnected)
+    private static DeviceItem Item(TrustedDevice d, IReadOnlyList<TransferInfo> transfers,
+        System.Func<string, DeviceReachability> reachability, IReadOnlyDictionary<string, ConnectUpdate>? connections)
     {
-        Id = this.Id; Name = this.Name; OsText = this.OsText; Reach = this.Reach;
-        Waiting = this.Waiting; Fingerprint = this.Fingerprint;
-        PairedOn = this.PairedOn; LastConnected = this.LastConnected;
+        // Queued counts only this device's transfers whose state falls in the Queued list. Those
+        // to other devices and those in other states are not counted.
+        var item = new DeviceItem(
+            Id: d.DeviceId, Name: d.DisplayName, OsText: OsText(d.Os), Reach: ReachOf(reachability(d.DeviceId)),
+            Waiting: transfers.Count(t => t.DeviceId == d.DeviceId && TransfersViewModel.ListOf(t.State) == TransferList.Queued),
+            Fingerprint: d.Fingerprint, PairedOn: d.PairedOn, LastConnected: d.LastConnected)
+        {
+            // Any receive policy other than AlwaysAccept or Pause is shown as AskEveryTime. An
+            // empty seen address is turned into null, so it is not shown as a blank value.
+            IdentityChanged = IdentityChangedOf(d),
+            SeenFingerprint = d.Mismatch?.Fingerprint,
+            SeenAddress = d.Mismatch?.Address is { Length: > 0 } a ? a : null,
+            CanConnectNow = d.CanConnectNow,
+            ReceivePolicy = d.ReceivePolicy is ReceivePolicy.Auto ? d.ReceivePolicy : ReceivePolicy.Ask,
+            ReceiveDir = d.ReceiveDir,
+            Addresses = d.Addresses,
+            // The latest attempt to reach this device, when one is in flight or has just finished. Looked up by
+            // device, so a progress line arriving for someone else's row can never reach this one.
+            Connection = connections is not null && connections.TryGetValue(d.DeviceId, out var conn) ? conn : null,
+        };
+        return item;
     }
+
+    /// <summary>
+    /// Whether the device's stored identity no longer matches the one it showed - the only thing that lets this app
+    /// say the device's identity has changed, rather than that it cannot be reached or cannot be trusted.
+    /// </summary>
+    public static bool IdentityChangedOf(TrustedDevice device) =>
+        device.LastStatus == LastStatus.IdentityMismatch || device.Mismatch is not null;
+
+    /// <summary>How a device is reached, from the reachability the core reported for it.</summary>
+    public static Reach ReachOf(DeviceReachability reachability) => reachability.State switch
+    {
+        Reachability.LocalDirect => Reach.LocalDirect,
+        Reachability.InternetDirect => Reach.InternetDirect,
+        Reachability.NotReachable => Reach.NotReachable,
+        _ => Reach.Checking,
+    };
+
+    /// <summary>The row's status text - names the device rather than an opaque <c>ready</c>.</summary>
+    public static string ReachText(Reach reach, string device = "") => reach switch
+    {
+        Reach.LocalDirect => Strings.Get("status.localDirect"),
+        Reach.InternetDirect => Strings.Get("status.internetDirect"),
+        Reach.Checking => Strings.Format("state.checking", device),
+        _ => Strings.Get("status.notReachable"),
+    };
+
+    /// <summary>The tooltip on a row's status - what the badge means and how to get it back.</summary>
+    public static string ReachHelp(Reach reach) => Strings.Get(reach switch
+    {
+        Reach.LocalDirect => "status.localDirect.help",
+        Reach.InternetDirect => "status.internetDirect.help",
+        _ => "status.notReachable.help",
+    });
+
+    /// <summary>This computer's own reachability, short for a toolbar cell.</summary>
+    public static string ThisComputerReach(BeamStatus? status) =>
+        Strings.Get(status?.InternetReachable == true ? "status.toolbar.internet"
+                : status?.LanVisible == true ? "status.toolbar.local"
+                : "status.toolbar.off");
+
+    /// <summary>The platform, as a name rather than the key it is sent as.</summary>
+    public static string OsText(string? os) => os switch
+    {
+        "macos" => "macOS", "windows" => "Windows", "linux" => "Linux", _ => "",
+    };
 }
-
-// A peer heard on the LAN that isn't paired.
-public sealed record NearbyItem(string ShortId, string Name);
