@@ -46,12 +46,12 @@ public sealed partial class Core(Store store, Wire wire, string keyStore, string
         JsonObject? req = null;
         try { req = JsonNode.Parse(line) as JsonObject; }
         catch (JsonException) { }
-        if (req == null || Str(req, "t") != "req" || req["id"] is not JsonValue idValue || !idValue.TryGetValue<long>(out var id))
+        if (req == null || Text(req, "t") != "req" || req["id"] is not JsonValue idValue || !idValue.TryGetValue<long>(out var id))
         {
             Console.Error.WriteLine("ignored a line that is not a request: " + line);
             return;
         }
-        var method = Str(req, "method") ?? "";
+        var method = Text(req, "method") ?? "";
         lock (_gate)
         {
             var reply = new JsonObject { ["t"] = "res", ["id"] = id };
@@ -114,11 +114,11 @@ public sealed partial class Core(Store store, Wire wire, string keyStore, string
             => throw new Fail("not_found", $"no transfer has the id {Need(p, "transfer_id")}"),
         "create_connection_details" => new JsonObject { ["details"] = "beamc1." + Base64Url(Card(Addresses(p))) },
         "apply_connection_details" => throw new Fail("not_trusted", "pair with this device first: connection details only add "
-            + $"addresses to a trusted device, and {Str(Card(Need(p, "details"), "beamc1.", "connection details"), "k")} is none"),
+            + $"addresses to a trusted device, and {Text(Card(Need(p, "details"), "beamc1.", "connection details"), "k")} is none"),
         "open_pairing" => new JsonObject { ["seconds"] = OpenWindow(Int(p, "seconds") ?? 60) },
         "close_pairing" => ClosePairing(),
         "create_invitation" => CreateInvitation(p),
-        "pair_with_invitation" => throw Unreachable(Strs(Card(Need(p, "invitation"), "beam1.", "invitation"), "a") ?? []),
+        "pair_with_invitation" => throw Unreachable(Texts(Card(Need(p, "invitation"), "beam1.", "invitation"), "a") ?? []),
         "pair_with_nearby" => throw new Fail("not_found", $"no device nearby has the short id {Need(p, "short_id")}"),
         "pair_with_address" => throw Unreachable(Addresses(p) is { Count: > 0 } a ? a : throw Invalid("addresses are required")),
         "pair_with_code" => throw NoPeer(CheckCode(Need(p, "code"))),
@@ -131,7 +131,7 @@ public sealed partial class Core(Store store, Wire wire, string keyStore, string
         "list_history" => ListHistory(p),
         "remove_history_entry" => RemoveHistoryEntry(Need(p, "entry_id")),
         "clear_history" => ClearHistory(),
-        "retry_history_entry" => throw UnknownDevice(Str(HistoryEntry(Need(p, "entry_id")), "device_id") ?? ""),
+        "retry_history_entry" => throw UnknownDevice(Text(HistoryEntry(Need(p, "entry_id")), "device_id") ?? ""),
         "create_guest_invitation" => CreateGuestInvitation(p),
         "join_guest" => JoinGuest(p),
         "guest_send" or "end_guest_session" or "resume_guest_session"
@@ -203,7 +203,7 @@ public sealed partial class Core(Store store, Wire wire, string keyStore, string
 
     private JsonObject ResetIdentity(JsonObject p)
     {
-        if (Str(p, "confirm") != "reset_identity") throw Invalid("confirm must be \"reset_identity\"");
+        if (Text(p, "confirm") != "reset_identity") throw Invalid("confirm must be \"reset_identity\"");
         var old = store.DeviceId;
         // There are no trusted devices, so keep_devices has nothing to keep or drop.
         store.NewIdentity();
@@ -220,7 +220,7 @@ public sealed partial class Core(Store store, Wire wire, string keyStore, string
         var change = (JsonObject)p.DeepClone();
         var confirmed = Bool(change, "history_clear_confirmed") == true;
         change.Remove("history_clear_confirmed");
-        var historyOff = Str(change, "history_retention") == "off" && store.Text("history_retention") != "off" && store.History.Count > 0;
+        var historyOff = Text(change, "history_retention") == "off" && store.Text("history_retention") != "off" && store.History.Count > 0;
         if (historyOff && !confirmed) throw Invalid("switching the history off deletes it: send history_clear_confirmed");
         store.Merge(change);
         if (historyOff) ClearHistory();
@@ -233,9 +233,9 @@ public sealed partial class Core(Store store, Wire wire, string keyStore, string
     /// <summary>Checks a send or send_text and returns its first recipient.</summary>
     private static string Recipients(JsonObject p, bool text)
     {
-        var to = Strs(p, "device_ids") is { Count: > 0 } ids ? ids[0]
-            : Str(p, "device_id") is { Length: > 0 } one ? one : throw Invalid("device_id or device_ids is required");
-        if (!text && Strs(p, "paths") is not { Count: > 0 }) throw Invalid("paths are required");
+        var to = Texts(p, "device_ids") is { Count: > 0 } ids ? ids[0]
+            : Text(p, "device_id") is { Length: > 0 } one ? one : throw Invalid("device_id or device_ids is required");
+        if (!text && Texts(p, "paths") is not { Count: > 0 }) throw Invalid("paths are required");
         if (text && Need(p, "text").Length == 0) throw Invalid("the text is empty");
         if (text && Encoding.UTF8.GetByteCount(Need(p, "text")) > TextMaxBytes)
             throw new Fail("too_large", $"the text is larger than {TextMaxBytes} bytes");
@@ -292,7 +292,7 @@ public sealed partial class Core(Store store, Wire wire, string keyStore, string
         var compact = new string([.. text.Where(ch => !char.IsWhiteSpace(ch))]);
         if (!compact.StartsWith(prefix, StringComparison.Ordinal)) throw Invalid($"this is not {what} text (that starts with {prefix})");
         var card = FromBase64Url(compact[prefix.Length..].Split('.')[0]) ?? throw Invalid($"the {what} text is damaged");
-        if (Str(card, "k") == store.DeviceId) throw Invalid($"this is this computer's own {what} text");
+        if (Text(card, "k") == store.DeviceId) throw Invalid($"this is this computer's own {what} text");
         if (Long(card, "e") < DateTimeOffset.UtcNow.ToUnixTimeSeconds()) throw new Fail("expired", $"the {what} has expired");
         return card;
     }
@@ -362,7 +362,7 @@ public sealed partial class Core(Store store, Wire wire, string keyStore, string
 
     private JsonObject CreateGuestInvitation(JsonObject p)
     {
-        var via = Str(p, "via");
+        var via = Text(p, "via");
         if (via == "code") return CreatePairingCode();
         if (via is not ("text" or "nearby")) throw Invalid("\"via\" must be code, text or nearby");
         var card = Card(Addresses(p));
@@ -374,28 +374,28 @@ public sealed partial class Core(Store store, Wire wire, string keyStore, string
 
     private JsonObject JoinGuest(JsonObject p)
     {
-        var (code, invitation, shortId, addresses) = (Str(p, "code"), Str(p, "invitation"), Str(p, "short_id"), Addresses(p));
+        var (code, invitation, shortId, addresses) = (Text(p, "code"), Text(p, "invitation"), Text(p, "short_id"), Addresses(p));
         if (new object?[] { code, invitation, shortId, addresses }.Count(x => x != null) != 1)
             throw Invalid("give exactly one of code, invitation, short_id or addresses");
         if (code != null) throw NoPeer(CheckCode(code));
         if (shortId != null) throw new Fail("not_found", $"no device nearby has the short id {shortId}");
-        throw Unreachable(invitation == null ? addresses! : Strs(Card(invitation, "beamguest1.", "guest invitation"), "a") ?? []);
+        throw Unreachable(invitation == null ? addresses! : Texts(Card(invitation, "beamguest1.", "guest invitation"), "a") ?? []);
     }
 
     private JsonObject ListHistory(JsonObject p)
     {
-        var (query, direction, deviceId) = (Str(p, "query"), Str(p, "direction"), Str(p, "device_id"));
-        var (status, category, guest, since, until) = (Str(p, "status"), Str(p, "category"), Bool(p, "guest"), Long(p, "since"), Long(p, "until"));
+        var (query, direction, deviceId) = (Text(p, "query"), Text(p, "direction"), Text(p, "device_id"));
+        var (status, category, guest, since, until) = (Text(p, "status"), Text(p, "category"), Bool(p, "guest"), Long(p, "since"), Long(p, "until"));
         static long When(JsonObject e) => Long(e, "finished_at") ?? Long(e, "started_at") ?? 0;
-        static string Words(JsonObject e) => string.Join("\n", new[] { Str(e, "device_name"), Str(e, "text_excerpt") }
-            .Concat(Strs(e, "items") ?? []).Concat(Strs(e, "saved_as") ?? []));
+        static string Words(JsonObject e) => string.Join("\n", new[] { Text(e, "device_name"), Text(e, "text_excerpt") }
+            .Concat(Texts(e, "items") ?? []).Concat(Texts(e, "saved_as") ?? []));
         var all = store.History.OfType<JsonObject>().ToList();
         var matched = all.Where(e =>
             (query == null || Words(e).Contains(query, StringComparison.OrdinalIgnoreCase))
-            && (direction == null || (Str(e, "direction") ?? "receive") == direction)
-            && (deviceId == null || Str(e, "device_id") == deviceId)
-            && (status == null || Str(e, "status") == status)
-            && (category == null || Str(e, "category") == category)
+            && (direction == null || (Text(e, "direction") ?? "receive") == direction)
+            && (deviceId == null || Text(e, "device_id") == deviceId)
+            && (status == null || Text(e, "status") == status)
+            && (category == null || Text(e, "category") == category)
             && (guest == null || (Bool(e, "guest") ?? false) == guest)
             && (since == null || When(e) >= since) && (until == null || When(e) <= until))
             .OrderByDescending(When).ToList();
@@ -407,7 +407,7 @@ public sealed partial class Core(Store store, Wire wire, string keyStore, string
     }
 
     private JsonObject HistoryEntry(string entryId) =>
-        store.History.OfType<JsonObject>().FirstOrDefault(e => Str(e, "entry_id") == entryId)
+        store.History.OfType<JsonObject>().FirstOrDefault(e => Text(e, "entry_id") == entryId)
             ?? throw new Fail("not_found", $"no history entry has the id {entryId}");
 
     private JsonObject RemoveHistoryEntry(string entryId)
@@ -472,10 +472,10 @@ public sealed partial class Core(Store store, Wire wire, string keyStore, string
         catch (Exception e) when (e is FormatException or JsonException) { return null; }
     }
 
-    private static string? Str(JsonObject o, string key) =>
+    private static string? Text(JsonObject o, string key) =>
         o[key] is JsonValue v && v.GetValueKind() == JsonValueKind.String ? v.GetValue<string>() : null;
 
-    private static string Need(JsonObject o, string key) => Str(o, key) ?? throw Invalid($"\"{key}\" is required");
+    private static string Need(JsonObject o, string key) => Text(o, key) ?? throw Invalid($"\"{key}\" is required");
 
     private static bool? Bool(JsonObject o, string key) => o[key]?.GetValueKind() is JsonValueKind.True ? true
         : o[key]?.GetValueKind() is JsonValueKind.False ? false : null;
@@ -484,12 +484,12 @@ public sealed partial class Core(Store store, Wire wire, string keyStore, string
 
     private static int? Int(JsonObject o, string key) => Long(o, key) is { } n ? (int)Math.Clamp(n, int.MinValue, int.MaxValue) : null;
 
-    private static List<string>? Strs(JsonObject o, string key) => o[key] is JsonArray a ? [.. a.Select(x => x?.GetValueKind() == JsonValueKind.String ? x.GetValue<string>() : "")] : null;
+    private static List<string>? Texts(JsonObject o, string key) => o[key] is JsonArray a ? [.. a.Select(x => x?.GetValueKind() == JsonValueKind.String ? x.GetValue<string>() : "")] : null;
 
     /// <summary>The "addresses" list, each entry an address with a port.</summary>
     private static List<string>? Addresses(JsonObject p)
     {
-        var list = Strs(p, "addresses");
+        var list = Texts(p, "addresses");
         if (list != null && list.Any(a => !IPEndPoint.TryParse(a, out var ep) || ep.Port == 0)) throw Invalid("not an address with a port");
         return list;
     }
