@@ -4,11 +4,11 @@ using BrivaTia.Foundation;
 namespace BrivaTia.Model;
 
 /// <summary>
-/// Every failure code, turned into its sentence in the caller's own vocabulary
-/// (language plan §9, §10, §12.3; core contract §20). The core names the
+/// Every failure code, turned into its sentence in the caller's own vocabulary.
+/// The core names the
 /// machine; the caller composes the machine's name and requests the text. An
 /// unhandled code reads <c>error.secure</c> in the same vocabulary, never the
-/// code itself, never English (§12.3, CT-08, QA-05).
+/// code itself, never English.
 /// </summary>
 public static class ErrorText
 {
@@ -44,7 +44,7 @@ public static class ErrorText
             "integrity" => T.Format("error.verify", ""),
             "version_unsupported" => T.Format("error.version", named),
             // A file that stopped being there or changed before the bytes came
-            // (core: source_changed; language plan §9, v2).
+            // (core: source_changed).
             "source_changed" => T.Format("attention.changed", ""),
             "connection_lost" => T.Format("error.interrupted", named),
             "key_store_unavailable" => T.Get("error.keystore"),
@@ -61,15 +61,14 @@ public static class ErrorText
             // A sending peer who has forgotten you cannot reconnect (core v2):
             // route to pairing again, not to an answer they cannot give.
             "no_pair_secret" => T.Get("device.connect.pairAgain"),
-            // The peer's disk cannot take it (core: no_space; language plan
-            // §9, v2).
+            // The peer's disk cannot take it (core: no_space).
             "no_space" => T.Format("error.noSpace.receiver", named),
             "already_running" => T.Get("error.alreadyRunning"),
             // A send item that has gone from where it was — what the log's
             // redacted path was, said to its owner (core: source_missing).
             "source_missing" => T.Format("attention.missing", ""),
             // The grant was accepted but the rendezvous room is gone before
-            // either side met (core: expired; language plan §9, v3).
+            // either side met (core: expired).
             "expired" => T.Format("attention.expired", named),
             // Host-raised (the core never knew the pipe):
             "core_missing" => T.Get("error.core.missing"),

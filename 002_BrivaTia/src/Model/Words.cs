@@ -10,9 +10,9 @@ using BrivaTia.Foundation;
 namespace BrivaTia.Model;
 
 /// <summary>
-/// Words for what a person sees (language plan §2, §12). Reach, states,
+/// Words for what a person sees. Reach, states,
 /// progress and the name of a transfer are composed here in the interface's own
-/// language: the core ships words only for its log lines (§14, §15).
+/// language: the core ships words only for its log lines.
 /// </summary>
 public static class Words
 {
@@ -60,7 +60,7 @@ public static class Words
 
     /// <summary>
     /// The plain line for the state of a moving or waiting transfer. Failures and
-    /// decisions needing a person are not this line (§5): <see cref="Attention"/>.
+    /// decisions needing a person are not this line: <see cref="Attention"/>.
     /// </summary>
     public static string State(TransferInfo transfer) => transfer.State switch
     {
@@ -89,14 +89,14 @@ public static class Words
     /// <summary>
     /// Arrived so far, between the stopping line and its consent question:
     /// "Paused, 3 GB of 5". A person shouldn't have to hunt for how far a
-    /// transfer got (§11.1).
+    /// transfer got.
     /// </summary>
     private static string Arrived(string paused, TransferInfo transfer) =>
         transfer.TotalBytes <= 0
             ? paused
             : paused + ", " + T.Format("transfer.bytes", Size(transfer.BytesDone), Size(transfer.TotalBytes));
 
-    /// <summary>The line beside a complaint mark (§5): what a person should know and do.</summary>
+    /// <summary>The line beside a complaint mark: what a person should know and do.</summary>
     public static string Attention(TransferInfo transfer)
     {
         // An error code matched here takes priority over ErrorText.For, so the same code can read
@@ -126,8 +126,7 @@ public static class Words
                 return T.Get("receive.error.folderChanged");
             case "io" when transfer.Direction == TransferDirection.Receive:
                 return T.Get("receive.error.notWritable");
-            // The other side can't take it (core: no_space; language plan §9,
-            // v2): name the machine.
+            // The other side can't take it (core: no_space): name the machine.
             case "no_space":
                 return T.Format("error.noSpace.receiver", transfer.DeviceName);
             case "source_missing":
@@ -137,7 +136,7 @@ public static class Words
             case "source_changed":
                 return T.Format("attention.changed", transfer.Error.Path ?? Title(transfer));
             // The grant was accepted but its rendezvous room is gone before
-            // either side met (core: expired; language plan §9, v3).
+            // either side met (core: expired).
             case "expired":
                 return T.Format("attention.expired", transfer.DeviceName);
             default:
@@ -150,7 +149,7 @@ public static class Words
     /// <summary>
     /// Why a person had to be asked (core v4): so a person who was only asked
     /// what the policy could have decided says their policy is asking, and
-    /// which policy — that is what they can change (requirements §3.15).
+    /// which policy — that is what they can change.
     /// </summary>
     public static string? AskReason(TransferInfo transfer) => transfer.AskReason switch
     {
@@ -164,7 +163,7 @@ public static class Words
     };
 
     /// <summary>
-    /// When a finished transfer finished (requirements §3.10): arrived items
+    /// When a finished transfer finished: arrived items
     /// keep their word on whether anyone checked them. Null while unfinished.
     /// </summary>
     public static string? Finished(TransferInfo transfer) =>
@@ -176,8 +175,7 @@ public static class Words
 
     /// <summary>
     /// The progress line while a turn against an unreachable peer waits out
-    /// its backoff — "queued since" says when the line started
-    /// (requirements §3.12).
+    /// its backoff — "queued since" says when the line started.
     /// </summary>
     public static string Waiting(TransferInfo transfer)
     {
@@ -189,8 +187,8 @@ public static class Words
     }
 
     /// <summary>
-    /// A stable platform word for the sentence around it (language plan §12,
-    /// §16): an operating-system <em>name</em> is the one enumeration that needs
+    /// A stable platform word for the sentence around it: an
+    /// operating-system <em>name</em> is the one enumeration that needs
     /// no caller memory — three translators would hold three sentences that are
     /// each complete alone.
     /// </summary>
@@ -203,11 +201,10 @@ public static class Words
     };
 
     /// <summary>
-    /// One Segoe Fluent glyph per operating system (own-mark plan §3): the
+    /// One Segoe Fluent glyph per operating system: the
     /// name word never composes one into another string — a translator shapes
-    /// around a character and drops it (plan §2.2, §11.1). Unknown and other
-    /// families share one default glyph; the word beside it remains the meaning
-    /// (plan §2.3).
+    /// around a character and drops it. Unknown and other
+    /// families share one default glyph; the word beside it remains the meaning.
     /// </summary>
     public static string SystemGlyph(string os) => os.ToLowerInvariant() switch
     {
@@ -279,7 +276,7 @@ public static class Words
 
     /// <summary>
     /// A readable name for a transfer: the name given outright, else its
-    /// recorded top level's, with how many there were (language plan §11.2).
+    /// recorded top level's, with how many there were.
     /// </summary>
     public static string Title(TransferInfo transfer)
     {
@@ -307,9 +304,8 @@ public static class Words
 
     /// <summary>
     /// The one occurrence of the collision choice, in every vocabulary, for
-    /// both settings and the per-send ask (language plan §11.2): only the three
-    /// rules a choice may be saved as, labelled the file manager's words
-    /// (ChoicesMatrix M1).
+    /// both settings and the per-send ask: only the three
+    /// rules a choice may be saved as, labelled the file manager's words.
     /// </summary>
     public static ComboBox CollisionChoice(CollisionRule chosen)
     {
@@ -342,7 +338,7 @@ public static class Words
 
     /// <summary>
     /// Just the start of it — only to tell two devices with the same name apart,
-    /// never for checking (§5).
+    /// never for checking.
     /// </summary>
     public static string ShortFingerprint(string fingerprint) =>
         string.Join(" ", fingerprint.Split('-', ' ').Take(2));
