@@ -529,7 +529,7 @@ public sealed class DevicesPage : Grid
         var queueCancel = new Button { Content = T.Get("device.cancelWaiting"), IsEnabled = waiting.Count > 0 };
         queueCancel.Click += (_, _) => CancelWaiting(device);
 
-        // Receive behaviour and folder (US-DR-11): the device's own setting, changeable without
+        // Receive behaviour and folder: the device's own setting, changeable without
         // unpairing.
         var policy = AutomationIds.Id(new ComboBox { MinWidth = 220, SelectedValuePath = "Tag" }, "Device.ReceivePolicy");
         foreach (var (word, value) in new[] { ("device.receivePolicy.default", ReceivePolicy.Default),
@@ -694,7 +694,7 @@ public sealed class DevicesPage : Grid
         var folder = new Button { Content = T.Get("send.chooseFolder") };
         folder.Click += (_, _) => ChooseAndSend(device, folder: true);
         // Both choices side by side — never one behind the other: "Folder" hidden behind
-        // "Files" stayed invisible to a keyboard user (CR-C6/CR-P1).
+        // "Files" stayed invisible to a keyboard user.
         var pick = SettingsKit.Buttons(files, folder);
         pick.HorizontalAlignment = HorizontalAlignment.Center;
         pick.Margin = new Thickness(0, 12, 0, 0);

@@ -13,7 +13,7 @@ namespace BrivaTia.Main;
 /// <summary>
 /// Een overdracht aan meer dan één apparaat in de app-interface. De bestanden bestaan (mits
 /// meerdere) éénmaal; dat zijn dus niet N rijen, maar hun apparaten zijn uitgeklapt eronder. Zelf
-/// een rij, klik er is zonder betekenis (ROW-08 is voor kaarten met een vervolg).
+/// een rij, klik er is zonder betekenis.
 /// </summary>
 public sealed class JobRow : Border
 {
