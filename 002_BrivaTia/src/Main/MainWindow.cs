@@ -84,15 +84,15 @@ public sealed class MainWindow : Window
         grid.Children.Add(Sidebar());
 
         var body = new DockPanel();
-        DockPanel.SetDock((UIElement)_coreBanner.Id("Main.CoreBanner"), Dock.Top);
+        DockPanel.SetDock(_coreBanner.Id("Main.CoreBanner"), Dock.Top);
         body.Children.Add(_coreBanner);
         body.Children.Add(_page.Id("Main.Page"));
         Grid.SetColumn(body, 1);
         grid.Children.Add(body);
 
-        var addDevice = ((Button)Command(T.Get("toolbar.addDevice"), "\uE710", AddDevice)).Id("Toolbar.AddDevice");
+        var addDevice = Command(T.Get("toolbar.addDevice"), "\uE710", AddDevice).Id("Toolbar.AddDevice");
         // The send menu is built anew each time it opens and anchors below the send button.
-        _send = ((Button)Command(T.Get("toolbar.send"), "\uE724", () => SendMenu().IsOpen = true)).Id("Toolbar.Send");
+        _send = Command(T.Get("toolbar.send"), "\uE724", () => SendMenu().IsOpen = true).Id("Toolbar.Send");
         _status.Id("Toolbar.Status").Click += (_, _) => DiagnosticsWindow.ShowSingle(_model);
         TitleBar = new CompactTitleBar(this, grid, Menus(),
             [(addDevice, T.Get("toolbar.addDevice"), AddDevice),
