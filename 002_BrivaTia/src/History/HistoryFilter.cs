@@ -35,7 +35,7 @@ public static class HistoryFilter
             Since = Since(period, now),
         };
 
-    /// <summary>Vanaf wanneer het telt, als unix-secondenpunt: <c>null</c> voor<see cref="HistoryPeriod.All"/>.</summary>
+    /// <summary>Vanaf wanneer het telt, als unix-secondenpunt: <c>null</c> voor<see cref="HistoryPeriod.AnyTime"/>.</summary>
     public static long? Since(HistoryPeriod period, DateTimeOffset now) => period switch
     {
         HistoryPeriod.Today => new DateTimeOffset(now.ToLocalTime().Date, now.ToLocalTime().Offset).ToUnixTimeSeconds(),

@@ -50,7 +50,7 @@ public sealed class HistoryPage : DockPanel
                 Selected(_device) is GuestsTag,
                 (HistoryCategory?)Selected(_type),
                 (TransferState?)Selected(_status),
-                Selected(_date) is HistoryPeriod days ? days : default,
+                Selected(_date) is HistoryPeriod period ? period : default,
                 DateTimeOffset.Now);
         }
     }

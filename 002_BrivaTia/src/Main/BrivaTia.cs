@@ -211,7 +211,7 @@ public sealed class SendTo : Popup
         // chosen.
         await BeamModel.Run(
             () => _model.Service.SendToAsync(chosen.Select(d => d.DeviceId).ToArray(), _paths),
-            activity: chosen[0].DisplayName, verb: "Send");
+            deviceName: chosen[0].DisplayName, actionName: "Send");
     }
 
     public void Close() => IsOpen = false;

@@ -708,9 +708,9 @@ public sealed class DevicesPage : Grid
         zone.Children.Add(frame);
         zone.Children.Add(content);
         // The same words in Narrator's mode: the sentence alone is a mouse instruction.
-        var areaName = AutomationIds.Id(zone, "Device.DropArea");
+        var dropArea = AutomationIds.Id(zone, "Device.DropArea");
         // The zone's accessible name is the same hint sentence that is shown on screen.
-        AutomationProperties.SetName(areaName, hint.Text);
+        AutomationProperties.SetName(dropArea, hint.Text);
         void SetActive(bool on)
         {
             // Amber: the one state accent — the drop target is the magnetic thing now.

@@ -249,7 +249,7 @@ public sealed class DiagnosticsWindow : Window
             await _model.UseServiceAsync(this);
             // The answer carries the full diagnostics, so the whole page is rebuilt from it.
             Fill(await _model.Service.AskReflectorAsync());
-        }, this, edge: "Check");
+        }, this, fallbackActionName: "Check");
     }
 
     void Group(string title, params FrameworkElement?[] lines)

@@ -63,18 +63,18 @@ public sealed class JobRow : Border
                        .Id("Transfers.Transfer." + m.TransferId))
                        .ToList();
 
-        var members_ = new StackPanel { Margin = new Thickness(34, 0, 0, 0) };
+        var memberRows = new StackPanel { Margin = new Thickness(34, 0, 0, 0) };
         foreach (var line in Lines)
         {
             // Dividers go only between rows, never before the first.
-            if (members_.Children.Count > 0) members_.Children.Add(Kit.Divider());
-            members_.Children.Add(line);
+            if (memberRows.Children.Count > 0) memberRows.Children.Add(Kit.Divider());
+            memberRows.Children.Add(line);
         }
 
         Devices = new Expander
         {
             Header = T.Count("transfer.toDevices", members.Count),
-            Content = members_,
+            Content = memberRows,
             IsExpanded = true,
             Margin = new Thickness(0, 6, 0, 0),
         }.Id("Transfer.Devices");

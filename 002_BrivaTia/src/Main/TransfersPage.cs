@@ -33,9 +33,9 @@ public sealed class TransfersPage : ScrollViewer
         _stack.Margin = new Thickness(24, 12, 24, 24);
         Focusable = false;
         AllowDrop = true;
-        Drop += (_, el) =>
+        Drop += (_, e) =>
         {
-            IReadOnlyList<string>? files = FilePicker.Dropped(el.Data);
+            IReadOnlyList<string>? files = FilePicker.Dropped(e.Data);
             if (files != null) SendTo.Open(_model, files, this);
         };
         _model.Changed += Fill;

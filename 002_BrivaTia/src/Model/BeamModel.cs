@@ -104,7 +104,7 @@ public sealed class BeamModel
 
     public IReadOnlyList<TrustedDevice> Devices
     {
-        get { var l = new List<TrustedDevice>(); l.AddRange(Service.Devices.OrderBy(d => d.DisplayName, StringComparer.CurrentCultureIgnoreCase)); return l.AsReadOnly(); }
+        get { var sorted = new List<TrustedDevice>(); sorted.AddRange(Service.Devices.OrderBy(d => d.DisplayName, StringComparer.CurrentCultureIgnoreCase)); return sorted.AsReadOnly(); }
     }
 
     public IReadOnlyList<NearbyDevice> Nearby
@@ -113,11 +113,11 @@ public sealed class BeamModel
         {
             var trusted = Devices.Select(d => ShortIdOf(d.Fingerprint)).Where(s => s.Length > 0)
                 .ToHashSet(StringComparer.OrdinalIgnoreCase);
-            var x = new List<NearbyDevice>();
+            var untrusted = new List<NearbyDevice>();
             // A nearby device is hidden when the service links it to a trusted device or when its
             // short id matches a trusted fingerprint's short id.
-            x.AddRange(Service.Nearby.Where(n => n.TrustedDeviceId is null && !trusted.Contains(n.ShortId)));
-            return x.AsReadOnly();
+            untrusted.AddRange(Service.Nearby.Where(n => n.TrustedDeviceId is null && !trusted.Contains(n.ShortId)));
+            return untrusted.AsReadOnly();
         }
     }
 
@@ -237,13 +237,13 @@ public sealed class BeamModel
     /// Only BeamException is caught: it is logged with the caller's member name and shown as a
     /// warning once no window is closing. Other exceptions pass to the caller.
     /// </summary>
-    /// <param name="activity">Names the device in the error text when <paramref name="device"/> is not given.</param>
-    /// <param name="verb">The action's name in the error log, in place of the caller's name (<paramref name="edge"/> likewise).</param>
+    /// <param name="deviceName">Names the device in the error text when <paramref name="device"/> is not given.</param>
+    /// <param name="actionName">The action's name in the error log, in place of the caller's name (<paramref name="fallbackActionName"/> likewise).</param>
     public static async Task Run(Func<Task> command, System.Windows.Window? owner = null, string? device = null,
-        [System.Runtime.CompilerServices.CallerMemberName] string action = "", string? activity = null, string? verb = null, string? edge = null)
+        [System.Runtime.CompilerServices.CallerMemberName] string action = "", string? deviceName = null, string? actionName = null, string? fallbackActionName = null)
     {
-        device ??= activity;
-        action = verb ?? edge ?? action;
+        device ??= deviceName;
+        action = actionName ?? fallbackActionName ?? action;
         try { await command(); }
         catch (BeamException error)
         {
