@@ -529,7 +529,7 @@ public sealed class DevicesPage : Grid
         var queueCancel = new Button { Content = T.Get("device.cancelWaiting"), IsEnabled = waiting.Count > 0 };
         queueCancel.Click += (_, _) => CancelWaiting(device);
 
-        // Receive behaviour and folder (US-DR-11): the device's own setting, changeable without
+        // Receive behaviour and folder: the device's own setting, changeable without
         // unpairing.
         var policy = AutomationIds.Id(new ComboBox { MinWidth = 220, SelectedValuePath = "Tag" }, "Device.ReceivePolicy");
         foreach (var (word, value) in new[] { ("device.receivePolicy.default", ReceivePolicy.Default),
@@ -694,7 +694,7 @@ public sealed class DevicesPage : Grid
         var folder = new Button { Content = T.Get("send.chooseFolder") };
         folder.Click += (_, _) => ChooseAndSend(device, folder: true);
         // Both choices side by side — never one behind the other: "Folder" hidden behind
-        // "Files" stayed invisible to a keyboard user (CR-C6/CR-P1).
+        // "Files" stayed invisible to a keyboard user.
         var pick = SettingsKit.Buttons(files, folder);
         pick.HorizontalAlignment = HorizontalAlignment.Center;
         pick.Margin = new Thickness(0, 12, 0, 0);
@@ -708,9 +708,9 @@ public sealed class DevicesPage : Grid
         zone.Children.Add(frame);
         zone.Children.Add(content);
         // The same words in Narrator's mode: the sentence alone is a mouse instruction.
-        var areaName = AutomationIds.Id(zone, "Device.DropArea");
+        var dropArea = AutomationIds.Id(zone, "Device.DropArea");
         // The zone's accessible name is the same hint sentence that is shown on screen.
-        AutomationProperties.SetName(areaName, hint.Text);
+        AutomationProperties.SetName(dropArea, hint.Text);
         void SetActive(bool on)
         {
             // Amber: the one state accent — the drop target is the magnetic thing now.

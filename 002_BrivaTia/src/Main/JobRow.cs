@@ -13,7 +13,7 @@ namespace BrivaTia.Main;
 /// <summary>
 /// Een overdracht aan meer dan één apparaat in de app-interface. De bestanden bestaan (mits
 /// meerdere) éénmaal; dat zijn dus niet N rijen, maar hun apparaten zijn uitgeklapt eronder. Zelf
-/// een rij, klik er is zonder betekenis (ROW-08 is voor kaarten met een vervolg).
+/// een rij, klik er is zonder betekenis.
 /// </summary>
 public sealed class JobRow : Border
 {
@@ -63,18 +63,18 @@ public sealed class JobRow : Border
                        .Id("Transfers.Transfer." + m.TransferId))
                        .ToList();
 
-        var members_ = new StackPanel { Margin = new Thickness(34, 0, 0, 0) };
+        var memberRows = new StackPanel { Margin = new Thickness(34, 0, 0, 0) };
         foreach (var line in Lines)
         {
             // Dividers go only between rows, never before the first.
-            if (members_.Children.Count > 0) members_.Children.Add(Kit.Divider());
-            members_.Children.Add(line);
+            if (memberRows.Children.Count > 0) memberRows.Children.Add(Kit.Divider());
+            memberRows.Children.Add(line);
         }
 
         Devices = new Expander
         {
             Header = T.Count("transfer.toDevices", members.Count),
-            Content = members_,
+            Content = memberRows,
             IsExpanded = true,
             Margin = new Thickness(0, 6, 0, 0),
         }.Id("Transfer.Devices");
