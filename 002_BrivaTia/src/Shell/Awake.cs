@@ -6,10 +6,10 @@ using BrivaTia.Model;
 namespace BrivaTia.Shell;
 
 /// <summary>
-/// "Keep the PC awake" (s19, `windows.md` §12): while on, Windows is told not to sleep because someone
+/// "Keep the PC awake": while on, Windows is told not to sleep because someone
 /// is working with it — sending, or receiving. It watches the model, so the two cannot drift apart.
 ///
-/// A transfer does not keep the screen on (s18) and a momentary gap between two of it must not release
+/// A transfer does not keep the screen on and a momentary gap between two of it must not release
 /// the request, so turning it off waits a moment. That waiting is a delayed second step, which is why
 /// this is a dispatcher timer and not a clock read on some other event.
 /// </summary>

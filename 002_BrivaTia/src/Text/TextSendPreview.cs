@@ -8,9 +8,9 @@ using BrivaTia.Model;
 namespace BrivaTia.Text;
 
 /// <summary>
-/// The exact thing the recipient will receive, with the device picker under it
-/// (`features.md` §8, `windows.md` §8). A single clicked item, so unlike
-/// the box it sends as it is written and anything removed stays on screen. `Id`s: `docs/windows.md` §6.
+/// The exact thing the recipient will receive, with the device picker under it.
+/// A single clicked item, so unlike
+/// the box it sends as it is written and anything removed stays on screen.
 /// </summary>
 public sealed class TextSendPreview : Window {
     [ThreadStatic] private static TextSendPreview? t_current;
@@ -31,8 +31,8 @@ public sealed class TextSendPreview : Window {
 
     /// <summary>
     /// One preview at a time. `deviceId` preselects the device that earned this
-    /// (s21: the last one or the only one) and is left unchecked when its identity changed,
-    /// so nothing is sent by accident (s23).
+    /// (the last one or the only one) and is left unchecked when its identity changed,
+    /// so nothing is sent by accident.
     /// </summary>
     internal static TextSendPreview Open(BeamModel model, SendItem item, string? deviceId, Window? owner,
         Action? sent = null) {
@@ -172,7 +172,7 @@ public sealed class TextSendPreview : Window {
     internal Task Checked { get; }
 
     /// <summary>
-    /// Asks the core about removed characters and the exact size (s35). On an older core the call
+    /// Asks the core about removed characters and the exact size. On an older core the call
     /// fails cleanly and the preview keeps what it could work out itself.
     /// </summary>
     private async Task CheckWithCore(string text) {
