@@ -94,7 +94,7 @@ internal static class ScrollBarRoom
 	internal static void Update(ScrollViewer viewer)
 	{
 		// Before the first layout ActualWidth is 0, so the desired size stands in.
-		static double Thickness(double actual, double desired)
+		static double BarThickness(double actual, double desired)
 			=> actual > 0 ? actual : desired;
 
 		if (viewer.Template?.FindName("PART_ScrollContentPresenter", viewer)
@@ -118,12 +118,12 @@ internal static class ScrollBarRoom
 		double roomRight = viewer.ComputedVerticalScrollBarVisibility ==
 				Visibility.Visible && vertical is not null &&
 				Covers(vertical, presenter, columns: true)
-			? Thickness(vertical.ActualWidth, vertical.DesiredSize.Width)
+			? BarThickness(vertical.ActualWidth, vertical.DesiredSize.Width)
 			: 0;
 		double roomBottom = viewer.ComputedHorizontalScrollBarVisibility ==
 				Visibility.Visible && horizontal is not null &&
 				Covers(horizontal, presenter, columns: false)
-			? Thickness(horizontal.ActualHeight, horizontal.DesiredSize.Height)
+			? BarThickness(horizontal.ActualHeight, horizontal.DesiredSize.Height)
 			: 0;
 
 		var baseMargin = (Thickness?)presenter.GetValue(TemplateMarginProperty);

@@ -55,8 +55,8 @@ public static class SettingsPalette
 	public static Color ColourOf(string key, bool dark)
 	{
 		// Throws ArgumentException for a key not in the table.
-		foreach (var (name, light, pitch) in Colours)
-			if (name == key) return FromArgb(dark ? pitch : light);
+		foreach (var (name, light, darkArgb) in Colours)
+			if (name == key) return FromArgb(dark ? darkArgb : light);
 		throw new ArgumentException(key);
 	}
 
@@ -77,9 +77,9 @@ public static class SettingsPalette
 	{
 		// Brushes are frozen so they cannot be changed afterwards and can be shared across
 		// threads.
-		foreach (var (key, light, pitch) in Colours)
+		foreach (var (key, light, darkArgb) in Colours)
 		{
-			var brush = new SolidColorBrush(FromArgb(dark ? pitch : light));
+			var brush = new SolidColorBrush(FromArgb(dark ? darkArgb : light));
 			brush.Freeze();
 			resources[key] = brush;
 		}

@@ -201,11 +201,11 @@ public static class SettingsParts
         {
             // In this style linkText, when given, is the clickable word and text becomes the row
             // label; otherwise both show text.
-            var category = Link(linkText ?? text, open, tooltip);
-            category.IsEnabled = enabled;
+            var rowLink = Link(linkText ?? text, open, tooltip);
+            rowLink.IsEnabled = enabled;
             // A disabled link is also dimmed to half opacity so it looks unavailable.
-            if (!enabled) category.Opacity = 0.5;
-            return Row(text, null, category);
+            if (!enabled) rowLink.Opacity = 0.5;
+            return Row(text, null, rowLink);
         }
         // In the full-line style linkText is not used; the whole text is the link.
         var link = Link(text, open, tooltip);
