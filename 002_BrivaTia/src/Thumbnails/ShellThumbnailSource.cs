@@ -76,8 +76,8 @@ public sealed class ShellThumbnailSource : IThumbnailSource
 
     static BitmapSource? ToBitmap(nint hbitmap, int size)
     {
-        if (GetObject(hbitmap, Marshal.SizeOf<NativeBitmap>(), out var oldRaw) == 0) return null;
-        int width = oldRaw.Width, height = Math.Abs(oldRaw.Height);
+        if (GetObject(hbitmap, Marshal.SizeOf<NativeBitmap>(), out var native) == 0) return null;
+        int width = native.Width, height = Math.Abs(native.Height);
         // Bitmaps more than four times the requested size are refused, so a request for 80 accepts
         // up to 320×320.
         if (width <= 0 || height <= 0 || width > 4 * size || height > 4 * size) return null;
@@ -88,13 +88,13 @@ public sealed class ShellThumbnailSource : IThumbnailSource
         };
         // This holds 32 bits per pixel with no row padding, so the stride is width * 4.
         var pixels = new byte[width * height * 4];
-        var window = GetDC(0);
+        var dc = GetDC(0);
         try
         {
             // Usage 0 is DIB_RGB_COLORS. A zero return means no lines were copied.
-            if (GetDIBits(window, hbitmap, 0, (uint)height, pixels, ref header, 0) == 0) return null;
+            if (GetDIBits(dc, hbitmap, 0, (uint)height, pixels, ref header, 0) == 0) return null;
         }
-        finally { ReleaseDC(0, window); }
+        finally { ReleaseDC(0, dc); }
         // All alpha bytes zero means the bitmap carries no alpha; treat it as opaque.
         bool alpha = false;
         // The scan stops at the first nonzero alpha byte.
