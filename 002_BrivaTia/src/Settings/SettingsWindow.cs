@@ -296,7 +296,7 @@ public sealed class SettingsWindow : Window
 
         // How long an approval stays valid, from the service's own list; any other stored value shows the
         // default until a choice is made.
-        var window = Pick([
+        var approvalWindow = Pick([
             (Strings.Get("settings.network.approvalWindow.30s"), 30),
             (Strings.Get("settings.network.approvalWindow.60s"), 60),
             (Strings.Get("settings.network.approvalWindow.120s"), 120),
@@ -304,12 +304,12 @@ public sealed class SettingsWindow : Window
         ], minWidth: 140);
         // Only the four offered values are kept; for example a stored 45 shows 60, and nothing is
         // sent until the user picks something.
-        window.SelectedValue = settings?.ApprovalWindowSecs is 30 or 60 or 120 or 300 ? settings.ApprovalWindowSecs : 60;
-        window.SelectionChanged += (_, _) =>
+        approvalWindow.SelectedValue = settings?.ApprovalWindowSecs is 30 or 60 or 120 or 300 ? settings.ApprovalWindowSecs : 60;
+        approvalWindow.SelectionChanged += (_, _) =>
         {
             // The comparison against the current snapshot stops the initial SelectedValue
             // assignment, or picking the stored value again, from sending a change.
-            if (window.SelectedValue is int secs && secs != Model?.Settings?.ApprovalWindowSecs)
+            if (approvalWindow.SelectedValue is int secs && secs != Model?.Settings?.ApprovalWindowSecs)
                 Change(new() { ApprovalWindowSecs = secs });
         };
 
@@ -341,7 +341,7 @@ public sealed class SettingsWindow : Window
             if (e.Key == Key.Enter) CommitPort();
         };
         AutomationProperties.SetName(number, Strings.Get("settings.network.port"));
-        var port2 = new StackPanel { Orientation = Orientation.Horizontal, Children = { automatic, number } };
+        var portChoice = new StackPanel { Orientation = Orientation.Horizontal, Children = { automatic, number } };
 
         var internet = PanelKit.Toggle(settings?.InternetReachable == true, on => Change(new() { InternetReachable = on }));
         var pairForMe = PanelKit.Toggle(settings?.PairingServiceEnabled == true, on =>
@@ -367,7 +367,7 @@ public sealed class SettingsWindow : Window
             PanelKit.Card(
                 PanelKit.Row(Strings.Get("settings.network.visible"), control: visible),
                 PanelKit.Row(Strings.Get("settings.network.lookNearby"), control: nearby),
-                PanelKit.Row(Strings.Get("settings.network.approvalWindow"), control: window)),
+                PanelKit.Row(Strings.Get("settings.network.approvalWindow"), control: approvalWindow)),
             PanelKit.Footer(Strings.Get("settings.network.local.help")),
 
             PanelKit.Header(Strings.Get("settings.service.title")),
@@ -379,7 +379,7 @@ public sealed class SettingsWindow : Window
             PanelKit.Header(Strings.Get("settings.network.internet.title")),
             PanelKit.Card(
                 PanelKit.Row(Strings.Get("settings.network.reachable"), control: internet),
-                PanelKit.Row(Strings.Get("settings.network.port"), control: port2),
+                PanelKit.Row(Strings.Get("settings.network.port"), control: portChoice),
                 PortMappingRow()),
             PanelKit.Footer(internetHelp ?? Strings.Get("settings.network.reachable.help")),
             PanelKit.Footer(Strings.Get("limits.router")),

@@ -64,7 +64,7 @@ public sealed class TrayIcon : IDisposable
 
     /// Tint and attention flag, derived from the activity snapshot. Paused work
     /// keeps the sending tint; held work reads as waiting. Kept static and pure.
-    internal static (TrayState State, bool Flag) StateOf(Activity activity)
+    internal static (TrayState State, bool Attention) StateOf(Activity activity)
     {
         // Order matters: any sending beats receiving, so a mixed snapshot tints as sending; paused
         // work only counts when nothing is moving.
@@ -75,8 +75,8 @@ public sealed class TrayIcon : IDisposable
             : TrayState.Idle;
         // Attention is independent of the tint, so a sending icon can also carry the attention
         // mark.
-        var flag = activity.NeedsAttention > 0 || activity.State == ActivityState.NeedsAttention;
-        return (state, flag);
+        var attention = activity.NeedsAttention > 0 || activity.State == ActivityState.NeedsAttention;
+        return (state, attention);
     }
 
     internal TrayState State => _drawn?.state ?? TrayState.Idle;
