@@ -57,14 +57,14 @@ public static class Website
             Page.Ideas => "ideas",
             _ => "support"
         };
-        return folder is null ? $"https://belsarel.com/{path}" : $"{Home}/{folder}/{path}";
+        return folder is null ? $"{Home}/{path}" : $"{Home}/{folder}/{path}";
     }
 
     /// The Coffee jump on the home page in the culture's language folder.
     public static string CoffeeUrl(CultureInfo culture)
     {
         var folder = Folder(culture);
-        return folder is null ? "https://belsarel.com/#coffee" : $"{Home}/{folder}/#coffee";
+        return folder is null ? $"{Home}/#coffee" : $"{Home}/{folder}/#coffee";
     }
 
     /// A page's address in the language folder of a culture.
