@@ -210,12 +210,11 @@ public sealed class TrayIcon : IDisposable
         var menu = new System.Windows.Controls.ContextMenu { FontSize = 12, MinWidth = 300 };
         // The shared size scope lines up icon and text columns across all the menu's items.
         System.Windows.Controls.Grid.SetIsSharedSizeScope(menu, true);
-        var items = menu.Items;
         // The transfer summary is a header item whose template strips the item
         // chrome and which takes no hit testing, so it reads as content rather
         // than an action.
         var panel = new System.Windows.Controls.MenuItem { Header = Panel(), IsHitTestVisible = false, Focusable = false, Template = PanelTemplate() };
-        items.Add(panel.Id("Tray.Panel"));
+        menu.Items.Add(panel.Id("Tray.Panel"));
         menu.Items.Add(Separator());
         menu.Items.Add(Item(T.Get("tray.open"), "\uE8A7", () => MainWindow.ShowSingle()));
         menu.Items.Add(Item(T.Get("tray.send"), "\uE724", () => SendFiles()));
