@@ -64,7 +64,7 @@ public sealed class TrayIcon : IDisposable
 
     /// Tint and attention flag, derived from the activity snapshot. Paused work
     /// keeps the sending tint; held work reads as waiting. Kept static and pure.
-    internal static (TrayState State, bool Flag) StateOf(Activity activity)
+    internal static (TrayState State, bool Attention) StateOf(Activity activity)
     {
         // Order matters: any sending beats receiving, so a mixed snapshot tints as sending; paused
         // work only counts when nothing is moving.
@@ -75,8 +75,8 @@ public sealed class TrayIcon : IDisposable
             : TrayState.Idle;
         // Attention is independent of the tint, so a sending icon can also carry the attention
         // mark.
-        var flag = activity.NeedsAttention > 0 || activity.State == ActivityState.NeedsAttention;
-        return (state, flag);
+        var attention = activity.NeedsAttention > 0 || activity.State == ActivityState.NeedsAttention;
+        return (state, attention);
     }
 
     internal TrayState State => _drawn?.state ?? TrayState.Idle;
@@ -210,12 +210,11 @@ public sealed class TrayIcon : IDisposable
         var menu = new System.Windows.Controls.ContextMenu { FontSize = 12, MinWidth = 300 };
         // The shared size scope lines up icon and text columns across all the menu's items.
         System.Windows.Controls.Grid.SetIsSharedSizeScope(menu, true);
-        var items = menu.Items;
         // The transfer summary is a header item whose template strips the item
         // chrome and which takes no hit testing, so it reads as content rather
         // than an action.
         var panel = new System.Windows.Controls.MenuItem { Header = Panel(), IsHitTestVisible = false, Focusable = false, Template = PanelTemplate() };
-        items.Add(panel.Id("Tray.Panel"));
+        menu.Items.Add(panel.Id("Tray.Panel"));
         menu.Items.Add(Separator());
         menu.Items.Add(Item(T.Get("tray.open"), "\uE8A7", () => MainWindow.ShowSingle()));
         menu.Items.Add(Item(T.Get("tray.send"), "\uE724", () => SendFiles()));
