@@ -93,7 +93,7 @@ public sealed class DevicesViewModel : ObservableObject
             Waiting: transfers.Count(t => t.DeviceId == d.DeviceId && TransfersViewModel.ListOf(t.State) == TransferList.Queued),
             Fingerprint: d.Fingerprint, PairedOn: d.PairedOn, LastConnected: d.LastConnected)
         {
-            // Any receive policy other than AlwaysAccept or Pause is shown as AskEveryTime. An
+            // Any receive policy other than Auto is shown as Ask. An
             // empty seen address is turned into null, so it is not shown as a blank value.
             IdentityChanged = IdentityChangedOf(d),
             SeenFingerprint = d.Mismatch?.Fingerprint,

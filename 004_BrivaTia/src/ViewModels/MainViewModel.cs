@@ -209,7 +209,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
     private void OnPortMapping(object? sender, PortMapping mapping)
     {
-        // Any state except Off or NotAttempted counts as confirmed. Nothing here resets the flag,
+        // Any state except Off or Unknown counts as confirmed. Nothing here resets the flag,
         // and it raises no notification of its own.
         if (mapping.State is not (PortMappingState.Off
                                   or PortMappingState.Unknown))

@@ -420,7 +420,7 @@ public sealed class SettingsPages(MainViewModel model)
 
     /// <summary>Everything the port mapping row says, one line per fact. Tests read this directly.</summary>
     internal static IEnumerable<Control> PortMappingLines(PortMapping mapping, bool wasOn) {
-        // States not listed here add no lines. Off and Requesting only mention removal when the
+        // States not listed here add no lines. Off and Unknown only mention removal when the
         // mapping was on before.
         switch (mapping.State) {
             case PortMappingState.Off or PortMappingState.Unknown:
