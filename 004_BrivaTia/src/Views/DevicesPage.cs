@@ -278,7 +278,7 @@ public sealed class DevicesPage : ContentControl
         column.Children.Add(Ui.Card([.. rows]));
 
         column.Children.Add(Heading(Strings.Get("device.addresses")));
-        var addresses = device.Addresses.Select(address => (Control)ValueRow(null, address,
+        var addresses = device.Addresses.Select(address => ValueRow(null, address,
             Ui.Button(Strings.Get("device.removeAddress"), () => _ = Run(device, () => _model.Service.RemoveDeviceAddressAsync(device.Id, address))))).ToList();
         addresses.Add(Ui.Row(null, Strings.Get("device.addresses.help"), Ui.Button(Strings.Get("device.addAddress"), () => _ = AddAddress(device))));
         column.Children.Add(Ui.Card([.. addresses]));

@@ -69,9 +69,9 @@ public sealed class SendTo
             var row = new StackPanel();
             row.Children.Add(new TextBlock { Text = device.Name, TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis });
             row.Children.Add(Ui.Secondary(locked ? BrivaTia.Client.Resources.Strings.Get("device.identityChanged.badge") : device.ReachText, 0));
-            // A box starts checked only if it is unlocked, Section is 0 and the device is the
+            // A box starts checked only if it is unlocked, Section is Devices and the device is the
             // selected one. Locked rows can never be checked from the UI.
-            var check = new CheckBox { Content = row, IsEnabled = !locked, IsChecked = !locked && (int)model.Section == 0 && model.Devices.SelectedDevice?.Id == device.Id, Margin = new Thickness(0, 2, 0, 2) };
+            var check = new CheckBox { Content = row, IsEnabled = !locked, IsChecked = !locked && model.Section == Section.Devices && model.Devices.SelectedDevice?.Id == device.Id, Margin = new Thickness(0, 2, 0, 2) };
             AutomationProperties.SetName(check, device.Name + ", " + (locked ? BrivaTia.Client.Resources.Strings.Get("device.identityChanged.badge") : device.ReachText));
             // The handler is attached after the initial IsChecked is set, so that value raises no
             // Update.

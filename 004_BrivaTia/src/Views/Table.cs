@@ -33,7 +33,7 @@ internal sealed class Table<T> : DockPanel where T : class
 
         // The header is built on the same column grid as every row, so headings line up with their
         // cells.
-        var header = Cells(columns.Select(c => (Control)HeaderCell(c.Header)).ToList());
+        var header = Cells(columns.Select(c => HeaderCell(c.Header)).ToList());
         header.Margin = new Thickness(9, 0, 9, 4);
         var rule = new Border { Height = 1 };
         Palette.Brush(rule, Border.BackgroundProperty, "DividerStrokeColorDefaultBrush");
