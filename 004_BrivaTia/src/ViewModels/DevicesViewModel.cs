@@ -88,7 +88,7 @@ public sealed class DevicesViewModel : ObservableObject
     {
         // Queued counts only this device's transfers whose state falls in the Queued list. Those
         // to other devices and those in other states are not counted.
-        var item = new DeviceItem(
+        return new DeviceItem(
             Id: d.DeviceId, Name: d.DisplayName, OsText: OsText(d.Os), Reach: ReachOf(reachability(d.DeviceId)),
             Waiting: transfers.Count(t => t.DeviceId == d.DeviceId && TransfersViewModel.ListOf(t.State) == TransferList.Queued),
             Fingerprint: d.Fingerprint, PairedOn: d.PairedOn, LastConnected: d.LastConnected)
@@ -106,7 +106,6 @@ public sealed class DevicesViewModel : ObservableObject
             // device, so a progress line arriving for someone else's row can never reach this one.
             Connection = connections is not null && connections.TryGetValue(d.DeviceId, out var conn) ? conn : null,
         };
-        return item;
     }
 
     /// <summary>

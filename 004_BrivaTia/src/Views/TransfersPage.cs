@@ -101,9 +101,8 @@ public sealed class TransfersPage : ContentControl
                 // list gets no "Show all".
                 if (seen.Count > FoldedRows)
                 {
-                    var listKind = section.Kind;
                     // Switches the model to this list's own full page.
-                    var all = Ui.Button(Strings.Get("transfers.showAll"), () => _model.Section = MainViewModel.SectionOf(listKind));
+                    var all = Ui.Button(Strings.Get("transfers.showAll"), () => _model.Section = MainViewModel.SectionOf(section.Kind));
                     DockPanel.SetDock(all, Dock.Right);
                     grid.Children.Add(all);
                 }
@@ -176,9 +175,8 @@ public sealed class TransfersPage : ContentControl
         {
             buttons.Add(Action(Strings.Get("transfer.showText"), async () =>
             {
-                var fetchService = service;
                 var reply = await service.GetTextAsync(id);
-                ReceivedTextWindow.ShowFor(fetchService, reply);
+                ReceivedTextWindow.ShowFor(service, reply);
             }, item));
         }
 
