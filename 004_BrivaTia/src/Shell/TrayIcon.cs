@@ -21,7 +21,7 @@ public sealed class TrayIcon : IDisposable
     public static bool HostAvailable { get; private set; }
 
     public static async Task CheckHostAsync() =>
-        HostAvailable = await Platform.Bus.HasOwnerAsync("org.kde.StatusNotifierWatcher");
+        HostAvailable = await Platform.Bus.HasOwnerAsync(Watcher);
 
     const string Watcher = "org.kde.StatusNotifierWatcher";
     const string ItemInterface = "org.kde.StatusNotifierItem";

@@ -334,7 +334,7 @@ public sealed class SettingsPages(MainViewModel model)
     }
 
     /// <summary>The placeholder shown in the port field.</summary>
-    private static string PairingWindowPort => 47470.ToString(CultureInfo.InvariantCulture);
+    private static string PairingWindowPort => PairingWindow.DefaultPort.ToString(CultureInfo.InvariantCulture);
 
     /// <summary>Test hook: answer the "port is open" confirmation without showing a dialog.</summary>
     internal static Func<bool>? OpenPortForTests { get; set; }
