@@ -153,8 +153,8 @@ public static class HistoryRules
 
         // True only for text or links that have an excerpt. The title then shows the excerpt, so
         // the kind is named here instead.
-        var intentArt = entry.Kind != HistoryKind.Files && entry.TextExcerpt is { Length: > 0 };
-        if (intentArt) parts.Add(Strings.Get(entry.Kind == HistoryKind.Link ? "history.kind.link" : "history.kind.text"));
+        var titleIsExcerpt = entry.Kind != HistoryKind.Files && entry.TextExcerpt is { Length: > 0 };
+        if (titleIsExcerpt) parts.Add(Strings.Get(entry.Kind == HistoryKind.Link ? "history.kind.link" : "history.kind.text"));
 
         if (entry.Kind == HistoryKind.Files)
         {
@@ -166,7 +166,7 @@ public static class HistoryRules
 
         // A size of zero is left out. Text without an excerpt is also skipped, because its title
         // already carries the size.
-        if (entry.TotalBytes > 0 && (entry.Kind == HistoryKind.Files || intentArt))
+        if (entry.TotalBytes > 0 && (entry.Kind == HistoryKind.Files || titleIsExcerpt))
             parts.Add(Foundation.Formats.Size(entry.TotalBytes));
 
         // The date is always present and always last.

@@ -76,7 +76,7 @@ public sealed class AboutView : StackPanel {
         brand.Children.Add(tagline);
         Children.Add(brand);
 
-        var where = new StackPanel { Margin = new Thickness(0, 18, 0, 0), HorizontalAlignment = HorizontalAlignment.Center, MaxWidth = 360 };
+        var features = new StackPanel { Margin = new Thickness(0, 18, 0, 0), HorizontalAlignment = HorizontalAlignment.Center, MaxWidth = 360 };
         // Each feature pairs an icon glyph with a string key, and rows appear in this order.
         foreach (var (icon, key) in new[] {
             ("\uF42F", "about.feature.1"), ("\uF18E", "about.feature.2"), ("\uF6BF", "about.feature.3"),
@@ -87,9 +87,9 @@ public sealed class AboutView : StackPanel {
             mark.Width = 26;
             row.Children.Add(mark);
             row.Children.Add(new TextBlock { Text = Strings.Get(key), TextWrapping = Avalonia.Media.TextWrapping.Wrap, MaxWidth = 320 });
-            where.Children.Add(row);
+            features.Children.Add(row);
         }
-        Children.Add(where);
+        Children.Add(features);
 
         var made = Ui.Secondary(AppInfo.Copyright, 0, 18);
         made.HorizontalAlignment = HorizontalAlignment.Center;

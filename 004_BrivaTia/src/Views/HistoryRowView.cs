@@ -97,15 +97,15 @@ sealed class HistoryRowView : Border
 		ShowSymbol();
 		FillButtons();
 
-		var grid = new DockPanel();
+		var layout = new DockPanel();
 		DockPanel.SetDock(_picture, Dock.Left);
-		grid.Children.Add(_picture);
+		layout.Children.Add(_picture);
 		DockPanel.SetDock(_buttons, Dock.Right);
-		grid.Children.Add(_buttons);
+		layout.Children.Add(_buttons);
 		// DockPanel gives its last child the space left over, so the text must be added after the
 		// picture and the buttons to take the middle and be trimmed rather than push them out.
-		grid.Children.Add(text);
-		Child = grid;
+		layout.Children.Add(text);
+		Child = layout;
 
 		// One name for screen readers.
 		AutomationProperties.SetName(this, $"{TitleText}, {DetailText}, {StatusText}");

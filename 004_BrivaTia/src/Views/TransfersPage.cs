@@ -93,27 +93,27 @@ public sealed class TransfersPage : ContentControl
             var sections = new List<Control>();
             foreach (var section in _model.Transfers.Lists)
             {
-                var seen = Groups(section.Items);
+                var groups = Groups(section.Items);
 
                 // Only a list with more rows than are shown gets "Show all".
-                var grid = new DockPanel { Margin = new Thickness(2, 20, 0, 8) };
+                var headerRow = new DockPanel { Margin = new Thickness(2, 20, 0, 8) };
                 // Compares groups, not items. Four transfers of one job form one group, so that
                 // list gets no "Show all".
-                if (seen.Count > FoldedRows)
+                if (groups.Count > FoldedRows)
                 {
                     // Switches the model to this list's own full page.
                     var all = Ui.Button(Strings.Get("transfers.showAll"), () => _model.Section = MainViewModel.SectionOf(section.Kind));
                     DockPanel.SetDock(all, Dock.Right);
-                    grid.Children.Add(all);
+                    headerRow.Children.Add(all);
                 }
 
                 var heading = new TextBlock { Text = section.Title, FontSize = 14, FontWeight = FontWeight.SemiBold, VerticalAlignment = VerticalAlignment.Center };
-                grid.Children.Add(heading);
-                sections.Add(grid);
+                headerRow.Children.Add(heading);
+                sections.Add(headerRow);
                 // Emptiness is decided by the list's count; the rows come from its groups.
                 sections.Add(section.Count == 0
                     ? BeamUi.EmptyLine(section.EmptyText)
-                    : Rows(seen.Take(FoldedRows)));
+                    : Rows(groups.Take(FoldedRows)));
             }
 
             Content = Ui.Page(Strings.Get("nav.transfers"), [.. sections]);
