@@ -88,12 +88,12 @@ public sealed class DevicesViewModel : ObservableObject
     {
         // Queued counts only this device's transfers whose state falls in the Queued list. Those
         // to other devices and those in other states are not counted.
-        var item = new DeviceItem(
+        return new DeviceItem(
             Id: d.DeviceId, Name: d.DisplayName, OsText: OsText(d.Os), Reach: ReachOf(reachability(d.DeviceId)),
             Waiting: transfers.Count(t => t.DeviceId == d.DeviceId && TransfersViewModel.ListOf(t.State) == TransferList.Queued),
             Fingerprint: d.Fingerprint, PairedOn: d.PairedOn, LastConnected: d.LastConnected)
         {
-            // Any receive policy other than AlwaysAccept or Pause is shown as AskEveryTime. An
+            // Any receive policy other than Auto is shown as Ask. An
             // empty seen address is turned into null, so it is not shown as a blank value.
             IdentityChanged = IdentityChangedOf(d),
             SeenFingerprint = d.Mismatch?.Fingerprint,
@@ -106,7 +106,6 @@ public sealed class DevicesViewModel : ObservableObject
             // device, so a progress line arriving for someone else's row can never reach this one.
             Connection = connections is not null && connections.TryGetValue(d.DeviceId, out var conn) ? conn : null,
         };
-        return item;
     }
 
     /// <summary>

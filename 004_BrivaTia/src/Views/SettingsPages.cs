@@ -334,7 +334,7 @@ public sealed class SettingsPages(MainViewModel model)
     }
 
     /// <summary>The placeholder shown in the port field.</summary>
-    private static string PairingWindowPort => 47470.ToString(CultureInfo.InvariantCulture);
+    private static string PairingWindowPort => PairingWindow.DefaultPort.ToString(CultureInfo.InvariantCulture);
 
     /// <summary>Test hook: answer the "port is open" confirmation without showing a dialog.</summary>
     internal static Func<bool>? OpenPortForTests { get; set; }
@@ -420,7 +420,7 @@ public sealed class SettingsPages(MainViewModel model)
 
     /// <summary>Everything the port mapping row says, one line per fact. Tests read this directly.</summary>
     internal static IEnumerable<Control> PortMappingLines(PortMapping mapping, bool wasOn) {
-        // States not listed here add no lines. Off and Requesting only mention removal when the
+        // States not listed here add no lines. Off and Unknown only mention removal when the
         // mapping was on before.
         switch (mapping.State) {
             case PortMappingState.Off or PortMappingState.Unknown:
