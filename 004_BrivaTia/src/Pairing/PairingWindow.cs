@@ -765,18 +765,18 @@ public sealed class PairingWindow : Window
         _pairingId = id;
         // The service may already hold a later step of this pairing; open there instead of
         // waiting for an update that may not come.
-        var project = Service.GetPairing(id);
-        if (project?.Result is { } earlier)
+        var pairing = Service.GetPairing(id);
+        if (pairing?.Result is { } earlier)
         {
             ShowResult(earlier);
             return;
         }
         // A verification already held is shown unless the window is on compare. Without one, the
         // waiting pane shows the held state unless the window is on compare or done.
-        if (project?.Verification is { } shown && Step is not PairingStep.Compare)
+        if (pairing?.Verification is { } shown && Step is not PairingStep.Compare)
             ShowCompare(shown);
-        else if (project?.Verification is null && Step is not (PairingStep.Compare or PairingStep.Done))
-            ShowWaiting(StatusOf(project?.State ?? PairingState.Connecting));
+        else if (pairing?.Verification is null && Step is not (PairingStep.Compare or PairingStep.Done))
+            ShowWaiting(StatusOf(pairing?.State ?? PairingState.Connecting));
     }
 
     /// <summary>
@@ -1163,12 +1163,12 @@ public sealed class PairingWindow : Window
         go.IsEnabled = false;
         // Counts only letters and digits, so separators are ignored: "ABC-123" counts 6 and
         // enables Continue.
-        int Groomed() => (field.Text ?? "").Count(char.IsLetterOrDigit);
+        int LettersAndDigits() => (field.Text ?? "").Count(char.IsLetterOrDigit);
         field.PropertyChanged += (_, e) =>
         {
             if (e.Property != TextBox.TextProperty)
                 return;
-            go.IsEnabled = field.IsEnabled && Groomed() >= 6;
+            go.IsEnabled = field.IsEnabled && LettersAndDigits() >= 6;
             error.IsVisible = false;
         };
         go.Click += async (_, _) =>
@@ -1195,7 +1195,7 @@ public sealed class PairingWindow : Window
                 // After rate limiting the field stays disabled on this pane, which also keeps
                 // Continue off.
                 field.IsEnabled = e.Code != "rate_limited";
-                go.IsEnabled = field.IsEnabled && Groomed() >= 6;
+                go.IsEnabled = field.IsEnabled && LettersAndDigits() >= 6;
             }
         };
         Show(PairingStep.EnterCode, Get("enter.title"), body, Cancel(), go);

@@ -36,13 +36,13 @@ public sealed class KdeConfig
                 if (close <= 0) { group = null; continue; }
                 // A trailing `[$i]` only marks the group immutable; it is not part
                 // of the group's name.
-                var raw2 = line[1..close];
+                var name = line[1..close];
                 // "[General][$i]" gives "General][$i" between the outer brackets; removing the
                 // last four characters leaves "General".
-                if (raw2.EndsWith("][$i", StringComparison.Ordinal)) raw2 = raw2[..^4];
+                if (name.EndsWith("][$i", StringComparison.Ordinal)) name = name[..^4];
                 // A group seen again, in this text or a later file, is merged: its keys override
                 // the earlier values.
-                if (!_groups.TryGetValue(raw2, out group!)) _groups[raw2] = group = new Dictionary<string, string>(StringComparer.Ordinal);
+                if (!_groups.TryGetValue(name, out group!)) _groups[name] = group = new Dictionary<string, string>(StringComparer.Ordinal);
                 continue;
             }
             if (group is null) continue;

@@ -109,8 +109,8 @@ public sealed class SleepGuard : IDisposable
                 {
                     return;
                 }
-                var moved = _service.State;
-                if (!enabled || moved is not CoreState.Ready)
+                var state = _service.State;
+                if (!enabled || state is not CoreState.Ready)
                 {
                     // Turned off, or the service is no longer running: the hold goes now, without
                     // waiting out the release delay.

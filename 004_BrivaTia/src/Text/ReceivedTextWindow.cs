@@ -103,7 +103,7 @@ public sealed class ReceivedTextWindow : Window
         buttons.Children.Add(CopyButton);
         if (OpenLinkButton is not null) buttons.Children.Add(OpenLinkButton);
         buttons.Children.Add(SaveButton);
-        var footer = DialogKit.Footer(out var left); DialogKit.FillFooter(left, buttons, close);
+        var footer = DialogKit.Footer(out var footerRow); DialogKit.FillFooter(footerRow, buttons, close);
 
         Content = DialogKit.Layout(column, footer);
         s_open.Add(this);
