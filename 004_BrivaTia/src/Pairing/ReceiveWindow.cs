@@ -161,7 +161,7 @@ public sealed class ReceiveWindow : Window
             body.Children.Add(reason);
         }
 
-        var change = DialogKit.Plain(Strings.Get("common.change"), (Action)(() => _ = Choose()));
+        var change = DialogKit.Plain(Strings.Get("common.change"), () => _ = Choose());
         var folderRow = Ui.Row(Strings.Get("receive.saveTo"), change: change);
         // Throws InvalidCastException if the row's first child is not a StackPanel.
         var saveBody = (StackPanel)folderRow.Children[0];
@@ -183,9 +183,9 @@ public sealed class ReceiveWindow : Window
         _countdown.IsVisible = false;
         body.Children.Add(_countdown);
 
-        var decline = DialogKit.Plain(Strings.Get("receive.decline"), (Action)(() => _ = Answer(false)));
+        var decline = DialogKit.Plain(Strings.Get("receive.decline"), () => _ = Answer(false));
         decline.IsCancel = true;
-        _accept = DialogKit.Accent(Strings.Get("receive.accept"), (Action)(() => _ = Answer(true)));
+        _accept = DialogKit.Accent(Strings.Get("receive.accept"), () => _ = Answer(true));
         _accept.IsDefault = true;
         var footerBorder = DialogKit.Footer(out var footer);
         DialogKit.FillFooter(footer, null, decline, _accept);

@@ -121,7 +121,7 @@ public static class DesktopAppearance
         // Only reached when BackgroundNormal is missing or unparseable. The name match is
         // case-insensitive, so "BreezeDark" counts as dark.
         return kdeglobals.Get("General", "ColorScheme") is { Length: > 0 } scheme
-            ? scheme.Contains("dark", StringComparison.OrdinalIgnoreCase) : (bool?)null;
+            ? scheme.Contains("dark", StringComparison.OrdinalIgnoreCase) : null;
     }
 
     /// The Plasma style: <c>name</c> in <c>plasmarc [Theme]</c>, or <c>default</c>.
