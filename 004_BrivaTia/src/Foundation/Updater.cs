@@ -529,8 +529,7 @@ sealed class UpdateDialog : Window
         DockPanel.SetDock(buttonArea, Dock.Bottom);
 
         // The button area is added first and docked at the bottom, so the content fills the rest.
-        var panel = new DockPanel { LastChildFill = true, Children = { buttonArea, content } };
-        Content = panel;
+        Content = new DockPanel { LastChildFill = true, Children = { buttonArea, content } };
 
         // Closing without a button reports the last index, the same as pressing it.
         Closed += (_, _) => _choice.TrySetResult(buttons.Length - 1);

@@ -62,8 +62,7 @@ public sealed class SingleInstance : IPathMethodHandler
         {
             // The command is handled on the UI thread later; the reply, which the second invocation
             // waits on, does not wait for it.
-            var command1 = command;
-            Avalonia.Threading.Dispatcher.UIThread.Post(() => _command?.Invoke(command1));
+            Avalonia.Threading.Dispatcher.UIThread.Post(() => _command?.Invoke(command));
         }
         // An empty reply body, disposed even when sending it throws.
         var reply = context.CreateReplyWriter(null);

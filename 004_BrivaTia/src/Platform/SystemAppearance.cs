@@ -197,8 +197,7 @@ public static class SystemAppearance
         // DataDirs yields the user directory first, so a user theme is found before a system one.
         foreach (var dataDir in DataDirs())
         {
-            string[] parts = [dataDir, "plasma", "desktoptheme", style, "colors"];
-            string colors = Path.Combine(parts);
+            string colors = Path.Combine(dataDir, "plasma", "desktoptheme", style, "colors");
             if (File.Exists(colors)) { return KdeConfig.Load(new List<string> { colors }); }
             // A user theme shadows the system one even when its colors file is
             // missing.

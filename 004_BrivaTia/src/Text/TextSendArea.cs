@@ -40,7 +40,7 @@ public sealed class TextSendArea : StackPanel
         Field.PropertyChanged += (_, e) => { if (e.Property == TextBox.TextProperty) SendTextButton.IsEnabled = !string.IsNullOrWhiteSpace(Field.Text); };
         Children.Add(Field);
         Children.Add(Ui.Buttons(SendTextButton, SendClipboardButton));
-        var hint = Ui.Secondary(Strings.Get("text.clipboard.read")); Children.Add(hint);
+        Children.Add(Ui.Secondary(Strings.Get("text.clipboard.read")));
     }
 
     /// <summary>Returns null when there is nothing to send.</summary>

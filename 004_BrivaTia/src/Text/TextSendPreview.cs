@@ -102,8 +102,7 @@ public sealed class TextSendPreview : Window
         stack.Children.Add(_removed);
         stack.Children.Add(_tooLong);
 
-        var to = new TextBlock { Text = Strings.Get("text.preview.to"), FontWeight = FontWeight.SemiBold, Margin = new Thickness(0, 16, 0, 4) };
-        stack.Children.Add(to);
+        stack.Children.Add(new TextBlock { Text = Strings.Get("text.preview.to"), FontWeight = FontWeight.SemiBold, Margin = new Thickness(0, 16, 0, 4) });
         if (model.Devices.Trusted.Count == 0)
             stack.Children.Add(DialogKit.Quiet(Strings.Get("text.preview.noDevices"), 0));
         foreach (var device in model.Devices.Trusted)
