@@ -47,7 +47,7 @@ public static class Formats
         // 0.98 MB.
         while (v >= 1000 && i < Units.Length - 1)
         {
-            v /= 1024;
+            v /= KiB;
             i++;
         }
         // Three significant digits, truncated — 99.99 shows as 99.9, not 100.
