@@ -186,8 +186,8 @@ public sealed partial class GuestWindow
         // File and text sending appears only for the Receive role while the session is active.
         if (receive && session.State == GuestState.Ready)
         {
-            var files = Ui.Button(Strings.Get("send.chooseFiles"), () => SendFiles(false), "\uE4DC");
-            var folder = Ui.Button(Strings.Get("send.chooseFolder"), () => SendFiles(true), "\uF41D");
+            var files = Ui.Button(Strings.Get("send.chooseFiles"), () => SendFiles(false), Icons.DocumentAdd);
+            var folder = Ui.Button(Strings.Get("send.chooseFolder"), () => SendFiles(true), Icons.FolderAdd);
             var choose = Ui.Buttons(files, folder);
             choose.Margin = new Thickness(0, 12, 0, 0);
             body.Children.Add(choose);

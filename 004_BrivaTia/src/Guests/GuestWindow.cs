@@ -175,7 +175,7 @@ public sealed partial class GuestWindow : Avalonia.Controls.Window
     private static Control Fact(string text)
     {
         var row = new DockPanel { Margin = new Thickness(0, 6, 0, 0) };
-        var glyph = Ui.Icon("\uF295", 14);
+        var glyph = Ui.Icon(Icons.Checkmark, 14);
         glyph.VerticalAlignment = VerticalAlignment.Top;
         glyph.Margin = new Thickness(0, 1, 8, 0);
         DockPanel.SetDock(glyph, Dock.Left);

@@ -547,7 +547,7 @@ public sealed class PairingWindow : Window
             // Both code buttons follow the gate, and the reason is shown under them in the caution
             // colour.
             generate.IsEnabled = enter.IsEnabled = gate is null;
-            var card = Way("\uF4B7", Get("add.code.title"), Get("add.code.text"),
+            var card = Way(Icons.Key, Get("add.code.title"), Get("add.code.text"),
                 Ui.Buttons(generate, enter));
             if (gate is not null)
             {
@@ -559,7 +559,7 @@ public sealed class PairingWindow : Window
             card.Children.Add(DialogKit.Link(Get("service.learnMore"), () => _ = ServiceSheet(this)));
             ways.Add(card);
         }
-        var nearby = Way("\uF35A", Get("add.nearby.title"), Get("add.nearby.text"), null);
+        var nearby = Way(Icons.Desktop, Get("add.nearby.title"), Get("add.nearby.text"), null);
         if (Service.Status?.LanVisible == true)
         {
             // Devices that are already paired are left out of the list.
@@ -594,7 +594,7 @@ public sealed class PairingWindow : Window
         address.Margin = new(0, 10, 0, 0);
         nearby.Children.Add(address);
         ways.Add(nearby);
-        ways.Add(Way("\uF507", Get("add.invitation.title"), Get("add.invitation.text"), Ui.Buttons(
+        ways.Add(Way(Icons.Mail, Get("add.invitation.title"), Get("add.invitation.text"), Ui.Buttons(
             DialogKit.Plain(Get("device.createInvitation"), ShowInvitation),
             DialogKit.Plain(Get("add.invitation.paste"), ShowPasteInvitation))));
 
