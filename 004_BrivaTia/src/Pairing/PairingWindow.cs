@@ -547,7 +547,7 @@ public sealed class PairingWindow : Window
             // Both code buttons follow the gate, and the reason is shown under them in the caution
             // colour.
             generate.IsEnabled = enter.IsEnabled = gate is null;
-            var card = Way("\uF4B7", Get("add.code.title"), Get("add.code.text"),
+            var card = Way(Icons.Key, Get("add.code.title"), Get("add.code.text"),
                 Ui.Buttons(generate, enter));
             if (gate is not null)
             {
@@ -559,7 +559,7 @@ public sealed class PairingWindow : Window
             card.Children.Add(DialogKit.Link(Get("service.learnMore"), () => _ = ServiceSheet(this)));
             ways.Add(card);
         }
-        var nearby = Way("\uF35A", Get("add.nearby.title"), Get("add.nearby.text"), null);
+        var nearby = Way(Icons.Desktop, Get("add.nearby.title"), Get("add.nearby.text"), null);
         if (Service.Status?.LanVisible == true)
         {
             // Devices that are already paired are left out of the list.
@@ -594,7 +594,7 @@ public sealed class PairingWindow : Window
         address.Margin = new(0, 10, 0, 0);
         nearby.Children.Add(address);
         ways.Add(nearby);
-        ways.Add(Way("\uF507", Get("add.invitation.title"), Get("add.invitation.text"), Ui.Buttons(
+        ways.Add(Way(Icons.Mail, Get("add.invitation.title"), Get("add.invitation.text"), Ui.Buttons(
             DialogKit.Plain(Get("device.createInvitation"), ShowInvitation),
             DialogKit.Plain(Get("add.invitation.paste"), ShowPasteInvitation))));
 
@@ -765,18 +765,18 @@ public sealed class PairingWindow : Window
         _pairingId = id;
         // The service may already hold a later step of this pairing; open there instead of
         // waiting for an update that may not come.
-        var project = Service.GetPairing(id);
-        if (project?.Result is { } earlier)
+        var pairing = Service.GetPairing(id);
+        if (pairing?.Result is { } earlier)
         {
             ShowResult(earlier);
             return;
         }
         // A verification already held is shown unless the window is on compare. Without one, the
         // waiting pane shows the held state unless the window is on compare or done.
-        if (project?.Verification is { } shown && Step is not PairingStep.Compare)
+        if (pairing?.Verification is { } shown && Step is not PairingStep.Compare)
             ShowCompare(shown);
-        else if (project?.Verification is null && Step is not (PairingStep.Compare or PairingStep.Done))
-            ShowWaiting(StatusOf(project?.State ?? PairingState.Connecting));
+        else if (pairing?.Verification is null && Step is not (PairingStep.Compare or PairingStep.Done))
+            ShowWaiting(StatusOf(pairing?.State ?? PairingState.Connecting));
     }
 
     /// <summary>
@@ -1163,12 +1163,12 @@ public sealed class PairingWindow : Window
         go.IsEnabled = false;
         // Counts only letters and digits, so separators are ignored: "ABC-123" counts 6 and
         // enables Continue.
-        int Groomed() => (field.Text ?? "").Count(char.IsLetterOrDigit);
+        int LettersAndDigits() => (field.Text ?? "").Count(char.IsLetterOrDigit);
         field.PropertyChanged += (_, e) =>
         {
             if (e.Property != TextBox.TextProperty)
                 return;
-            go.IsEnabled = field.IsEnabled && Groomed() >= 6;
+            go.IsEnabled = field.IsEnabled && LettersAndDigits() >= 6;
             error.IsVisible = false;
         };
         go.Click += async (_, _) =>
@@ -1195,7 +1195,7 @@ public sealed class PairingWindow : Window
                 // After rate limiting the field stays disabled on this pane, which also keeps
                 // Continue off.
                 field.IsEnabled = e.Code != "rate_limited";
-                go.IsEnabled = field.IsEnabled && Groomed() >= 6;
+                go.IsEnabled = field.IsEnabled && LettersAndDigits() >= 6;
             }
         };
         Show(PairingStep.EnterCode, Get("enter.title"), body, Cancel(), go);
