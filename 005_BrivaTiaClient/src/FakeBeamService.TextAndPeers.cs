@@ -15,7 +15,7 @@ public sealed partial class FakeBeamService : BeamServiceBase
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
     /// <summary>
-    /// §29.14. The body goes to the given folder, else the device's receive folder,
+    /// The body goes to the given folder, else the device's receive folder,
     /// else the download folder. Characters a file name cannot hold become '_',
     /// and the name always ends in .txt.
     /// </summary>
@@ -55,7 +55,6 @@ public sealed partial class FakeBeamService : BeamServiceBase
         return Task.FromResult(new SavedText { Path = Path.Combine(dir, safe), SavedAs = safe });
     }
 
-    /// <summary>§29.14.</summary>
     public override async Task<SendResult> SendClipboardFilesAsync(
         IReadOnlyList<string> deviceIds, IReadOnlyList<string> paths, CancellationToken ct = default)
     {
@@ -177,7 +176,7 @@ public sealed partial class FakeBeamService : BeamServiceBase
         public bool Guest;
     }
 
-    /// <summary>One recorded <c>text.send</c> (transfer.md §9.18).</summary>
+    /// <summary>One recorded <c>text.send</c>.</summary>
     public sealed record SentText(
         IReadOnlyList<string> DeviceIds, string Text, TextKind Kind, string JobId);
 }
