@@ -365,7 +365,7 @@ public sealed partial class FakeBeamService : BeamServiceBase
         return Task.FromResult(before - Transfers.Count);
     }
 
-    // ---- guest session (docs/GUEST_MODE.md) --------------------------------
+    // ---- guest session -----------------------------------------------------
 
     public override async Task<GuestInvitation> CreateGuestInvitationAsync(GuestVia via, int? seconds = null, IReadOnlyList<string>? addresses = null, CancellationToken ct = default)
     {
@@ -452,7 +452,7 @@ public sealed partial class FakeBeamService : BeamServiceBase
     private void FinishGuestPairing(FakePairing p)
     {
         var now = BeamTime.Now();
-        // The role from docs/GUEST_MODE.md's table: an inviting peer is the host.
+        // An inviting peer is the host.
         var session = new GuestSession
         {
             SessionId = NewHexId(),
@@ -487,7 +487,7 @@ public sealed partial class FakeBeamService : BeamServiceBase
         OnGuestUpdated(session);
         Recompute();
         // The in-channel handshake beside the visible UI: a moment later the
-        // session is ready (docs/GUEST_MODE.md).
+        // session is ready.
         Run(async () =>
         {
             // After 600 ms the session turns ready. If it has already ended by then, UpdateGuest
@@ -604,7 +604,7 @@ public sealed partial class FakeBeamService : BeamServiceBase
     }
 
     // A guest send ending gives the state back; one that carries endWhenDone
-    // ends the session with end_reason "completed" — docs/GUEST_MODE.md.
+    // ends the session with end_reason "completed".
     private void GuestTransferEnded(TransferInfo t)
     {
         // Only guest transfers that have ended and still carry a session id change the session.
@@ -645,7 +645,7 @@ public sealed partial class FakeBeamService : BeamServiceBase
     }
 
     // guest.* is unscoped — the session is the handle, however the guest got
-    // here (a restored controller regains it too, docs/GUEST_MODE.md).
+    // here (a restored controller regains it too).
     public override Task ResumeGuestSessionAsync(string sessionId, CancellationToken ct = default)
     {
         EnsureReady();
