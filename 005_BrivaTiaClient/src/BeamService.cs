@@ -58,8 +58,8 @@ public sealed class BeamService : BeamServiceBase
         var n = await CallAsync("list_nearby");
         OnNearby(BeamJson.Read<NearbyDevice[]>(n.GetProperty("devices")));
 
-        var t2 = await CallAsync("list_transfers");
-        var transfers = BeamJson.Read<TransferInfo[]>(t2.GetProperty("transfers"));
+        var listed = await CallAsync("list_transfers");
+        var transfers = BeamJson.Read<TransferInfo[]>(listed.GetProperty("transfers"));
         // Rows the core no longer lists are kept ahead of the fresh list, so transfers just marked
         // failed above stay visible after the restart.
         var gone = Transfers.Where(t => !transfers.Any(n => n.TransferId == t.TransferId));

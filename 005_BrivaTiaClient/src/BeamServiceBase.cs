@@ -356,9 +356,9 @@ public abstract class BeamServiceBase : IBeamService, IAsyncDisposable
             // Sessions end up in the map without a paired completion to end them,
             // and a listener polling short-lived pairings must not see them grow forever.
             if (_sessions.Count > 64)
-                foreach (var id2 in _sessions.Values.Where(x => x.IsFinished)
+                foreach (var finishedId in _sessions.Values.Where(x => x.IsFinished)
                                             .Take(_sessions.Count - 64).Select(x => x.PairingId).ToList())
-                    _sessions.Remove(id2);
+                    _sessions.Remove(finishedId);
         }
     }
 

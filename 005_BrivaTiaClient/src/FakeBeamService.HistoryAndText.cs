@@ -218,7 +218,7 @@ public sealed partial class FakeBeamService : BeamServiceBase {
             // original paths.
             IReadOnlyList<string> sourcePaths = t.Direction == TransferDirection.Send
                 && t.Kind == TransferKind.Files && !t.Guest && t.JobId is { } j
-                && _jobPaths.TryGetValue(j, out var job) ? job.Item1 : [];
+                && _jobPaths.TryGetValue(j, out var job) ? job.Paths : [];
             // The names come from Items, then TopLevelNames, then SavedAs, whichever is first
             // non-empty.
             var items = t.Items.Count > 0 ? t.Items
@@ -237,8 +237,8 @@ public sealed partial class FakeBeamService : BeamServiceBase {
                 Category = CategoryOf(n, false), OpensSafely = OpensSafely(n, false), Exists = false }).ToArray();
             // The excerpt only when the setting asks for it.
             string? excerpt = isText && _settings.HistoryTextExcerpt
-                && _texts.TryGetValue(t.TransferId, out var tm2)
-                ? tm2.Text.Length > 80 ? tm2.Text[..80] : tm2.Text : null;
+                && _texts.TryGetValue(t.TransferId, out var message)
+                ? message.Text.Length > 80 ? message.Text[..80] : message.Text : null;
             // A transfer keeps one entry: any earlier entry for the same TransferId is dropped
             // first.
             _history.RemoveAll(e => e.TransferId == t.TransferId);

@@ -372,8 +372,8 @@ public sealed partial class FakeBeamService : BeamServiceBase
             await Delay(200, default);
             Update(p, PairingState.AwaitingPairingApproval);
             // The pairing can be cancelled during the first delay; verification is then skipped.
-            bool burned; lock (Gate) burned = p.Ended;
-            if (burned) return;
+            bool ended; lock (Gate) ended = p.Ended;
+            if (ended) return;
             await Delay(700, default);
             StartVerify(p);
             // Repair pairings raise a second verification, with a new code, after 400 ms.

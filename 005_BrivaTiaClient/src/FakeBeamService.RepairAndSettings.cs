@@ -232,10 +232,10 @@ public sealed partial class FakeBeamService : BeamServiceBase
                 updated = updated with { AskBeforeReceiving = ask };
             if (change.HistoryTextExcerpt is { } history)
                 updated = updated with { HistoryTextExcerpt = history };
-            if (change.GuestResumeWindowSecs is { } window2)
+            if (change.GuestResumeWindowSecs is { } resumeWindow)
             {
-                if (window2 is < 0 or > 3600) throw Invalid("\"guest_resume_window_secs\" must be 0 to 3600");
-                updated = updated with { GuestResumeWindowSecs = window2 };
+                if (resumeWindow is < 0 or > 3600) throw Invalid("\"guest_resume_window_secs\" must be 0 to 3600");
+                updated = updated with { GuestResumeWindowSecs = resumeWindow };
             }
             if (change.AutoAcceptTrusted is { } aat) updated = updated with { AutoAcceptTrusted = aat };
             if (change.AutoAcceptText is { } aax) updated = updated with { AutoAcceptText = aax };

@@ -289,9 +289,9 @@ public sealed partial class FakeBeamService : BeamServiceBase
             try { await Move(t, names, 35_000_000L, cts.Token, 0); }
             catch (OperationCanceledException) when (!_life.IsCancellationRequested)
             {
-                bool was;
-                lock (Gate) { was = _pausedAttempts.Remove(cts); }
-                if (!was) EndTransfer(t.TransferId, TransferState.Cancelled, new BeamError("cancelled", "cancelled"));
+                bool paused;
+                lock (Gate) { paused = _pausedAttempts.Remove(cts); }
+                if (!paused) EndTransfer(t.TransferId, TransferState.Cancelled, new BeamError("cancelled", "cancelled"));
             }
         });
     }

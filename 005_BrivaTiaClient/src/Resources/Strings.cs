@@ -40,9 +40,9 @@ public static class Strings
     {
         // Only the "one" category looks up the .one entry; every other category, including zero in
         // English, uses the plain entry.
-        var id = PluralCategory(Culture ?? CultureInfo.CurrentUICulture, count) == "one" ? Find($"{key}.one") : null;
+        var singular = PluralCategory(Culture ?? CultureInfo.CurrentUICulture, count) == "one" ? Find($"{key}.one") : null;
         // The count is always placeholder {0}, so any extra values start at {1}.
-        return string.Format(Culture ?? CultureInfo.CurrentCulture, id ?? Get(key), [count, .. more]);
+        return string.Format(Culture ?? CultureInfo.CurrentCulture, singular ?? Get(key), [count, .. more]);
     }
 
     /// <summary>
