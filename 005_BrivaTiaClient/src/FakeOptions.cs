@@ -1,6 +1,6 @@
 namespace BrivaTia.Client;
 
-/// <summary>Options that drive <see cref="FakeNativeCore"/> (demo mode).</summary>
+/// <summary>Options that drive <see cref="FakeBeamService"/> (demo mode).</summary>
 public sealed record FakeOptions
 {
     /// <summary>Duration multiplier for simulated transfers (0.5 = twice as fast).</summary>
