@@ -358,8 +358,8 @@ public sealed partial class FakeBeamService : BeamServiceBase {
             Lines = normalised.Length == 0 ? 0 : normalised.Split('\n').Length,
             Content = urls.Length == 1 && trimmed == urls[0] && Uri.TryCreate(trimmed, UriKind.Absolute,
                 out _) ? TextKind.Link : TextKind.Text,
-            Urls = urls, LimitBytes = 262144,
-            TooLarge = bytes > 262144,
+            Urls = urls, LimitBytes = TextLimits.MaxBytes,
+            TooLarge = bytes > TextLimits.MaxBytes,
             RemovedControlCharacters = removed,
         };
     }

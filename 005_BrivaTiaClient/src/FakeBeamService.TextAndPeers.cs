@@ -66,7 +66,7 @@ public sealed partial class FakeBeamService : BeamServiceBase
         var (_, bytes) = Measure(paths);
         // The limit is 64 * 1024 * 1024 = 67,108,864 bytes. A total of exactly that size is still
         // sent, and one byte more fails with too_large.
-        if (bytes > 64L * 1024 * 1024)
+        if (bytes > TextLimits.ClipboardMaxBytes)
             throw new BeamException("too_large", "clipboard content over 64 MiB");
 
         var result = await SendToAsync(deviceIds, paths, true, ct);

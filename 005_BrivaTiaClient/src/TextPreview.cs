@@ -13,7 +13,7 @@ public sealed record TextPreview
     /// <summary>
     /// Default size limit of 262,144 bytes, which is 256 KiB.
     /// </summary>
-    public int LimitBytes { get; init; } = 262_144;
+    public int LimitBytes { get; init; } = TextLimits.MaxBytes;
     /// <summary>
     /// Stored as given; it is never computed here from Bytes and LimitBytes.
     /// </summary>
