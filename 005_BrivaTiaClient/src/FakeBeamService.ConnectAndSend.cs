@@ -76,9 +76,8 @@ public sealed partial class FakeBeamService : BeamServiceBase
         });
         // The same encoding as CreateConnectionDetailsAsync, so ApplyConnectionDetailsAsync reads
         // these test details like real ones.
-        var details = "beamc1." + Convert.ToBase64String(Encoding.UTF8.GetBytes(json))
+        return "beamc1." + Convert.ToBase64String(Encoding.UTF8.GetBytes(json))
             .TrimEnd('=').Replace('+', '-').Replace('/', '_');
-        return details;
     }
 
     public override Task<string> ApplyConnectionDetailsAsync(string details, CancellationToken ct = default)
