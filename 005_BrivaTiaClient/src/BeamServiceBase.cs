@@ -356,9 +356,9 @@ public abstract class BeamServiceBase : IBeamService, IAsyncDisposable
             // Sessions end up in the map without a paired completion to end them,
             // and a listener polling short-lived pairings must not see them grow forever.
             if (_sessions.Count > 64)
-                foreach (var id2 in _sessions.Values.Where(x => x.IsFinished)
+                foreach (var finishedId in _sessions.Values.Where(x => x.IsFinished)
                                             .Take(_sessions.Count - 64).Select(x => x.PairingId).ToList())
-                    _sessions.Remove(id2);
+                    _sessions.Remove(finishedId);
         }
     }
 
@@ -605,7 +605,7 @@ public abstract class BeamServiceBase : IBeamService, IAsyncDisposable
         IReadOnlyList<string> deviceIds, string text, TextKind kind, bool queue, CancellationToken ct = default) =>
         SendTextAsync(deviceIds, text, kind == TextKind.Unknown ? null : kind, false, ct);
 
-    // The pre-v2 history shape, for the listeners that only want the entries: the first page
+    // The history shape, for the listeners that only want the entries: the first page
     // of history, ignoring cursors and filters the old clients could not express.
     public async Task<IReadOnlyList<HistoryEntry>> ListHistoryAsync(CancellationToken ct = default) =>
         (await ListHistoryAsync(new(), ct)).Entries;

@@ -15,7 +15,7 @@ public sealed partial class FakeBeamService : BeamServiceBase
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
     /// <summary>
-    /// §29.14. The body goes to the given folder, else the device's receive folder,
+    /// The body goes to the given folder, else the device's receive folder,
     /// else the download folder. Characters a file name cannot hold become '_',
     /// and the name always ends in .txt.
     /// </summary>
@@ -55,7 +55,6 @@ public sealed partial class FakeBeamService : BeamServiceBase
         return Task.FromResult(new SavedText { Path = Path.Combine(dir, safe), SavedAs = safe });
     }
 
-    /// <summary>§29.14.</summary>
     public override async Task<SendResult> SendClipboardFilesAsync(
         IReadOnlyList<string> deviceIds, IReadOnlyList<string> paths, CancellationToken ct = default)
     {
@@ -67,7 +66,7 @@ public sealed partial class FakeBeamService : BeamServiceBase
         var (_, bytes) = Measure(paths);
         // The limit is 64 * 1024 * 1024 = 67,108,864 bytes. A total of exactly that size is still
         // sent, and one byte more fails with too_large.
-        if (bytes > 64L * 1024 * 1024)
+        if (bytes > TextLimits.ClipboardMaxBytes)
             throw new BeamException("too_large", "clipboard content over 64 MiB");
 
         var result = await SendToAsync(deviceIds, paths, true, ct);
@@ -177,7 +176,7 @@ public sealed partial class FakeBeamService : BeamServiceBase
         public bool Guest;
     }
 
-    /// <summary>One recorded <c>text.send</c> (transfer.md §9.18).</summary>
+    /// <summary>One recorded <c>text.send</c>.</summary>
     public sealed record SentText(
         IReadOnlyList<string> DeviceIds, string Text, TextKind Kind, string JobId);
 }
