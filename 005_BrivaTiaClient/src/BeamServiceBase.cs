@@ -605,7 +605,7 @@ public abstract class BeamServiceBase : IBeamService, IAsyncDisposable
         IReadOnlyList<string> deviceIds, string text, TextKind kind, bool queue, CancellationToken ct = default) =>
         SendTextAsync(deviceIds, text, kind == TextKind.Unknown ? null : kind, false, ct);
 
-    // The history shape, for the listeners that only want the entries: the first page
+    // The pre-v2 history shape, for the listeners that only want the entries: the first page
     // of history, ignoring cursors and filters the old clients could not express.
     public async Task<IReadOnlyList<HistoryEntry>> ListHistoryAsync(CancellationToken ct = default) =>
         (await ListHistoryAsync(new(), ct)).Entries;
