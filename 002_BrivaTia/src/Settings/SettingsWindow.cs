@@ -15,7 +15,6 @@ using BrivaTia.History;
 using BrivaTia.Main;
 using BrivaTia.Model;
 using BrivaTia.Pairing;
-using Strings = BrivaTia.Foundation.T;
 using PanelKit = BrivaTia.Settings.SettingsKit;
 
 namespace BrivaTia.Settings;
@@ -67,7 +66,7 @@ public sealed class SettingsWindow : Window
     SettingsWindow()
     {
         SetResourceReference(StyleProperty, typeof(Window));
-        Title = Strings.Get("settings.section.general");
+        Title = T.Get("settings.section.general");
         Width = 920;
         Height = 660;
         MinWidth = 760;
@@ -86,7 +85,7 @@ public sealed class SettingsWindow : Window
             section.ToString(), SectionTitle(section), Glyph(section),
             () => _hosts[section] = AutomationIds.Id(new ContentControl { Content = Make(section), Focusable = false }, "Settings.Page." + section)))
             .ToList();
-        _panel = new(pages, Strings.Get("common.close"), new CoffeeLink(), AppIcons.LogoImage(16).Source, "BrivaTia", AppInfo.Version);
+        _panel = new(pages, T.Get("common.close"), new CoffeeLink(), AppIcons.LogoImage(16).Source, "BrivaTia", AppInfo.Version);
         _panel.CloseRequested += () => WindowClosing.CloseSafely(this);
         _panel.SectionChanged += id =>
         {
@@ -148,11 +147,11 @@ public sealed class SettingsWindow : Window
 
     public static string SectionTitle(SettingsSection section) => section switch
     {
-        SettingsSection.General => Strings.Get("settings.section.general"),
-        SettingsSection.Network => Strings.Get("settings.section.network"),
-        SettingsSection.Transfers => Strings.Get("settings.section.transfers"),
-        SettingsSection.Privacy => Strings.Get("settings.section.privacy"),
-        _ => Strings.Get("settings.section.about"),
+        SettingsSection.General => T.Get("settings.section.general"),
+        SettingsSection.Network => T.Get("settings.section.network"),
+        SettingsSection.Transfers => T.Get("settings.section.transfers"),
+        SettingsSection.Privacy => T.Get("settings.section.privacy"),
+        _ => T.Get("settings.section.about"),
     };
 
     // The sidebar's symbol for each section.
@@ -195,9 +194,9 @@ public sealed class SettingsWindow : Window
     {
         var appearance = PanelKit.Choice("Appearance", new[]
         {
-            (Strings.Get("settings.general.appearance.system"), "system"),
-            (Strings.Get("settings.general.appearance.light"), "light"),
-            (Strings.Get("settings.general.appearance.dark"), "dark"),
+            (T.Get("settings.general.appearance.system"), "system"),
+            (T.Get("settings.general.appearance.light"), "light"),
+            (T.Get("settings.general.appearance.dark"), "dark"),
         }, 140);
         appearance.SelectionChanged += (_, _) => App.ApplyAppearance();
 
@@ -205,11 +204,11 @@ public sealed class SettingsWindow : Window
         // choice matches what this session started with.
         string startedWith = Preferences.Shared.Language ?? "";
         var languages = new ComboBox { MinWidth = 180, SelectedValuePath = "Tag" };
-        languages.Items.Add(new ComboBoxItem { Content = Strings.Get("Language_System"), Tag = "" });
+        languages.Items.Add(new ComboBoxItem { Content = T.Get("Language_System"), Tag = "" });
         foreach (var (tag, name) in AppLanguage.Languages)
             languages.Items.Add(new ComboBoxItem { Content = name, Tag = tag });
         languages.SelectedValue = startedWith;
-        var restart = PanelKit.Row(Strings.Get("Language_RestartNote"), control: PanelKit.Button(Strings.Get("Language_RestartNow"), App.Restart));
+        var restart = PanelKit.Row(T.Get("Language_RestartNote"), control: PanelKit.Button(T.Get("Language_RestartNow"), App.Restart));
         restart.Visibility = Visibility.Collapsed;
         languages.SelectionChanged += (_, _) =>
         {
@@ -249,40 +248,40 @@ public sealed class SettingsWindow : Window
         var openAtLogin = PanelKit.Toggle(Startup.IsEnabled, on => Startup.Set(on));
 
         // The pairing notifications row, marked with a tick.
-        var notifyConsent = PanelKit.Row(Strings.Get("settings.notifications.pairing"));
+        var notifyConsent = PanelKit.Row(T.Get("settings.notifications.pairing"));
         var notifyTick = new TextBlock { Text = "\uE73E", Style = Ui.IconStyle, FontSize = 14, Margin = new(0, 8, 16, 8), VerticalAlignment = VerticalAlignment.Center };
         Grid.SetColumn(notifyTick, 1);
         notifyConsent.Children.Add(notifyTick);
         return PanelKit.Page(SectionTitle(SettingsSection.General),
         [
             PanelKit.Card(
-                PanelKit.Row(Strings.Get("settings.general.appearance"), control: appearance),
-                PanelKit.Row(Strings.Get("settings.general.language"), control: languages),
+                PanelKit.Row(T.Get("settings.general.appearance"), control: appearance),
+                PanelKit.Row(T.Get("settings.general.language"), control: languages),
                 restart,
-                PanelKit.Row(Strings.Get("settings.general.name"), control: computerName)),
-            PanelKit.Header(Strings.Get("settings.general.notificationArea")),
+                PanelKit.Row(T.Get("settings.general.name"), control: computerName)),
+            PanelKit.Header(T.Get("settings.general.notificationArea")),
             PanelKit.Card(
-                PanelKit.SwitchRow(Strings.Get("settings.general.showIcon"), "ShowTrayIcon"),
-                PanelKit.Row(Strings.Get("settings.general.keepRunning"), control: keepRunning),
-                PanelKit.Row(Strings.Get("settings.general.openAtLogin"), control: openAtLogin)),
-            PanelKit.Footer(Strings.Get("settings.general.keepRunning.help")),
-            PanelKit.Footer(Strings.Get("limits.asleep")),
-            PanelKit.Header(Strings.Get("power.title")),
-            PanelKit.Card(PanelKit.Row(Strings.Get("power.preventSleep"), control: AutomationIds.Id(PanelKit.Switch("KeepAwake"), "Settings.KeepAwake"))),
-            PanelKit.Footer(Strings.Get("power.help")),
-            PanelKit.Footer(Strings.Get("power.honest")),
-            PanelKit.Header(Strings.Get("settings.notifications.title")),
+                PanelKit.SwitchRow(T.Get("settings.general.showIcon"), "ShowTrayIcon"),
+                PanelKit.Row(T.Get("settings.general.keepRunning"), control: keepRunning),
+                PanelKit.Row(T.Get("settings.general.openAtLogin"), control: openAtLogin)),
+            PanelKit.Footer(T.Get("settings.general.keepRunning.help")),
+            PanelKit.Footer(T.Get("limits.asleep")),
+            PanelKit.Header(T.Get("power.title")),
+            PanelKit.Card(PanelKit.Row(T.Get("power.preventSleep"), control: AutomationIds.Id(PanelKit.Switch("KeepAwake"), "Settings.KeepAwake"))),
+            PanelKit.Footer(T.Get("power.help")),
+            PanelKit.Footer(T.Get("power.honest")),
+            PanelKit.Header(T.Get("settings.notifications.title")),
             PanelKit.Card(
                 notifyConsent,
-                PanelKit.SwitchRow(Strings.Get("settings.notifications.requests"), "NotifyRequests"),
-                PanelKit.SwitchRow(Strings.Get("settings.notifications.completed"), "NotifyCompleted"),
-                PanelKit.SwitchRow(Strings.Get("settings.notifications.attention"), "NotifyAttention"),
-                PanelKit.SwitchRow(Strings.Get("settings.notifications.names"), "NotifyNames")),
-            PanelKit.Header(Strings.Get("about.help")),
+                PanelKit.SwitchRow(T.Get("settings.notifications.requests"), "NotifyRequests"),
+                PanelKit.SwitchRow(T.Get("settings.notifications.completed"), "NotifyCompleted"),
+                PanelKit.SwitchRow(T.Get("settings.notifications.attention"), "NotifyAttention"),
+                PanelKit.SwitchRow(T.Get("settings.notifications.names"), "NotifyNames")),
+            PanelKit.Header(T.Get("about.help")),
             PanelKit.Card(
-                PanelKit.Row(Strings.Get("About_WelcomeGuide"), control: PanelKit.Button(Strings.Get("About_WelcomeGuide"), () => WelcomeWindow.ShowSingle())),
-                PanelKit.Row(Strings.Get("settings.general.help"), control: PanelKit.Button(Strings.Get("about.help"), () => Website.Open(Website.Page.Help))),
-                PanelKit.Row(Strings.Get("menu.suggest"), control: PanelKit.Button(Strings.Get("menu.suggest"), DirectApp.SuggestFeature))),
+                PanelKit.Row(T.Get("About_WelcomeGuide"), control: PanelKit.Button(T.Get("About_WelcomeGuide"), () => WelcomeWindow.ShowSingle())),
+                PanelKit.Row(T.Get("settings.general.help"), control: PanelKit.Button(T.Get("about.help"), () => Website.Open(Website.Page.Help))),
+                PanelKit.Row(T.Get("menu.suggest"), control: PanelKit.Button(T.Get("menu.suggest"), DirectApp.SuggestFeature))),
             .. (DirectApp.Updates?.SettingsSection() ?? []),
             .. InstallationIdSettings.Section(),
         ]);
@@ -297,10 +296,10 @@ public sealed class SettingsWindow : Window
         // How long an approval stays valid, from the service's own list; any other stored value shows the
         // default until a choice is made.
         var approvalWindow = Pick([
-            (Strings.Get("settings.network.approvalWindow.30s"), 30),
-            (Strings.Get("settings.network.approvalWindow.60s"), 60),
-            (Strings.Get("settings.network.approvalWindow.120s"), 120),
-            (Strings.Get("settings.network.approvalWindow.300s"), 300),
+            (T.Get("settings.network.approvalWindow.30s"), 30),
+            (T.Get("settings.network.approvalWindow.60s"), 60),
+            (T.Get("settings.network.approvalWindow.120s"), 120),
+            (T.Get("settings.network.approvalWindow.300s"), 300),
         ], minWidth: 140);
         // Only the four offered values are kept; for example a stored 45 shows 60, and nothing is
         // sent until the user picks something.
@@ -315,7 +314,7 @@ public sealed class SettingsWindow : Window
 
         // The port traffic arrives on: "Automatic" is listen port 0, and a number names one. Only numbers from
         // 1024 to 65535 are sent to the service.
-        var automatic = new CheckBox { Content = Strings.Get("settings.network.port.automatic"), IsChecked = settings?.ListenPort is null or 0, VerticalAlignment = VerticalAlignment.Center };
+        var automatic = new CheckBox { Content = T.Get("settings.network.port.automatic"), IsChecked = settings?.ListenPort is null or 0, VerticalAlignment = VerticalAlignment.Center };
         // A stored port is shown only when positive; 0 or none leaves the box empty and ticks
         // Automatic.
         var number = AutomationIds.Id(new TextBox { Width = 90, Text = settings?.ListenPort is > 0 and var p ? p.ToString(System.Globalization.CultureInfo.InvariantCulture) : "", Margin = new(12, 0, 0, 0) }, "Settings.Port");
@@ -340,7 +339,7 @@ public sealed class SettingsWindow : Window
         {
             if (e.Key == Key.Enter) CommitPort();
         };
-        AutomationProperties.SetName(number, Strings.Get("settings.network.port"));
+        AutomationProperties.SetName(number, T.Get("settings.network.port"));
         var portChoice = new StackPanel { Orientation = Orientation.Horizontal, Children = { automatic, number } };
 
         var internet = PanelKit.Toggle(settings?.InternetReachable == true, on => Change(new() { InternetReachable = on }));
@@ -354,35 +353,35 @@ public sealed class SettingsWindow : Window
         // Null help means the service can be reached and the switch is usable; without a model it
         // stays enabled but Change does nothing.
         string internetHelp = Model is null ? null
-            : !Model.ServiceDeployed ? Strings.Get("device.connect.unavailable")
-            : Model.ServiceSwitchedOff ? Strings.Get("settings.network.reachable.serviceOff")
+            : !Model.ServiceDeployed ? T.Get("device.connect.unavailable")
+            : Model.ServiceSwitchedOff ? T.Get("settings.network.reachable.serviceOff")
             : null;
         internet.IsEnabled = internetHelp is null;
-        var info = PanelKit.Button(Strings.Get("service.learnMore"), () => PairingWindow.ServiceSheet(this));
+        var info = PanelKit.Button(T.Get("service.learnMore"), () => PairingWindow.ServiceSheet(this));
 
         return PanelKit.Page(SectionTitle(SettingsSection.Network),
         [
-            PanelKit.Header(Strings.Get("settings.network.local")),
-            Note(Strings.Get("settings.network.firewall")),
+            PanelKit.Header(T.Get("settings.network.local")),
+            Note(T.Get("settings.network.firewall")),
             PanelKit.Card(
-                PanelKit.Row(Strings.Get("settings.network.visible"), control: visible),
-                PanelKit.Row(Strings.Get("settings.network.lookNearby"), control: nearby),
-                PanelKit.Row(Strings.Get("settings.network.approvalWindow"), control: approvalWindow)),
-            PanelKit.Footer(Strings.Get("settings.network.local.help")),
+                PanelKit.Row(T.Get("settings.network.visible"), control: visible),
+                PanelKit.Row(T.Get("settings.network.lookNearby"), control: nearby),
+                PanelKit.Row(T.Get("settings.network.approvalWindow"), control: approvalWindow)),
+            PanelKit.Footer(T.Get("settings.network.local.help")),
 
-            PanelKit.Header(Strings.Get("settings.service.title")),
+            PanelKit.Header(T.Get("settings.service.title")),
             PanelKit.Card(
-                PanelKit.Row(Strings.Get("settings.service.enabled"), Strings.Get("settings.service.enabled.help"), pairForMe),
-                PanelKit.Row(Strings.Get("service.title"), control: info)),
-            PanelKit.Footer(Strings.Get("settings.service.help")),
+                PanelKit.Row(T.Get("settings.service.enabled"), T.Get("settings.service.enabled.help"), pairForMe),
+                PanelKit.Row(T.Get("service.title"), control: info)),
+            PanelKit.Footer(T.Get("settings.service.help")),
 
-            PanelKit.Header(Strings.Get("settings.network.internet.title")),
+            PanelKit.Header(T.Get("settings.network.internet.title")),
             PanelKit.Card(
-                PanelKit.Row(Strings.Get("settings.network.reachable"), control: internet),
-                PanelKit.Row(Strings.Get("settings.network.port"), control: portChoice),
+                PanelKit.Row(T.Get("settings.network.reachable"), control: internet),
+                PanelKit.Row(T.Get("settings.network.port"), control: portChoice),
                 PortMappingRow()),
-            PanelKit.Footer(internetHelp ?? Strings.Get("settings.network.reachable.help")),
-            PanelKit.Footer(Strings.Get("limits.router")),
+            PanelKit.Footer(internetHelp ?? T.Get("settings.network.reachable.help")),
+            PanelKit.Footer(T.Get("limits.router")),
         ]);
     }
 
@@ -446,7 +445,7 @@ public sealed class SettingsWindow : Window
             model.Service.PortMappingChanged -= changed;
             model.Service.StatusChanged -= listeningChanged;
         };
-        var row = PanelKit.Row(Strings.Get("settings.network.portMapping"), Strings.Get("settings.network.portMapping.help"), toggle);
+        var row = PanelKit.Row(T.Get("settings.network.portMapping"), T.Get("settings.network.portMapping.help"), toggle);
         return new StackPanel { Children = { row, status } };
     }
 
@@ -457,11 +456,11 @@ public sealed class SettingsWindow : Window
         // With no valid port there is nothing to name in the prompt, so the answer is false
         // without asking.
         return port is not { } number ? false : MessageDialog.Ask(this,
-            Strings.Get("portMapping.confirm.title"),
-            Strings.Format("portMapping.confirm.text", number).Replace("\n", Environment.NewLine),
+            T.Get("portMapping.confirm.title"),
+            T.Format("portMapping.confirm.text", number).Replace("\n", Environment.NewLine),
             MessageBoxImage.Warning, MessageBoxResult.Cancel,
-            (Strings.Get("portMapping.confirm.open"), MessageBoxResult.OK),
-            (Strings.Get("common.cancel"), MessageBoxResult.Cancel)) == MessageBoxResult.OK;
+            (T.Get("portMapping.confirm.open"), MessageBoxResult.OK),
+            (T.Get("common.cancel"), MessageBoxResult.Cancel)) == MessageBoxResult.OK;
     }
 
     // The lines shown under the port-mapping switch for one mapping: what the service did, the mapped address
@@ -477,13 +476,13 @@ public sealed class SettingsWindow : Window
         switch (mapping.State)
         {
             case PortMappingState.Off:
-                if (wasOn) yield return PanelKit.Footer(Strings.Get("portMapping.removed"));
+                if (wasOn) yield return PanelKit.Footer(T.Get("portMapping.removed"));
                 break;
             case PortMappingState.Asking:
-                yield return PanelKit.Footer(Strings.Get("portMapping.status.asking"));
+                yield return PanelKit.Footer(T.Get("portMapping.status.asking"));
                 break;
             case PortMappingState.Mapped:
-                if (externalPort is { } port) yield return PanelKit.Footer(Strings.Format("portMapping.status.mapped", port));
+                if (externalPort is { } port) yield return PanelKit.Footer(T.Format("portMapping.status.mapped", port));
 
                 string shown = mapping.ExternalAddress;
                 if (shown is not null)
@@ -491,24 +490,24 @@ public sealed class SettingsWindow : Window
                     var copy = AutomationIds.Id(Kit.CopyButton(() => shown), "Settings.PortMappingCopy");
                     copy.HorizontalAlignment = HorizontalAlignment.Left;
                     copy.Margin = new(2, 4, 0, 0);
-                    yield return PanelKit.Footer(Strings.Format("portMapping.status.mapped.address", shown));
+                    yield return PanelKit.Footer(T.Format("portMapping.status.mapped.address", shown));
                     yield return copy;
                 }
 
                 // This line uses the client library's string table, not the app's T alias.
                 if (mapping.LifetimeRemainingSecs is { } seconds) yield return PanelKit.Footer(BrivaTia.Client.Resources.Strings.Format("portMapping.status.lifetime", Words.Duration(seconds)));
-                if (mapping.PortDiffers && externalPort is { } other) yield return PanelKit.Footer(Strings.Format("portMapping.status.otherPort", other));
-                if (mapping.Changed) yield return PanelKit.Footer(Strings.Get("portMapping.status.changed"));
-                yield return PanelKit.Footer(Strings.Get("portMapping.status.notTested"));
+                if (mapping.PortDiffers && externalPort is { } other) yield return PanelKit.Footer(T.Format("portMapping.status.otherPort", other));
+                if (mapping.Changed) yield return PanelKit.Footer(T.Get("portMapping.status.changed"));
+                yield return PanelKit.Footer(T.Get("portMapping.status.notTested"));
                 break;
             case PortMappingState.Unsupported:
-                yield return PanelKit.Footer(Strings.Get("portMapping.status.unsupported"));
+                yield return PanelKit.Footer(T.Get("portMapping.status.unsupported"));
                 break;
             case PortMappingState.BehindAnotherNat:
-                yield return PanelKit.Footer(Strings.Get("portMapping.status.behindAnotherNat"));
+                yield return PanelKit.Footer(T.Get("portMapping.status.behindAnotherNat"));
                 break;
             case PortMappingState.Failed:
-                yield return PanelKit.Footer(Strings.Get("portMapping.status.failed"));
+                yield return PanelKit.Footer(T.Get("portMapping.status.failed"));
                 if (mapping.LastError?.Message is { Length: > 0 } detail) yield return PanelKit.Footer(detail);
                 break;
         }
@@ -516,14 +515,14 @@ public sealed class SettingsWindow : Window
         // The closing line always comes last; with no known listening port it only says the
         // program is waiting, otherwise it gives the router rule, the listening port, or a manual
         // forward rule.
-        string recovery = ListeningPort(listenPort, mapping) is not { } want ? Strings.Get("portMapping.waiting")
+        string recovery = ListeningPort(listenPort, mapping) is not { } want ? T.Get("portMapping.waiting")
             : mapping.State switch
             {
                 PortMappingState.Mapped or PortMappingState.BehindAnotherNat when externalPort is { } one
-                    => Strings.Format("portMapping.routerRule", one, want),
+                    => T.Format("portMapping.routerRule", one, want),
                 PortMappingState.Mapped or PortMappingState.BehindAnotherNat or PortMappingState.Asking
-                    => Strings.Format("portMapping.listening", want),
-                _ => Strings.Format("portMapping.manualRule", want, want),
+                    => T.Format("portMapping.listening", want),
+                _ => T.Format("portMapping.manualRule", want, want),
             };
         yield return PanelKit.Footer(recovery);
     }
@@ -538,7 +537,7 @@ public sealed class SettingsWindow : Window
     FrameworkElement TransfersPage()
     {
         var folder = Model?.Settings?.DownloadDir;
-        var placeText = AutomationIds.Id(PanelKit.Secondary(folder ?? Strings.New("settings.receiving.notSet"), 0, 2), "Settings.DownloadDir");
+        var placeText = AutomationIds.Id(PanelKit.Secondary(folder ?? T.New("settings.receiving.notSet"), 0, 2), "Settings.DownloadDir");
         placeText.TextTrimming = TextTrimming.CharacterEllipsis;
         placeText.TextWrapping = TextWrapping.NoWrap;
         placeText.ToolTip = folder;
@@ -550,11 +549,11 @@ public sealed class SettingsWindow : Window
         }
 
         // Show-in-folder is offered only once a folder is set.
-        var place = PanelKit.Row(Strings.Get("settings.transfers.saveTo"), control: folder is null
-            ? PanelKit.Buttons(AutomationIds.Id(PanelKit.Button(Strings.Get("send.chooseFolder"), ChooseFolder), "Settings.ChooseDownloadDir"))
+        var place = PanelKit.Row(T.Get("settings.transfers.saveTo"), control: folder is null
+            ? PanelKit.Buttons(AutomationIds.Id(PanelKit.Button(T.Get("send.chooseFolder"), ChooseFolder), "Settings.ChooseDownloadDir"))
             : PanelKit.Buttons(
-                PanelKit.Button(Strings.Get("transfer.showInFolder"), () => Reveal(folder)),
-                AutomationIds.Id(PanelKit.Button(Strings.Get("common.change"), ChooseFolder), "Settings.ChooseDownloadDir")));
+                PanelKit.Button(T.Get("transfer.showInFolder"), () => Reveal(folder)),
+                AutomationIds.Id(PanelKit.Button(T.Get("common.change"), ChooseFolder), "Settings.ChooseDownloadDir")));
         ((StackPanel)place.Children[0]).Children.Add(placeText);
 
         var settings = Model?.Settings;
@@ -564,7 +563,7 @@ public sealed class SettingsWindow : Window
             if (collisionBox.SelectedValue is CollisionRule rule && rule != Model?.Settings?.CollisionRule)
                 Change(new() { CollisionRule = rule });
         };
-        var collision = PanelKit.Row(Strings.Get("settings.transfers.collision"), control: collisionBox);
+        var collision = PanelKit.Row(T.Get("settings.transfers.collision"), control: collisionBox);
         // Keeping dates defaults to on when the snapshot is missing, since only an explicit false
         // turns it off.
         var dates = PanelKit.Toggle(settings?.PreserveMtime != false, on => Change(new() { PreserveMtime = on }));
@@ -613,10 +612,10 @@ public sealed class SettingsWindow : Window
 
         // How long a guest transfer may be resumed; a stored value snaps to the nearest choice above it.
         var resume = AutomationIds.Id(Pick([
-            (Strings.Get("settings.privacy.history.off"), 0),
-            (Strings.Format("duration.minutes", 5), 300),
-            (Strings.Format("duration.minutes", 15), 900),
-            (Strings.Format("duration.hours", 1), 3600),
+            (T.Get("settings.privacy.history.off"), 0),
+            (T.Format("duration.minutes", 5), 300),
+            (T.Format("duration.minutes", 15), 900),
+            (T.Format("duration.hours", 1), 3600),
         ], minWidth: 120), "Settings.GuestResume");
         // Values snap upward: 1 to 300 shows 5 minutes, 301 to 900 shows 15 minutes, anything
         // larger shows one hour, zero or negative shows off.
@@ -631,47 +630,47 @@ public sealed class SettingsWindow : Window
         var alwaysAsk = AutomationIds.Id(PanelKit.Toggle(settings?.AskBeforeReceiving != false, on => Change(new() { AskBeforeReceiving = on })), "Settings.AskBeforeReceiving");
         var autoTrusted = AutomationIds.Id(PanelKit.Toggle(settings?.AutoAcceptTrusted == true, on => Change(new() { AutoAcceptTrusted = on })), "Settings.AutoAcceptTrusted");
         var autoText = AutomationIds.Id(PanelKit.Toggle(settings?.AutoAcceptText == true, on => Change(new() { AutoAcceptText = on })), "Settings.AutoAcceptText");
-        var autoMax = LimitBox(settings?.AutoAcceptMaxBytes, MB, "Settings.AutoAcceptMax", Strings.New("settings.receiving.sizeUnit"),
+        var autoMax = LimitBox(settings?.AutoAcceptMaxBytes, MB, "Settings.AutoAcceptMax", T.New("settings.receiving.sizeUnit"),
             value => value.HasValue ? new() { AutoAcceptMaxBytes = value } : new() { NoAutoAcceptMaxBytes = true });
-        var autoTotal = LimitBox(settings?.AutoAcceptBudgetBytes, MB, "Settings.AutoAcceptBudget", Strings.New("settings.receiving.sizeUnit"),
+        var autoTotal = LimitBox(settings?.AutoAcceptBudgetBytes, MB, "Settings.AutoAcceptBudget", T.New("settings.receiving.sizeUnit"),
             value => value.HasValue ? new() { AutoAcceptBudgetBytes = value } : new() { NoAutoAcceptBudgetBytes = true });
         UIElement[] receiving =
         [
-            PanelKit.Header(Strings.New("settings.receiving.automatic")),
+            PanelKit.Header(T.New("settings.receiving.automatic")),
             PanelKit.Card(
-                PanelKit.Row(Strings.Get("settings.transfers.askBeforeReceiving"), control: alwaysAsk),
-                PanelKit.Row(Strings.New("settings.receiving.autoAcceptTrusted"), control: autoTrusted),
-                PanelKit.Row(Strings.New("settings.receiving.autoAcceptText"), control: autoText),
-                PanelKit.Row(Strings.New("settings.receiving.maxSize"), control: autoMax),
-                PanelKit.Row(Strings.New("settings.receiving.budget"), control: autoTotal),
-                PanelKit.Row(Strings.New("settings.receiving.openFolder"), control: AutomationIds.Id(PanelKit.Toggle(settings?.OpenFolderAfterReceive == true, on => Change(new() { OpenFolderAfterReceive = on })), "Settings.OpenFolderAfterReceive"))),
-            PanelKit.Footer(Strings.New("settings.receiving.help")),
+                PanelKit.Row(T.Get("settings.transfers.askBeforeReceiving"), control: alwaysAsk),
+                PanelKit.Row(T.New("settings.receiving.autoAcceptTrusted"), control: autoTrusted),
+                PanelKit.Row(T.New("settings.receiving.autoAcceptText"), control: autoText),
+                PanelKit.Row(T.New("settings.receiving.maxSize"), control: autoMax),
+                PanelKit.Row(T.New("settings.receiving.budget"), control: autoTotal),
+                PanelKit.Row(T.New("settings.receiving.openFolder"), control: AutomationIds.Id(PanelKit.Toggle(settings?.OpenFolderAfterReceive == true, on => Change(new() { OpenFolderAfterReceive = on })), "Settings.OpenFolderAfterReceive"))),
+            PanelKit.Footer(T.New("settings.receiving.help")),
         ];
 
         return PanelKit.Page(SectionTitle(SettingsSection.Transfers),
         [
-            PanelKit.Header(Strings.Get("settings.transfers.receiving")),
+            PanelKit.Header(T.Get("settings.transfers.receiving")),
             PanelKit.Card(
                 place,
                 collision,
-                PanelKit.Row(Strings.Get("settings.transfers.keepDates"), control: dates),
-                PanelKit.Row(Strings.Get("settings.transfers.keepPartialOnCancel"), control: partial)),
-            PanelKit.Footer(Strings.Get("settings.transfers.help")),
+                PanelKit.Row(T.Get("settings.transfers.keepDates"), control: dates),
+                PanelKit.Row(T.Get("settings.transfers.keepPartialOnCancel"), control: partial)),
+            PanelKit.Footer(T.Get("settings.transfers.help")),
 
             .. receiving,
 
-            PanelKit.Header(Strings.Get("settings.transfers.speed")),
+            PanelKit.Header(T.Get("settings.transfers.speed")),
             PanelKit.Card(
-                PanelKit.Row(Strings.Get("settings.transfers.limitUp"), control: LimitBox(settings?.SendLimitBps, Mbps, "Settings.LimitUp", Strings.Get("settings.transfers.limitUnit"),
+                PanelKit.Row(T.Get("settings.transfers.limitUp"), control: LimitBox(settings?.SendLimitBps, Mbps, "Settings.LimitUp", T.Get("settings.transfers.limitUnit"),
                     value => value.HasValue ? new() { SendLimitBps = value } : new() { ClearSendLimit = true })),
-                PanelKit.Row(Strings.Get("settings.transfers.limitDown"), control: LimitBox(settings?.ReceiveLimitBps, Mbps, "Settings.LimitDown", Strings.Get("settings.transfers.limitUnit"),
+                PanelKit.Row(T.Get("settings.transfers.limitDown"), control: LimitBox(settings?.ReceiveLimitBps, Mbps, "Settings.LimitDown", T.Get("settings.transfers.limitUnit"),
                     value => value.HasValue ? new() { ReceiveLimitBps = value } : new() { ClearReceiveLimit = true })),
-                PanelKit.Row(Strings.Get("settings.transfers.parallel"), control: parallel)),
-            PanelKit.Footer(Strings.Get("limits.noRelay")),
+                PanelKit.Row(T.Get("settings.transfers.parallel"), control: parallel)),
+            PanelKit.Footer(T.Get("limits.noRelay")),
 
-            PanelKit.Header(Strings.Get("guest.title")),
+            PanelKit.Header(T.Get("guest.title")),
             PanelKit.Card(
-                PanelKit.Row(Strings.Get("settings.guests.resume"), control: resume)),
+                PanelKit.Row(T.Get("settings.guests.resume"), control: resume)),
         ]);
     }
 
@@ -722,13 +721,13 @@ public sealed class SettingsWindow : Window
         // other name shows the unsupported text.
         var keyStore = Model?.Status?.KeyStore switch
         {
-            "windows_credential_manager" or "windows" => Strings.Get("keystore.windows"),
+            "windows_credential_manager" or "windows" => T.Get("keystore.windows"),
             null or "" => "",
-            _ => Strings.Get("keystore.unsupported"),
+            _ => T.Get("keystore.unsupported"),
         };
 
         // Removing every trusted device asks first, then revokes each one.
-        var removeAll = PanelKit.Button(Strings.Get("settings.devices.removeAll"), RemoveAll);
+        var removeAll = PanelKit.Button(T.Get("settings.devices.removeAll"), RemoveAll);
         // False also when there is no model, since the lifted comparison with null gives false.
         removeAll.IsEnabled = Model?.Devices.Count > 0;
 
@@ -736,20 +735,20 @@ public sealed class SettingsWindow : Window
         [
             .. Model is { } privacyModel ? new UIElement[]
             {
-                PanelKit.Header(Strings.Get("settings.privacy.historyGroup")),
+                PanelKit.Header(T.Get("settings.privacy.historyGroup")),
                 PanelKit.Card(
-                    PanelKit.Row(Strings.Get("settings.privacy.history"), control: HistorySettings.Retention(privacyModel, () => this)),
-                    PanelKit.Row(Strings.Get("settings.privacy.clearHistory"), control: AutomationIds.Id(PanelKit.Button(Strings.Get("settings.privacy.clearHistory"), () => HistoryActions.ClearAsync(privacyModel.Service, this)), "Settings.ClearHistory"))),
-                PanelKit.Footer(Strings.Get("settings.privacy.history.help") + " " + Strings.Get("history.footer")),
+                    PanelKit.Row(T.Get("settings.privacy.history"), control: HistorySettings.Retention(privacyModel, () => this)),
+                    PanelKit.Row(T.Get("settings.privacy.clearHistory"), control: AutomationIds.Id(PanelKit.Button(T.Get("settings.privacy.clearHistory"), () => HistoryActions.ClearAsync(privacyModel.Service, this)), "Settings.ClearHistory"))),
+                PanelKit.Footer(T.Get("settings.privacy.history.help") + " " + T.Get("history.footer")),
             } : [],
-            PanelKit.Header(Strings.Get("settings.privacy.trust")),
-            PanelKit.Card(PanelKit.Row(Strings.Get("settings.devices.removeAll"), control: removeAll)),
-            PanelKit.Header(Strings.Get("settings.privacy.security")),
+            PanelKit.Header(T.Get("settings.privacy.trust")),
+            PanelKit.Card(PanelKit.Row(T.Get("settings.devices.removeAll"), control: removeAll)),
+            PanelKit.Header(T.Get("settings.privacy.security")),
             PanelKit.Card(
-                PanelKit.Row(Strings.Get("settings.privacy.keyStore"), keyStore),
-                PanelKit.Row(Strings.Get("settings.privacy.reset"), control: AutomationIds.Id(PanelKit.Button(Strings.Get("settings.privacy.reset"), () => { if (Model is { } resetModel) IdentityReset.ResetAsync(resetModel, this); }), "Settings.ResetIdentity"))),
-            PanelKit.Footer(Strings.Get("settings.privacy.facts")),
-            PanelKit.Footer(Strings.Get("settings.privacy.limits")),
+                PanelKit.Row(T.Get("settings.privacy.keyStore"), keyStore),
+                PanelKit.Row(T.Get("settings.privacy.reset"), control: AutomationIds.Id(PanelKit.Button(T.Get("settings.privacy.reset"), () => { if (Model is { } resetModel) IdentityReset.ResetAsync(resetModel, this); }), "Settings.ResetIdentity"))),
+            PanelKit.Footer(T.Get("settings.privacy.facts")),
+            PanelKit.Footer(T.Get("settings.privacy.limits")),
         ]);
     }
 
@@ -758,10 +757,10 @@ public sealed class SettingsWindow : Window
         var model = Model;
         if (model is null) return;
 
-        if (MessageDialog.Ask(this, Strings.Get("settings.devices.removeAll.title"),
-            Strings.Get("settings.devices.removeAll.text"), MessageBoxImage.Warning, MessageBoxResult.Cancel,
-            (Strings.Get("device.remove.confirm"), MessageBoxResult.OK),
-            (Strings.Get("common.cancel"), MessageBoxResult.Cancel)) != MessageBoxResult.OK) return;
+        if (MessageDialog.Ask(this, T.Get("settings.devices.removeAll.title"),
+            T.Get("settings.devices.removeAll.text"), MessageBoxImage.Warning, MessageBoxResult.Cancel,
+            (T.Get("device.remove.confirm"), MessageBoxResult.OK),
+            (T.Get("common.cancel"), MessageBoxResult.Cancel)) != MessageBoxResult.OK) return;
 
         // Copies the list first, since revocations may change the collection while it is walked;
         // each device is revoked as its own task and one failure does not stop the others.
