@@ -1,6 +1,7 @@
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.LogicalTree;
+using BrivaTia.Client;
 using BrivaTia.Client.Resources;
 using BrivaTia.ViewModels;
 using BrivaTia.Views;
@@ -25,6 +26,9 @@ public class DevicesPageTests
 
         model.Devices.Selected = model.Devices.Trusted.First(d => d.Name == "Office PC");
         await Until(() => Command("device.rename") is not null);
+        // A device that follows the settings shows Default, not Ask.
+        var policy = page.Detail!.GetLogicalDescendants().OfType<ComboBox>().First(b => b.Items.OfType<ComboBoxItem>().Any(i => i.Tag is ReceivePolicy));
+        Assert.Equal(ReceivePolicy.Default, (policy.SelectedItem as ComboBoxItem)?.Tag);
         TextPrompt.ForTests = (_, _) => "Den PC";
         Click(Command("device.rename")!);
         await Until(() => Listed("Den PC") && !Listed("Office PC"));

@@ -93,13 +93,13 @@ public sealed class DevicesViewModel : ObservableObject
             Waiting: transfers.Count(t => t.DeviceId == d.DeviceId && TransfersViewModel.ListOf(t.State) == TransferList.Queued),
             Fingerprint: d.Fingerprint, PairedOn: d.PairedOn, LastConnected: d.LastConnected)
         {
-            // Any receive policy other than Auto is shown as Ask. An
+            // Any receive policy other than Auto or Default is shown as Ask. An
             // empty seen address is turned into null, so it is not shown as a blank value.
             IdentityChanged = IdentityChangedOf(d),
             SeenFingerprint = d.Mismatch?.Fingerprint,
             SeenAddress = d.Mismatch?.Address is { Length: > 0 } a ? a : null,
             CanConnectNow = d.CanConnectNow,
-            ReceivePolicy = d.ReceivePolicy is ReceivePolicy.Auto ? d.ReceivePolicy : ReceivePolicy.Ask,
+            ReceivePolicy = d.ReceivePolicy is ReceivePolicy.Auto or ReceivePolicy.Default ? d.ReceivePolicy : ReceivePolicy.Ask,
             ReceiveDir = d.ReceiveDir,
             Addresses = d.Addresses,
             // The latest attempt to reach this device, when one is in flight or has just finished. Looked up by

@@ -268,8 +268,9 @@ public sealed class DevicesPage : ContentControl
         };
         if (device.WaitingText is { } waiting)
             rows.Add(Ui.Row(Strings.Get("device.waiting"), waiting, Ui.Button(Strings.Get("device.showWaiting"), () => _model.Section = Section.Queued)));
-        // Default is shown as Ask by the view model, so these two are the choices it can show.
+        // Unknown is shown as Ask by the view model, so these three are the choices it can show.
         rows.Add(Ui.Row(Strings.Get("device.receivePolicy"), null, Ui.Choice([
+            (Strings.Get("device.receivePolicy.default"), ReceivePolicy.Default),
             (Strings.Get("device.receivePolicy.ask"), ReceivePolicy.Ask),
             (Strings.Get("device.receivePolicy.auto"), ReceivePolicy.Auto),
         ], device.ReceivePolicy, chosen => _ = Run(device, () => _model.Service.SetDeviceReceivePolicyAsync(device.Id, chosen)), 160)));
